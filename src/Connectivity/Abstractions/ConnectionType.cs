@@ -1,0 +1,11 @@
+namespace Connectivity.Base {
+	public enum ConnectionType
+	{
+		Cellular,
+		WiFi,
+		Desktop,
+		Wimax,
+		Other,
+		Bluetooth
+	}
+}

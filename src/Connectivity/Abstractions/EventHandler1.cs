@@ -1,0 +1,6 @@
+using Connectivity.Base;
+
+namespace Connectivity.Base
+{
+	public delegate void ConnectivityTypeChangedEventHandler(object sender, ConnectivityTypeChangedEventArgs e);
+}

@@ -1,0 +1,7 @@
+namespace Orientation
+{
+	public interface IDeviceOrientation
+	{
+		DeviceOrientations GetOrientation();
+	}
+}

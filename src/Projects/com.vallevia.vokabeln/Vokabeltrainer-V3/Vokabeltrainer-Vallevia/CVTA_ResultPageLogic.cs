@@ -1,0 +1,42 @@
+using System.ComponentModel;
+
+using Android.Content.Res;
+using Android.Graphics;
+using Android.Graphics.Drawables;
+using Android.Views;
+using Android.Widget;
+
+using Plugin.SimpleAudioPlayer;
+
+using Runtime = Android.Runtime;
+using Java.Interop;
+using Java.Util;
+
+using SkiaSharp;
+
+using Xamarin.Forms;
+
+
+using VTA.RES;
+
+
+using static VTA.CDbAccess;
+using static VTA.GlobalAccess;
+using static VTA.GlobalEnums;
+using static VTA.GlobalStringsDb;
+using static VTA.MainPageComponents;
+using static VTA.RunningTests;
+
+namespace VTA
+{
+    public class CVTA_ResultPageLogic : BindableObject, INotifyPropertyChanged
+    {
+        public CVTA_ResultPageLogic()
+        {
+        }
+
+        ~CVTA_ResultPageLogic()
+        {
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using Xamarin.Forms;
+
+namespace VTA
+{
+    public class CPercentageConverter : IValueConverter
+    {
+        public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo language)
+        {
+            double result = 0;
+            double lValue = System.Convert.ToDouble(value);
+            double lParam = System.Convert.ToDouble(((string)parameter).ToString().Replace(".", ","));
+            result = lValue * lParam;
+
+            return result;
+        }
+
+        public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo language)
+        {
+            return (double)value;
+        }
+
+
+    }
+}

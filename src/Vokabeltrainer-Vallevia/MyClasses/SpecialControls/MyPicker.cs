@@ -1,0 +1,106 @@
+using System;
+using Xamarin.Forms;
+
+using Android.Content;
+using Android.Graphics;
+using Android.Util;
+
+using Xamarin.Forms.Platform.Android;
+
+
+namespace VTA
+{
+    public class CMyPicker : Picker
+    {
+        public static readonly BindableProperty MyTagProperty = BindableProperty.Create("MyTag", typeof(object), typeof(CMyButton), null, BindingMode.TwoWay, null, null, null, null, null);
+
+        public static readonly BindableProperty TextIDProperty = BindableProperty.Create("TextID", typeof(string), typeof(CMyLabel), null, BindingMode.TwoWay, null, TextIDChanged);
+
+        public static readonly BindableProperty MyFontStyleProperty = BindableProperty.Create("MyFontStyle", typeof(CMyLabelFontSizesStyles), typeof(CMyLabel), CMyLabelFontSizesStyles.MR, BindingMode.TwoWay, null, null, null, null, null);
+
+        public object MyTag
+        {
+            get { return GetValue(MyTagProperty); }
+            set { SetValue(MyTagProperty, value); }
+        }
+
+        public string TextID
+        {
+            get { return (string)GetValue(TextIDProperty); }
+            set { SetValue(TextIDProperty, value); }
+        }
+
+        static void TextIDChanged(BindableObject d, object OldValue, object NewValue)
+        {
+            CMyPicker vta = d as CMyPicker;
+            vta.Title = App.GetResString(NewValue as string, true);
+        }
+
+        public CMyLabelFontSizesStyles MyFontStyle
+        {
+            get { return ( CMyLabelFontSizesStyles ) GetValue(MyFontStyleProperty); }
+            set { SetValue(MyFontStyleProperty, value); CFontStyle.Get(this, value); }
+        }
+
+        public object MyFontSize
+        {
+            get => m_Size;
+            set
+            {
+                try
+                {
+                    if (Double.TryParse(value.ToString(), out m_Size))
+                    {  
+                        FontSize = m_Size;
+                    } else
+                    {
+                        NamedSize ret;
+                        if (Enum.TryParse<NamedSize>(value.ToString(), true, out ret))
+                        {
+                            m_Size = App.GetNamedSize(ret, typeof(Label));
+                            FontSize = m_Size;
+                        }
+                    }
+                } catch( Exception e)
+                {
+                    App.HandleError(e);
+                }
+            }
+        }
+
+        bool m_bLoadedDone = false;
+        public double m_Size = 10;
+        public CMyPicker()
+        {
+            this.SizeChanged += CMyButton_SizeChanged;
+        }
+
+        ~CMyPicker()
+        {
+            this.SizeChanged -= CMyButton_SizeChanged;
+            this.UnapplyBindings();
+            
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                if (OnLoaded != null)
+                {
+                    foreach (Delegate del in OnLoaded.GetInvocationList())
+                    {
+                        OnLoaded -= (EventHandler)del;
+                    }
+                    OnLoaded = null;
+                }
+            });
+        }
+
+        private void CMyButton_SizeChanged(object sender, EventArgs e)
+        {
+            if (!m_bLoadedDone && OnLoaded != null)
+            {
+                OnLoaded(this, e);
+            }
+            m_bLoadedDone = true;
+        }
+        public event EventHandler OnLoaded;
+    }
+}

@@ -1,0 +1,4 @@
+namespace VTA
+{
+    public delegate void CCheckInternet_StatusChanged(object sender, bool bConnected);
+}

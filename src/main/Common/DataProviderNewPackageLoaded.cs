@@ -1,0 +1,4 @@
+namespace VTA
+{
+    public delegate void DataProviderNewPackageLoaded(string sProductID);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA
+{
+    public delegate void DownloadCompletedHandler(Object sender, String sProductID, DownloadType DLType, bool bSuccess);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA
+{
+    public delegate void DownloadProgressHandler(Object sender, string sProductID, double dblProgress);
+}

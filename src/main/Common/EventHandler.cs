@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA
+{
+    public delegate void EventHandler(Object sender, EventArgs e);
+}

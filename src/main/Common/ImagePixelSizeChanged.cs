@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA
+{
+    public delegate void ImagePixelSizeChanged(Object sender);
+}

@@ -1,0 +1,4 @@
+namespace VTA
+{
+    public delegate void MyTimerEvent(int nID);
+}

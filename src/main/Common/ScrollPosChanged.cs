@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA
+{
+    public delegate void ScrollPosChanged(Object sender, double nPosX, double nPosY);
+}

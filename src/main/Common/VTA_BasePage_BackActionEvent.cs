@@ -1,0 +1,4 @@
+namespace VTA
+{
+    public delegate bool VTA_BasePage_BackActionEvent();
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA.Droid
+{
+    public delegate void OnActivityResultHandler(String sPath, int nRequestCode);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA_UserControl
+{
+    public delegate void ButtonStateControlClicked(Object sender);
+}

@@ -1,0 +1,4 @@
+namespace VTA_UserControl
+{
+    public delegate void MenuControlStateChanged(object sender);
+}

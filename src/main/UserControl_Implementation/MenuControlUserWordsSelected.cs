@@ -1,0 +1,6 @@
+using System;
+
+namespace VTA_UserControl
+{
+    public delegate void MenuControlUserWordsSelected(object sender, String sCaption);
+}
