@@ -141,7 +141,7 @@ namespace VTA
 
 
         aParent.PageHeader.SetHeaderElements(HeaderElementTypes.Menu, App.GetAppName(), (string)App.Current.Resources["VTA_Main_ValleviaLogo"], null);
-        aParent.Menu.SetMenuMode(Main.MenuModes.AddMenu);
+        aParent.Menu.SetMenuMode(VTA_UserControl.MenuModes.Startpage);
         aParent.ForceLayout();
 
         SizeChanged += VTA_MyProductsPage_SizeChanged;

@@ -14,19 +14,6 @@ using System.Threading;
 
 namespace VTA
 {
-    public delegate void DataProviderCompletedHandler(object sender, DownloadType aDLType);
-    public delegate void DataProviderProductInstalledHandler(string aProdID);
-    public delegate void DataProviderPackageupdatedHandler(string aProdID);
-    public delegate void DataProviderNewPackageLoaded(string sID);
-
-    [Flags]
-    public enum DataProviderPlayAudioFlags
-    {
-        FromResource = 1 << 0,
-        FromIso = 1 << 1,
-        FromZip = 1 << 2,
-        FromServer = 1 << 3
-    }
 
 
     public class CDataProvider : BindableObject

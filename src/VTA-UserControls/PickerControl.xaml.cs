@@ -5,7 +5,6 @@ using System.Linq;
 using Android.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using VTA.CUserControl;
 using VTA;
 using VTA.Droid;
 using Android.OS;

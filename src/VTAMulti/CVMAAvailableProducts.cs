@@ -66,7 +66,7 @@ namespace VTA
             return sJson;
         }
 
-        public Boolean ReadFile(string sFile, Boolean bFromIso)
+        public Boolean ReadFile(string sFile, Boolean bFromIso = true)
         {
             Boolean bSuccess = false;
             string sJson = null;
@@ -105,7 +105,7 @@ namespace VTA
             return bSuccess;
         }
 
-        public Boolean WriteFile(string sFile, Boolean bToIso)
+        public Boolean WriteFile(string sFile, Boolean bToIso = true)
         {
             Boolean bSuccess = false;
             try
@@ -260,7 +260,7 @@ namespace VTA
         }
 		
 
-		public int AddProduct(CPackageMetaObj aMetaObj, String sFile, Boolean bIsInDownload)
+		public int AddProduct(CPackageMetaObj aMetaObj, String sFile, Boolean bIsInDownload = false)
         {
             try
             {

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using ValleviaUIHelper;
-using ValleviaUIHelper.AnimationExt;
-using Vallevia.Ditac.Org.MetadataSet;
 using ValleviaShadowEffect;
 using SkiaSharp.Views.Forms;
 using TouchTracking;

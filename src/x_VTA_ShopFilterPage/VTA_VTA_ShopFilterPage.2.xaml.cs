@@ -9,10 +9,21 @@ namespace VTA
 {
     public sealed partial class VTA_ShopFilterPage : CPageBaseGrid
     {
-        public VTA_ShopFilterPage()
-        {
-            InitializeComponent();
-        }
+        private VTA_ShopFilterPage VTA_ShopFilterPagePage;
+        private CMyStackLayout aViewPupilAdult;
+        private CMyLabel aViewPupilAdult_Label_Caption;
+        private ButtonStateControl aViewPupilAdult_BtnPupil;
+        private ButtonStateControl aViewPupilAdult_BtnAdult;
+        private CMyGrid aViewLanguageSelect;
+        private CMyLabel aViewLanguageSelect_Label_Caption;
+        private CMyGrid aViewLanguageSelectGrid;
+        private CMyGrid aViewStateClassSelect;
+        private CMyLabel aViewClassSelect_Label_Caption;
+        private PickerControl aViewStateClass_PickerState;
+        private PickerControl aViewStateClass_PickerClass;
+        private ButtonStateControl BtnFilterPackages;
+        private ButtonStateControl BtnShowAll;
+        private NoConnectionControl aNoConnectControl;
 
         private T GetStaticResource<T>(string key)
         {

@@ -212,7 +212,7 @@ namespace VTA
             try {
                 aSliderSpeedValue.Text = Math.Truncate(aValue * 10).ToString();
                 aSliderSpeedValue.TextColor = m_sDefaultValue == aSliderSpeedValue.Text ? App.GetResColor("VTA_Himmel") : App.GetResColor("VTA_Black");
-                aSliderSpeedValue.MyFontStyle = (CMyLabelFontSizesStyles)(m_sDefaultValue == aSliderSpeedValue.Text ? (int)(CMyLabelFontSizesStyles)Application.Current.Resources["VTA_TTSSettingsPage_aSliderSpeedValue_FontStyle"] : (int)CMyLabelFontSizesStyles.Small);
+                aSliderSpeedValue.MyFontStyle = (CMyLabelFontSizesStyles)(m_sDefaultValue == aSliderSpeedValue.Text ? (int)(CMyLabelFontSizesStyles)Application.Current.Resources["VTA_TTSSettingsPage_aSliderSpeedValue_FontStyle"] : (int)CMyLabelFontSizesStyles.SR);
             } catch(Exception ex) {
                 App.HandleError(ex);
             }

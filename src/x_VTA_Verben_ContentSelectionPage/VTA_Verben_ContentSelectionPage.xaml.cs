@@ -21,7 +21,7 @@ namespace VTA
 				StyleId = "VTA_Verben_ContentSelectionPagePage";
 
 			ResourceDictionary resources = new ResourceDictionary();
-			resources.Add("aDTList", new DataTemplate(LoadListTemplate));
+			resources.Add("aDTList", new DataTemplate(LoadDataTemplate));
 			Resources = resources;
 
 			BackgroundColor = Color.Transparent;

@@ -13,7 +13,7 @@ using Android.Gestures;
 using VTA;
 using View = Android.Views.View;
 
-[assembly: ExportEffect(typeof(TouchTracking.Droid.TouchEffect), "TouchTracking.TouchEffect")]
+[assembly: ExportEffect(typeof(TouchTracking.Droid.TouchEffect), "XamarinDocs.TouchEffect")]
 
 namespace TouchTracking.Droid
 {

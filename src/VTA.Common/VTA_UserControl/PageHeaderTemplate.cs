@@ -22,7 +22,7 @@ namespace VTA_UserControl
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private global::VTA.CMyGrid aGridElements;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::ButtonStateControl BtnBack;
+        private global::VTA_UserControl.ButtonStateControl BtnBack;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private global::VTA.CMyLabel PageBackText;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
@@ -30,15 +30,15 @@ namespace VTA_UserControl
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private global::VTA.CMyLabel PageCaption;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::ButtonStateControl BtnShop;
+        private global::VTA_UserControl.ButtonStateControl BtnShop;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::ButtonStateControl BtnHome;
+        private global::VTA_UserControl.ButtonStateControl BtnHome;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::ButtonStateControl BtnMenu;
+        private global::VTA_UserControl.ButtonStateControl BtnMenu;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::ButtonStateControl BtnSearch;
+        private global::VTA_UserControl.ButtonStateControl BtnSearch;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::ButtonStateControl BtnClose;
+        private global::VTA_UserControl.ButtonStateControl BtnClose;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
         private global::VTA.CMyGrid aGridSearch;
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
@@ -347,6 +347,9 @@ namespace VTA_UserControl
                 App.HandleError(ex);
             }
         }
+
+        // Menue-Button: wie BtnMenuClicked_Clicked (PageHeaderTemplate.2) -> OnActionDone(Menu)
+        void BtnMenu_ButtonStateControlClicked(object sender) => BtnMenuClicked_Clicked(sender, null);
 
         public VisualElement GetBtnMenu
         {

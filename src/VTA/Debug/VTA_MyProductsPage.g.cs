@@ -8,6 +8,16 @@ namespace VTA {
     
     public sealed partial class VTA_MyProductsPage : CPageBaseGrid {
         
+        private VTA_MyProductsPage VTA_MyProductsPagePage;
+        private CMyGrid aLayoutOwnedListEmpty;
+        private CMyLabel aLabel;
+        private CMyGrid aImageGrid;
+        private AnimationView aImage;
+        private CMyGrid aLayoutOwnedListEmptyaGridInner;
+        private ButtonStateControl aBtnAddProduct;
+        private ButtonStateControl aBtnAddUserWords;
+        private ButtonStateControl aBtnRestore;
+
         private void InitializeComponent() {
             VTA_MyProductsPagePage = this;
             aLayoutOwnedListEmpty = new CMyGrid();

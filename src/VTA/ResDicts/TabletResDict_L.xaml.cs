@@ -1,10 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using VTA;
-using VTA.Lib;
-using VTA.DL;
-using VTA.Classes;
-using VTA.Lib.Database;
 using VTA.RES;
 
 namespace VTA

@@ -107,7 +107,7 @@ namespace VTA
                 aParent.PageHeader.TextColor = App.GetResColor("VTA_Grey_33");
                 aParent.PageHeader.TintColor = App.GetResColor("VTA_Grey_99");
                 aParent.PageHeader.SetHeaderElements(HeaderElementTypes.HideMenu | HeaderElementTypes.BackHome, App.DataProvider.ProductData.MetaData.sProductName);
-                aParent.Menu.SetMenuMode(MenuModes.Startpage);
+                aParent.Menu.SetMenuMode(VTA_UserControl.MenuModes.Startpage);
                 App.AddOrientationChangedHandler(VTA_StatisticsPage_OnOrientationChanged);
                 App.NavigateCompleted(PageType.VTA_StatisticsPage);
                 App.TimerAddObject(this, OnAnimTimer, 100.0, true, 1);

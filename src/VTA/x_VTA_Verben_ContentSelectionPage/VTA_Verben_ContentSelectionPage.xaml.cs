@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
 using VTA_UserControl;
-using VTA_Logic;
-using VTA_DataBase;
 
 namespace VTA
 {
@@ -130,7 +128,7 @@ namespace VTA
                 //..........................................................
                 App.NavigateCompleted (PageType.VTA_Verben_ContentSelectionPage);
                 aParent.PageHeader.SetHeaderElements (HeaderElementTypes.MenuWheel | HeaderElementTypes.BackHome, App.DataProvider.ProductData.MetaData.sProductName, null, null);
-                aParent.Menu.SetMenuMode (MenuMode.SelectContent);
+                aParent.Menu.SetMenuMode (MenuModes.SelectContent);
                 //..........................................................
                 App.DataProvider.UserData.OverviewData.SetLastLearningMode (UserDataSaveMode.ContentSelectionMode, UserDataSaveMode.ContentSelectionMode);
                 App.DataProvider.UserData.SaveOverviewData ();

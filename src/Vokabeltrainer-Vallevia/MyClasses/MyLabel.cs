@@ -171,6 +171,23 @@ namespace VTA
             CMyLabel_SizeChanged(this, null);
         }
 
+        private void CMyLabel_SizeChanged(object sender, EventArgs e)
+        {
+            try
+            {
+                DoHandleText();
+                if (!m_bLoadedDone && OnLoaded != null)
+                {
+                    OnLoaded(this, e);
+                }
+                m_bLoadedDone = true;
+            }
+            catch (Exception ex)
+            {
+                App.HandleError(ex);
+            }
+        }
+
         public event EventHandler OnLoaded;
     }
 

@@ -527,6 +527,9 @@ namespace VTA
             }
         }
 
+        // typisierte Variante (Gegenstueck zu LoadUserData<T>)
+        public void SaveUserData<T>(T aObj, int nUnit, UserDataSaveMode aMode = UserDataSaveMode.None, int nLangIdx = -1) => SaveUserData((object)aObj, nUnit, aMode, nLangIdx);
+
         public void SaveFreeTypeUserData(object aObj, string sFilename, string sPID = "00000")
         {
             this.m_UserDataARE.WaitOne();

@@ -2,6 +2,7 @@ namespace VTA
 {
     public enum CUserDataGlobalAppDataPageIndexEnum
     {
+        none = -1,
         ContentSelectionPage = 0,
         Verben_ContentSelectionPage,
         ExecPage_Global,

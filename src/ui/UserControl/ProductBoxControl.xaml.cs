@@ -8,15 +8,12 @@ using System.IO;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Tracker;
 using Xamarin.Essentials;
 using VTA;
-using push_library;
 using Plugin.Media.Abstractions;
 using System.Net.Http;
 using TouchTracking;
 
-using VTA.Extensions;
 using ValleviaShadowEffect;
 
 namespace VTA_UserControl

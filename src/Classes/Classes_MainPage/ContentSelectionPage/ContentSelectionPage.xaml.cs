@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
-using VTA_Basic;
 using VTA_UserControl;
 using SkiaSharp;
 

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using HtmlAgilityPack;
 using Lottie.Forms;
 using Newtonsoft.Json;
 using SkiaSharp;

@@ -8,8 +8,6 @@ using System.Xml.Serialization;
 
 using Newtonsoft.Json;
 
-using VTA.DBEntities;
-using VTA.PageExtender;
 
 using Xamarin.Forms;
 

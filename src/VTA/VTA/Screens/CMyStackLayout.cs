@@ -8,7 +8,6 @@ using Plugin.CurrentActivity;
 using Android.App;
 using Android.Views;
 using TouchTracking;
-using VTAInterfaces;
 
 namespace VTA
 {

@@ -1,6 +1,5 @@
 using System;
 using AndroidX.AppCompat.Widget;
-using VTAInterfaces;
 using Xamarin.Forms;
 using static VTA.App;
 

@@ -14,6 +14,8 @@ namespace VTA
 
         private int m_nListLevel = 1;
 
+        public static readonly BindableProperty MasterGridLeftRightProperty = BindableProperty.Create("MasterGridLeftRight", typeof(GridLength), typeof(VTA_DictionaryPage), default(GridLength), BindingMode.TwoWay);
+        public static readonly BindableProperty MasterGridMiddleProperty = BindableProperty.Create("MasterGridMiddle", typeof(GridLength), typeof(VTA_DictionaryPage), default(GridLength), BindingMode.TwoWay);
         public GridLength MasterGridLeftRight
         {
             get => (GridLength)GetValue(MasterGridLeftRightProperty);
@@ -154,7 +156,7 @@ namespace VTA
                 aParent.PageHeader.ExternalSetSearchString("");
                 aParent.PageHeader.SetSearchTextDefault("VTA_DictionaryPage_SearchDefault", true);
 
-                aParent.Menu.SetMenuMode(MenuMode.ProductOverview);
+                aParent.Menu.SetMenuMode(MenuModes.SelectContent);
 
                 App.DataProvider.UserData.OverviewData.SetLastLearningMode(UserDataSaveMode.ContentSelectionMode, UserDataSaveMode.ContentSelectionMode);
                 App.DataProvider.UserData.SaveOverviewData();

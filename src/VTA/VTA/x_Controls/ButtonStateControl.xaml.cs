@@ -509,8 +509,8 @@ namespace VTA_UserControl
 						else
 						if (m_ButtonType == ButtonStateControl_ButtonTypes.SecondaryInvers)
 						{
-							FrameBackground = App.GetResColor((string)Application.Current.Resources["VTA_ButtonSecondary_FrameColorInvers_Up"]);
-							FrameColor = App.GetResColor((string)Application.Current.Resources["VTA_ButtonSecondary_BorderColorInvers_Up"]);
+							FrameBackground = App.GetResColor((string)Application.Current.Resources["VTA_ButtonSecondaryInvers_FrameColor_Up"]);
+							FrameColor = App.GetResColor((string)Application.Current.Resources["VTA_ButtonSecondaryInvers_BorderColor_Up"]);
 						}
 						else
 						if (m_ButtonType == ButtonStateControl_ButtonTypes.PlainSelection)
@@ -576,7 +576,7 @@ namespace VTA_UserControl
 					case TouchTracking.TouchActionType.Released:
 						if (args.Location.X > 0 && args.Location.Y > 0 && args.Location.X < this.Bounds.Width && args.Location.Y < this.Bounds.Height)
 						{
-							if (button == TouchTracking.TouchActionButtonType.Primary)
+							if (button == TouchTracking.TouchActionButtonType.Left)
 							{
 								HandleState(0, true);
 							}

@@ -3,9 +3,7 @@ using VTA;
 using VTA_UserControl;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using VTA.lx_ux;
 using System.Threading.Tasks;
-using VTA.Core;
 using TouchTracking;
 
 

@@ -173,7 +173,7 @@ namespace VTA_UserControl
 			{
 				case TouchActionType.Pressed:
 					break;
-				case TouchActionType.Changed:
+				case TouchActionType.Moved:
 					break;
 				case TouchActionType.Released:
 					ABtnTip_ButtonStateControlClicked(aBtnTip);

@@ -5,11 +5,8 @@ using Xamarin.Forms.Xaml;
 
 namespace VTA
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public sealed partial class VTA_ContentSelectionPage : VTA.CPageBaseGrid
     {
-        public GridLength MasterGridLeftRight { get; set; }
-        public GridLength MasterGridMiddle { get; set; }
 
         public static readonly BindableProperty MasterGridLeftRightProperty =
             BindableProperty.Create(nameof(MasterGridLeftRight), typeof(GridLength), typeof(VTA_ContentSelectionPage), defaultBindingMode: BindingMode.TwoWay);

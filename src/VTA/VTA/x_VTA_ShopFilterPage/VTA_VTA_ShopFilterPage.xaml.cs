@@ -45,15 +45,8 @@ namespace VTA
     public sealed partial class VTA_ShopFilterPage : CPageBaseGrid
     {
         public static readonly BindableProperty MasterGridLeftRightProperty = BindableProperty.Create(nameof(MasterGridLeftRight), typeof(GridLength), typeof(VTA_ShopFilterPage), default(GridLength), BindingMode.TwoWay);
-        public GridLength MasterGridLeftRight { get; set; }
         public static readonly BindableProperty MasterGridMiddleProperty = BindableProperty.Create(nameof(MasterGridMiddle), typeof(GridLength), typeof(VTA_ShopFilterPage), default(GridLength), BindingMode.TwoWay);
-		public GridLength MasterGridMiddle { get; set; }
 
-		public CVTA_ShopFilterPageLogic m_Logic = new CVTA_ShopFilterPageLogic();
-		public VTA_ShopFilterPage()
-        {
-            InitializeComponent();
-		}
 	}
 	public class CVTA_ShopFilterPageLogic : BindableObject, System.ComponentModel.INotifyPropertyChanged
 	{

@@ -189,7 +189,7 @@ namespace VTA
 				App.AddOrientationChangedHandler(VTA_UserWordsPage_OnOrientationChanged);
 
 				aParent.PageHeader.SetHeaderElements(HeaderElementTypes.Menu | HeaderElementTypes.BackHome, App.GetResString("VTA_UserWordsPage_HeaderText", true));
-				aParent.Menu.SetMenuMode(MenuControlModeTypes.UserWords);
+				aParent.Menu.SetMenuMode(MenuModes.UserWords);
 				aParent.Menu.MenuControlUserWordsSelected += Menu_MenuControlUserWordsSelected;
 
 				App.NavigateCompleted(PageType.VTA_UserWordsPage);

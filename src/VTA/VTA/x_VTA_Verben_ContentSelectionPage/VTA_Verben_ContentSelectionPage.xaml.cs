@@ -21,24 +21,6 @@ namespace VTA
 
 		#endregion
 
-		public VTA_Verben_ContentSelectionPage(ContentSelectionList aList, VTA_DLL.Model.cMenuepunkt lastMenuepunkt)
-		{
-			__InitComponentRuntime();
-			try
-			{				
-				var Units = Application.Current.Properties["Units"];
-				PageLabels = (IList<CPageBaseLabel>)((CMyGrid)VTA_Verben_ContentSelectionPagePage).Children.ToList().FindAll(a => a is CPageBaseLabel);				
-				foreach (CMyViewCellContentSelectionList aViewCell in aList.ItemsSource)
-				{
-					((Grid)aViewCell.View).PropertyChanged += VTA_Verben_ContentSelectionPage_PropertyChanged;
-				}
-			}
-			catch (Exception ex)
-			{
-				Log(ex);
-			}
-
-		}
 
 		private async void SetAsync(PropertyChangedEventArgs e, object sender)
 		{

@@ -1,10 +1,7 @@
 using System.ComponentModel;
 using Xamarin.Forms;
 
-using VTA.Language_Dependent.Core;
 using VTA.RES;
-using VTA.Language_Dependent.Core.PurchaseAbstrakt;
-using VTA.Language_Dependent.Core.GuidedTours;
 
 namespace VTA
 {

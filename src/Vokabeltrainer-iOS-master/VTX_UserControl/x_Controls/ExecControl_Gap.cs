@@ -328,6 +328,11 @@ namespace VTA_UserControl
             }
         }
 
+        void AGapEntry_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // nichts zu tun: Text, Fokus und Eingabeende behandeln AGapEntry_TextChanged/_Focused/_Unfocused/_Completed
+        }
+
         public async void TouchEffect_TouchAction(object sender, TouchActionEventArgs args, TouchActionButtonType button)
         {
             if (m_nEvals == 0)

@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.FastRenderers;
 
+[assembly: ExportRenderer(typeof(VTA.CMyFrame), typeof(VTA.Droid.MyFrameRenderer))]
 namespace VTA.Droid
 {
     public class MyFrameRenderer : Xamarin.Forms.Platform.Android.FastRenderers.FrameRenderer

@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Android.Views;
 
+[assembly: ExportRenderer(typeof(VTA.CMyLabel), typeof(VTA.Droid.LabelRenderer))]
 namespace VTA.Droid
 {
     public class LabelRenderer : Xamarin.Forms.Platform.Android.LabelRenderer

@@ -6,6 +6,7 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
  
+[assembly: ExportRenderer(typeof(VTA.CMyViewCellContentSelectionList), typeof(VTA.Droid.CMyViewCellContentSelectionListRenderer))]
 namespace VTA.Droid
 {
     public class CMyViewCellContentSelectionListRenderer : ViewCellRenderer

@@ -6,6 +6,7 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
  
+[assembly: ExportRenderer(typeof(VTA.CMyViewCellDictList), typeof(VTA.Droid.CMyViewCellDictListRenderer))]
 namespace VTA.Droid
 {
     public class CMyViewCellDictListRenderer : ViewCellRenderer

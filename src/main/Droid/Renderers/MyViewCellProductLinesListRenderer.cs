@@ -6,6 +6,7 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
  
+[assembly: ExportRenderer(typeof(VTA.CMyViewCellProductLinesList), typeof(VTA.Droid.MyViewCellProductLinesListRenderer))]
 namespace VTA.Droid
 {
     public class MyViewCellProductLinesListRenderer : ViewCellRenderer

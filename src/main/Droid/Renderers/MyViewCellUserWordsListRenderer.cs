@@ -6,6 +6,7 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
  
+[assembly: ExportRenderer(typeof(VTA.CMyViewCellUserWordsList), typeof(VTA.Droid.CMyViewCellUserWordsListRenderer))]
 namespace VTA.Droid
 {
     public class CMyViewCellUserWordsListRenderer : ViewCellRenderer

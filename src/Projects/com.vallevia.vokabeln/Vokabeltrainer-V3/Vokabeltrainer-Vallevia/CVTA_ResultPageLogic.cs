@@ -20,12 +20,6 @@ using Xamarin.Forms;
 using VTA.RES;
 
 
-using static VTA.CDbAccess;
-using static VTA.GlobalAccess;
-using static VTA.GlobalEnums;
-using static VTA.GlobalStringsDb;
-using static VTA.MainPageComponents;
-using static VTA.RunningTests;
 
 namespace VTA
 {

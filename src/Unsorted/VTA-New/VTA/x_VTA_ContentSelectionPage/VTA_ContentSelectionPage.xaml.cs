@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using VTA.classes;
 using VTA_UserControl;
 using SQLite;
 
@@ -9,12 +8,20 @@ namespace VTA
 {
     public sealed partial class VTA_ContentSelectionPage : VTA.CPageBaseGrid
     {
+        private VTA_ContentSelectionPage VTA_ContentSelectionPagePage;
+        private CMyLabel aLabelCardsCount;
+        private CMyLabel aLabelCaption;
+        private CMyStackLayout aSeperator;
+        private FooterControl aFooter;
+        private ButtonStateControl aBtnStartTraining;
+        private InfoBoxControl aInfoBoxControl;
+
         private void InitializeComponent()
         {
             VTA_ContentSelectionPagePage = this;
 
             Resources = new ResourceDictionary();
-            Resources.Add("aDTList", new DataTemplate(LoadDataTemplate));
+            Resources.Add("aDTList", new DataTemplate(CreateContentSelectionListCell));
             BackgroundColor = Color.Transparent;
             IsClippedToBounds = true;
 

@@ -5,7 +5,6 @@ using TouchTracking;
 
 namespace VTA
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public sealed partial class VTA_UserWordsPage : CPageBaseGrid
     {
         private object GetUserWordsResource(string key)

@@ -468,7 +468,7 @@ namespace VTA
 				bool aResult = await CheckDataVolume(sPID);
 				if (aResult)
 				{
-					CCatalogProduct aCP = App.DataProvider.CatalogData.GetCatalogProductByID(sPID);
+					CPackageMetaObj aCP = App.DataProvider.CatalogData.GetCatalogProductByID(sPID);
 					App.DataProvider.InstalledProducts.AddProduct(aCP, sPID + ".pkg", true);
 					App.DataProvider.InstalledProducts.WriteFile("packages.json", true);
 					await App.DataProvider.DownloadProductByID(sPID);

@@ -191,7 +191,7 @@ namespace VTA
                 App.AddOrientationChangedHandler(VTA_ShopPage_OnOrientationChanged);
                 App.NavigateCompleted(PageType.VTA_ShopPage);
                 aParent.PageHeader.SetHeaderElements(HeaderElementTypes.Back | HeaderElementTypes.Home | HeaderElementTypes.InvisibleMenu, App.GetResString("VTA_ShopPage_Caption_AvailProducts", true) + "#" + App.GetResString("VTA_ShopPage_BackText", true));
-                aParent.Menu.SetMenuMode(Menu.MenuDisplayType.Default);
+                aParent.Menu.SetMenuMode(VTA_UserControl.MenuModes.Startpage);
                 this.SizeChanged += VTA_ShopPage_SizeChanged;
                 
                 m_bLoadingDone = true;
@@ -386,7 +386,7 @@ namespace VTA
                         bDisableIsBusy = false;
                         await Task.Run(() =>
                         {
-                            VTA_Package.ActivatePackage(sPID, (int)Orientation.DeviceOrientations.Hochformat);
+                            VTA_Package.ActivatePackage(sPID, (int)Orientation.DeviceOrientations.Portrait);
                         });
                     }
                 }
@@ -397,7 +397,7 @@ namespace VTA
                         bDisableIsBusy = false;
                         await Task.Run(() =>
                         {
-                            VTA_Package.ActivatePackage(sPID, (int)Orientation.DeviceOrientations.Hochformat, (int)Orientation.DeviceOrientations.Undefined, true);
+                            VTA_Package.ActivatePackage(sPID, (int)Orientation.DeviceOrientations.Portrait, (int)Orientation.DeviceOrientations.Undefined, true);
                         });
                     }
                 }
