@@ -79,13 +79,13 @@ namespace VTA
 				{
 					string sFilename = Path.Combine(App.DPFF.GetLocalPath(), sZipFile);
 					sFilename = sFilename.Replace("\\", "/");
-					aStream = new FileStream(sFilename, FileMode.Create, FileAccess.ReadWrite);
+					aStream = new FileStream(sFilename, FileMode.Open, FileAccess.ReadWrite);
 				}
 				else
 				{
 					string sFilename = Path.Combine(App.DPFF.GetLocalPath(), sZipFile);
 					sFilename = sFilename.Replace("\\", "/");
-					aStream = new FileStream(sFilename, FileMode.Open);
+					aStream = new FileStream(sFilename, FileMode.Create);
 				}
 				if (aStream != null)
 				{

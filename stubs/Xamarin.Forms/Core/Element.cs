@@ -98,7 +98,11 @@ namespace Xamarin.Forms
             if (e.NewItems != null)
                 foreach (Effect effect in e.NewItems)
                     effect.Element = this;
+            EffectsChangedHook?.Invoke(this);
         }
+
+        /// <summary>The platform's hook: the element's Effects changed (it attaches new effects, detaches removed ones).</summary>
+        internal static Action<Element> EffectsChangedHook;
 
         public event EventHandler<ElementEventArgs> ChildAdded;
         public event EventHandler<ElementEventArgs> ChildRemoved;

@@ -12,6 +12,20 @@ namespace Xamarin.Forms
         static bool s_bPosted;
         static bool s_bRunning;
 
+        /// <summary>True during a scheduled layout pass (on the main thread).</summary>
+        public static bool IsRunning => s_bRunning;
+
+        /// <summary>Forgets pending passes: a new platform starts (work posted to an earlier main loop may never have run).</summary>
+        public static void Reset()
+        {
+            lock (s_Roots)
+            {
+                s_Roots.Clear();
+                s_bPosted = false;
+                s_bRunning = false;
+            }
+        }
+
         public static void Request(VisualElement root)
         {
             if (root == null || root.Width < 0 || root.Height < 0) return;
@@ -47,8 +61,8 @@ namespace Xamarin.Forms
                     foreach (VisualElement root in roots)
                     {
                         if (root.Width < 0 || root.Height < 0) continue;
-                        root.ForceLayoutCore();
                         root.NeedsLayout = false;
+                        root.ForceLayoutCore();
                     }
                 }
             }
@@ -70,6 +84,8 @@ namespace Xamarin.Forms
             public View View;
             public int Row, Column, RowSpan, ColumnSpan;
         }
+
+        List<GridLength> m_ColLengths, m_RowLengths;
 
         List<GridCell> VisibleCells()
         {
@@ -95,8 +111,10 @@ namespace Xamarin.Forms
         /// Sizes of the rows or columns. measure(cell, otherSizes) gives a child's size in this direction.
         /// With bExpand and a finite space, star entries share what absolute and auto entries leave;
         /// otherwise they take their content size (in proportion to their weights).
+        /// measureSpan gives the size a child spanning several entries needs (the arrange pass asks for its minimum).
         /// </summary>
-        static double[] Sizes(List<GridLength> lengths, List<GridCell> cells, bool bColumns, double available, double spacing, bool bExpand, Func<GridCell, double> measure)
+        static double[] Sizes(List<GridLength> lengths, List<GridCell> cells, bool bColumns, double available, double spacing, bool bExpand, Func<GridCell, double> measure,
+            Func<GridCell, double> measureSpan = null)
         {
             int n = lengths.Count;
             double[] sizes = new double[n];
@@ -136,7 +154,7 @@ namespace Xamarin.Forms
                     if (lengths[i].IsAuto || (bStarsAsAuto && lengths[i].IsStar)) grow = i;
                 }
                 if (grow < 0) continue;
-                double need = measure(c);
+                double need = (measureSpan ?? measure)(c);
                 if (need > have) sizes[grow] += need - have;
             }
 
@@ -186,14 +204,18 @@ namespace Xamarin.Forms
 
             // columns: children measured without a width limit (their wanted width)
             double[] colSizes = Sizes(colLengths, visible, true, width, colSpacing, bExpand,
-                c => c.View.Measure(double.PositiveInfinity, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Width);
+                c => c.View.Measure(double.PositiveInfinity, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Width,
+                bExpand ? c => c.View.Measure(double.PositiveInfinity, double.PositiveInfinity, MeasureFlags.IncludeMargins).Minimum.Width : null);
             // when the grid has a finite width, children are measured for height in the width their columns will get
             double[] colsForRows = (!bExpand && !double.IsInfinity(width))
                 ? Sizes(colLengths, visible, true, width, colSpacing, true,
                     c => c.View.Measure(double.PositiveInfinity, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Width)
                 : colSizes;
             double[] rowSizes = Sizes(rowLengths, visible, false, height, rowSpacing, bExpand,
-                c => c.View.Measure(Span(colsForRows, c.Column, c.ColumnSpan, colSpacing), double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Height);
+                c => c.View.Measure(Span(colsForRows, c.Column, c.ColumnSpan, colSpacing), double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Height,
+                bExpand ? c => c.View.Measure(Span(colsForRows, c.Column, c.ColumnSpan, colSpacing), double.PositiveInfinity, MeasureFlags.IncludeMargins).Minimum.Height : null);
+            m_ColLengths = colLengths;
+            m_RowLengths = rowLengths;
             cols = colSizes;
             rows = rowSizes;
         }
@@ -204,7 +226,11 @@ namespace Xamarin.Forms
             double w = Math.Max(0, widthConstraint - p.HorizontalThickness), h = Math.Max(0, heightConstraint - p.VerticalThickness);
             Compute(w, h, false, out double[] cols, out double[] rows, out _);
             double rw = Span(cols, 0, cols.Length, ColumnSpacing), rh = Span(rows, 0, rows.Length, RowSpacing);
-            return new SizeRequest(new Size(rw + p.HorizontalThickness, rh + p.VerticalThickness));
+            // minimum: the star rows/columns can shrink to nothing
+            double mw = rw, mh = rh;
+            for (int i = 0; i < cols.Length; i++) if (m_ColLengths[i].IsStar) mw -= cols[i];
+            for (int i = 0; i < rows.Length; i++) if (m_RowLengths[i].IsStar) mh -= rows[i];
+            return new SizeRequest(new Size(rw + p.HorizontalThickness, rh + p.VerticalThickness), new Size(mw + p.HorizontalThickness, mh + p.VerticalThickness));
         }
 
         protected override void LayoutChildren(double x, double y, double width, double height)

@@ -119,6 +119,15 @@ namespace Xamarin.Forms
 
         protected override Cell CreateDefault(object item) => new TextCell { Text = item?.ToString() };
 
+        /// <summary>The platform's row layout: places header, rows and footer when the list is laid out.</summary>
+        internal static Action<ListView> RowLayoutHook;
+
+        protected override void OnSizeAllocated(double width, double height)
+        {
+            base.OnSizeAllocated(width, height);
+            RowLayoutHook?.Invoke(this);
+        }
+
         /// <summary>The platform calls this for a tap on a row: selects the item, then raises ItemTapped.</summary>
         public void NotifyRowTapped(object item, int index = -1)
         {

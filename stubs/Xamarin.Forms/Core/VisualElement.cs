@@ -178,9 +178,12 @@ namespace Xamarin.Forms
         public void Layout(Rectangle bounds)
         {
             bool bSameSize = bounds.Width == Width && bounds.Height == Height;
+            // at the same size only the scheduled pass goes down to invalidated children (an app's ForceLayout does not);
+            // the flag is cleared first: handlers of SizeChanged may ask for a new pass (that request must stay)
+            bool bDeep = bSameSize && NeedsLayout && LayoutScheduler.IsRunning;
+            if (LayoutScheduler.IsRunning) NeedsLayout = false;
             Bounds = bounds;
-            if (bSameSize && NeedsLayout) ForceLayoutCore();
-            NeedsLayout = false;
+            if (bDeep) ForceLayoutCore();
         }
 
         /// <summary>Set when this element or a descendant changed its size request since the last layout pass.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms (Platform.Android): FormsAppCompatActivity, the activity that hosts the Forms
-// Application. It passes the activity's lifecycle and the back button on to the app; showing MainPage is the
-// Launcher's part (it reads FormsApplication).
+// Application. It passes the activity's lifecycle and the back button on to the app, and shows MainPage through
+// its FormsPlatform (also when the app sets another MainPage).
+using System.ComponentModel;
 using Android.App;
 
 namespace Xamarin.Forms.Platform.Android
@@ -12,9 +13,23 @@ namespace Xamarin.Forms.Platform.Android
         /// <summary>The Forms application loaded by LoadApplication.</summary>
         public Application FormsApplication { get; private set; }
 
+        /// <summary>The platform that shows the application's MainPage on this activity's screen.</summary>
+        public FormsPlatform FormsPlatform { get; private set; }
+
         protected void LoadApplication(Application application)
         {
             FormsApplication = application;
+            FormsPlatform = new FormsPlatform(this);
+            application.PropertyChanged += OnApplicationPropertyChanged;
+            FormsPlatform.SetPage(application.MainPage);
+        }
+
+        private void OnApplicationPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(Application.MainPage))
+            {
+                FormsPlatform.SetPage(FormsApplication.MainPage);
+            }
         }
 
         /// <summary>First start: Application.OnStart; later starts (back from the background): OnResume.</summary>

@@ -19,6 +19,12 @@ namespace Xamarin.Forms.Platform.Android
         void SetElement(VisualElement element);
     }
 
+    /// <summary>The platform's view of a renderer: its native control, if it has one apart from the renderer's own view.</summary>
+    internal interface INativeControlProvider
+    {
+        global::Android.Views.View NativeControl { get; }
+    }
+
     public static class Platform
     {
         /// <summary>Attached property "Renderer": the element's renderer (elements see it as a "Renderer" property change).</summary>
@@ -48,7 +54,7 @@ namespace Xamarin.Forms.Platform.Android
         public TElement NewElement { get; }
     }
 
-    public abstract class VisualElementRenderer<TElement> : ViewGroup, IVisualElementRenderer where TElement : VisualElement
+    public abstract class VisualElementRenderer<TElement> : ViewGroup, IVisualElementRenderer, INativeControlProvider where TElement : VisualElement
     {
         protected VisualElementRenderer(Context context) : base(context)
         {
@@ -59,6 +65,10 @@ namespace Xamarin.Forms.Platform.Android
         VisualElement IVisualElementRenderer.Element => Element;
 
         public global::Android.Views.View View => this;
+
+        global::Android.Views.View INativeControlProvider.NativeControl => NativeControl;
+
+        internal virtual global::Android.Views.View NativeControl => null;
 
         public void SetElement(VisualElement element)
         {
@@ -93,6 +103,8 @@ namespace Xamarin.Forms.Platform.Android
 
         public TNativeView Control { get; private set; }
 
+        internal override global::Android.Views.View NativeControl => Control;
+
         protected void SetNativeControl(TNativeView control)
         {
             Control = control;
@@ -102,7 +114,8 @@ namespace Xamarin.Forms.Platform.Android
     /// <summary>A Label shown as a native TextView holding the label's text.</summary>
     public class LabelRenderer : ViewRenderer<Label, TextView>
     {
-        public LabelRenderer() : base(null)
+        /// <summary>Renderers made without a context use the activity Forms runs in.</summary>
+        public LabelRenderer() : base(Forms.Context)
         {
         }
 
@@ -133,6 +146,31 @@ namespace Xamarin.Forms.Platform.Android
     public class ScrollViewRenderer : VisualElementRenderer<ScrollView>
     {
         public ScrollViewRenderer(Context context) : base(context)
+        {
+        }
+    }
+
+    /// <summary>A ListView shown as a native ListView (the parent the cell renderers get).</summary>
+    public class ListViewRenderer : ViewRenderer<ListView, global::Android.Widget.ListView>
+    {
+        public ListViewRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<ListView> e)
+        {
+            base.OnElementChanged(e);
+            if (Control == null)
+            {
+                SetNativeControl(new global::Android.Widget.ListView(Context));
+            }
+        }
+    }
+
+    /// <summary>The renderer of elements that have no renderer of their own: a plain native view group.</summary>
+    internal sealed class DefaultRenderer : VisualElementRenderer<VisualElement>
+    {
+        public DefaultRenderer(Context context) : base(context)
         {
         }
     }

@@ -24,11 +24,11 @@ namespace Xamarin.Forms.Xaml
 
     public static class Extensions
     {
-        /// <summary>The XAML loader: (view, callingType) - fills view from the XAML embedded for callingType. Default: does nothing.</summary>
-        public static Action<object, Type> Loader { get; set; }
+        /// <summary>The XAML loader: (view, callingType) - fills view from the XAML embedded for callingType (XamlLoader by default).</summary>
+        public static Action<object, Type> Loader { get; set; } = XamlLoader.Load;
 
-        /// <summary>Loader for a XAML string onto an object.</summary>
-        public static Action<object, string> StringLoader { get; set; }
+        /// <summary>Loader for a XAML string onto an object (XamlLoader by default).</summary>
+        public static Action<object, string> StringLoader { get; set; } = XamlLoader.LoadString;
 
         public static TXaml LoadFromXaml<TXaml>(this TXaml view, Type callingType)
         {

@@ -75,8 +75,8 @@ namespace VTA_UserControl
 								{
 									var btn = new ButtonStateControl
 									{
-										SourceImageUp = (string)Application.Current.Resources["VTA_Main_IconImageArrowHeaderBack"]
-										, SourceImageDown = (string)Application.Current.Resources["VTA_Main_IconImageArrowHeaderBack"]
+										SourceImageUp = (string)(OnPlatform<string>)Application.Current.Resources["VTA_Main_IconImageArrowHeaderBack"]
+										, SourceImageDown = (string)(OnPlatform<string>)Application.Current.Resources["VTA_Main_IconImageArrowHeaderBack"]
 										, StretchMode = Aspect.AspectFit
 										, ImageCacheMode = VTA.ImageCacheModeFlags.CacheGlobal
 										, TintColor = (Color)Application.Current.Resources["VTA_Grey_33"]
@@ -216,8 +216,8 @@ namespace VTA_UserControl
 						{
 							var btn = new ButtonStateControl
 							{
-								SourceImageUp = (string)Application.Current.Resources["VTA_Main_Menu"]
-								, SourceImageDown = (string)Application.Current.Resources["VTA_Main_Menu"]
+								SourceImageUp = (string)(OnPlatform<string>)Application.Current.Resources["VTA_Main_Menu"]
+								, SourceImageDown = (string)(OnPlatform<string>)Application.Current.Resources["VTA_Main_Menu"]
 								, StretchMode = Aspect.AspectFit
 								, ImageCacheMode = VTA.ImageCacheModeFlags.CacheGlobal
 								, TintColor = (Color)Application.Current.Resources["VTA_Grey_99"]
@@ -238,8 +238,8 @@ namespace VTA_UserControl
 						{
 							var btn = new ButtonStateControl
 							{
-								SourceImageUp = (string)Application.Current.Resources["VTA_Main_IconImageSearch"]
-								, SourceImageDown = (string)Application.Current.Resources["VTA_Main_IconImageSearch"]
+								SourceImageUp = (string)(OnPlatform<string>)Application.Current.Resources["VTA_Main_IconImageSearch"]
+								, SourceImageDown = (string)(OnPlatform<string>)Application.Current.Resources["VTA_Main_IconImageSearch"]
 								, VerticalOptions = LayoutOptions.Center
 								, StretchMode = Aspect.AspectFit
 								, TintColor = (Color)Application.Current.Resources["VTA_CVRed"]
