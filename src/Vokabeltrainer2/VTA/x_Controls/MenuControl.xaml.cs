@@ -280,6 +280,9 @@ namespace VTA_UserControl
                             {
                                 await Task.Delay(1);
                             }
+                            TranslationX = 3000;
+                            aMenu.HeightRequest = aH;
+                            aMenu.WidthRequest = aW;
                         }
 
                         m_bAnimating = false;
