@@ -908,14 +908,6 @@ namespace VTA
             {
                 if (aResult == MyMsgBoxResults.Yes && m_aStream != null)
                 {
-                    if (m_UnitListAllFlat != null)
-                    {
-                        m_UnitListAllFlat.Clear();
-                    }
-                    if (m_UnitListAll != null)
-                    {
-                       m_UnitListAll.Clear();
-                    }
                     m_aStream.Position = 0;
                     List<string> aLines = new List<string>();
                     string sLine;
@@ -933,6 +925,14 @@ namespace VTA
                     }
                     if (aLines.Count > 0 && aLines[0].ToLower() == "vallevia vokabeltrainer mywords")
                     {
+                        if (m_UnitListAllFlat != null)
+                        {
+                            m_UnitListAllFlat.Clear();
+                        }
+                        if (m_UnitListAll != null)
+                        {
+                           m_UnitListAll.Clear();
+                        }
                         ClearAll();
 
                         List<string> aHdr = aLines[1].Split('\t').ToList();

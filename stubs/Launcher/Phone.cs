@@ -275,12 +275,28 @@ namespace Launcher
                 return "an alert is open: answer it first (answer <button>) or press back";
             }
             ScreenItem aItem = Find(sQuery, out string sNote, out string sError);
-            if (aItem == null)
+            if (aItem == null || aItem.Element is WebView)
             {
-                return sError;
+                return TapLink(sQuery) ?? sError ?? "no link on the page matches \"" + sQuery + "\"";
             }
             string sResult = TapItem(aItem, bHold, ref sNote);
             return (sResult ?? "nothing to " + (bHold ? "hold" : "tap") + " at " + aItem.Label) + (sNote != null ? " " + sNote : "");
+        }
+
+        /// <summary>A link of a shown HTML page: the web view reports it to the app (Navigating) as a page without base URL would.</summary>
+        private string TapLink(string sQuery)
+        {
+            foreach (WebView aWeb in m_Screen.Items.Select(i => i.Element).OfType<WebView>())
+            {
+                string sHref = aWeb.Source is HtmlWebViewSource aHtml && aHtml.Html != null ? Launcher.Screen.FindLink(aHtml.Html, sQuery) : null;
+                if (sHref != null)
+                {
+                    string sUrl = sHref.Contains(":") ? sHref : "file:///android_asset/" + sHref;
+                    m_Main.Invoke(() => aWeb.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = sUrl }, sUrl)));
+                    return "tapped link \"" + sQuery + "\" -> " + sUrl + " (Navigating)";
+                }
+            }
+            return null;
         }
 
         /// <summary>
@@ -431,6 +447,11 @@ namespace Launcher
             {
                 return sError;
             }
+            if (aItem.Element is Slider aSlider && double.TryParse(sArgs, NumberStyles.Float, CultureInfo.InvariantCulture, out double dValue))
+            {
+                m_Main.Invoke(() => { aSlider.SendDragStarted(); aSlider.Value = dValue; aSlider.SendDragCompleted(); });
+                return "dragged " + Describe(aSlider) + " to " + dValue.ToString(CultureInfo.InvariantCulture);
+            }
             InputView aInput = Descendants(aItem.Element).OfType<InputView>().FirstOrDefault();
             if (aInput == null)
             {
@@ -508,6 +529,16 @@ namespace Launcher
             if (aItem == null)
             {
                 return sError;
+            }
+            // a text names its row: the one switch beside it (e.g. a list row's caption and its toggle)
+            for (Element e = aItem.Element; e != null && Launcher.Screen.SwitchState(aItem.Element) == null; e = e.Parent)
+            {
+                List<ScreenItem> aSwitches = m_Screen.Items.Where(i => Launcher.Screen.SwitchState(i.Element) != null && IsRelated(i.Element, e)).ToList();
+                if (aSwitches.Count > 0)
+                {
+                    aItem = aSwitches.Count == 1 ? aSwitches[0] : aItem;
+                    break;
+                }
             }
             Element aElement = aItem.Element;
             PropertyInfo aToggled = aElement.GetType().GetProperty("IsToggled");
@@ -587,7 +618,9 @@ namespace Launcher
                 return "no file chooser is open";
             }
             sPath = sPath.Trim().Trim('"');
-            if (!File.Exists(sPath))
+            // "create document" (save as) names a new file in an existing folder; "open document" an existing file
+            Android.Content.Intent aIntent = ActivityThread.PendingRequest.Intent.GetParcelableExtra(Android.Content.Intent.ExtraIntent) as Android.Content.Intent ?? ActivityThread.PendingRequest.Intent;
+            if (aIntent.Action == Android.Content.Intent.ActionCreateDocument ? !Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(sPath))) : !File.Exists(sPath))
             {
                 return "no such file: " + sPath;
             }

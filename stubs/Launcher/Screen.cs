@@ -248,7 +248,10 @@ namespace Launcher
                     break;
                 case WebView aWeb:
                     sText = aWeb.Source is UrlWebViewSource aUrl ? aUrl.Url
-                        : aWeb.Source is HtmlWebViewSource aHtml && aHtml.Html != null ? "(html page, " + aHtml.Html.Length + " characters)" : null;
+                        : aWeb.Source is HtmlWebViewSource aHtml && aHtml.Html != null ? HtmlText(aHtml.Html) : null;
+                    break;
+                case Slider aSlider:
+                    sText = aSlider.Value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case TextCell aCell:
                     sText = aCell.Text + (string.IsNullOrEmpty(aCell.Detail) ? "" : " / " + aCell.Detail);
@@ -259,7 +262,32 @@ namespace Launcher
             {
                 return null;
             }
-            return sText.Length > MaxText ? sText.Substring(0, MaxText) + "..." : sText;
+            int nMax = element is WebView ? 4 * MaxText : MaxText;
+            return sText.Length > nMax ? sText.Substring(0, nMax) + "..." : sText;
+        }
+
+        /// <summary>What a web view shows of an HTML page: its text, paragraphs split by " / ", links as [text].</summary>
+        internal static string HtmlText(string sHtml)
+        {
+            string s = System.Text.RegularExpressions.Regex.Replace(sHtml, "<(head|style|script)[^>]*>.*?</\\1>", "", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            s = System.Text.RegularExpressions.Regex.Replace(s, "<a [^>]*>(.*?)</a>", "[$1]", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            s = System.Text.RegularExpressions.Regex.Replace(s, "<(/?br|/p|/h[1-6]|/div|/li)[^>]*>", " / ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            s = System.Text.RegularExpressions.Regex.Replace(s, "<[^>]*>", "");
+            s = System.Text.RegularExpressions.Regex.Replace(System.Net.WebUtility.HtmlDecode(s), "\\s+", " ");
+            return System.Text.RegularExpressions.Regex.Replace(s, "\\s/(\\s+/)+\\s", " / ").Trim(' ', '/');
+        }
+
+        /// <summary>The href of the first link whose text contains the query (ignoring case), or null.</summary>
+        internal static string FindLink(string sHtml, string sQuery)
+        {
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(sHtml, "<a [^>]*href=[\"']([^\"']*)[\"'][^>]*>(.*?)</a>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            {
+                if (m.Groups[2].Value.IndexOf(sQuery, StringComparison.OrdinalIgnoreCase) > -1)
+                {
+                    return m.Groups[1].Value;
+                }
+            }
+            return null;
         }
 
         private static string Flags(Element element, bool bTappable)
@@ -344,6 +372,10 @@ namespace Launcher
         {
             sNote = null;
             sQuery = (sQuery ?? "").Trim();
+            // "name #2": the second match in screen order (the rows of a list repeat their names)
+            System.Text.RegularExpressions.Match aPick = System.Text.RegularExpressions.Regex.Match(sQuery, @"^(.*\S)\s+#(\d+)$");
+            int nPick = aPick.Success ? int.Parse(aPick.Groups[2].Value) - 1 : 0;
+            sQuery = aPick.Success ? aPick.Groups[1].Value : sQuery;
             if (sQuery.Length == 0)
             {
                 return null;
@@ -361,11 +393,11 @@ namespace Launcher
             {
                 aFound = Items.Where(i => i.Name != null && i.Name.IndexOf(sQuery, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             }
-            if (aFound.Count > 1)
+            if (aFound.Count > 1 && !aPick.Success)
             {
                 sNote = "(" + aFound.Count + " matches for \"" + sQuery + "\", took the first)";
             }
-            return aFound.FirstOrDefault();
+            return aFound.ElementAtOrDefault(nPick);
         }
 
         public ScreenItem ItemOf(Element element) => Items.FirstOrDefault(i => i.Element == element);

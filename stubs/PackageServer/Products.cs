@@ -147,6 +147,12 @@ namespace PackageServer
         }
 
         /// <summary>The catalog as served: the image links point at this server's service URL.</summary>
+        /// <summary>The catalog offers sVersion of sProductID (an update for installs of the older version).</summary>
+        public void SetCatalogVersion(string sProductID, string sVersion)
+        {
+            m_Catalog.First(x => (string)x["productId"] == sProductID)["productVersion"] = sVersion;
+        }
+
         public string CatalogJson(string sServiceUrl)
         {
             JArray aCatalog = new JArray();

@@ -33,6 +33,12 @@ namespace PackageServer
             string sResx = sResxFile ?? FindInRepo("src/RES/Resources/Strings/AppResources.resx") ?? throw new FileNotFoundException("AppResources.resx not found; use --resx");
             m_Key = new AppKey(sResx);
             m_Products = Products.Build(DataDir);
+            // PACKAGESERVER_OFFER_VERSION="productId=version": the catalog offers a newer version of that product (an update)
+            string[] aOffer = Environment.GetEnvironmentVariable("PACKAGESERVER_OFFER_VERSION")?.Split('=');
+            if (aOffer?.Length == 2)
+            {
+                m_Products.SetCatalogVersion(aOffer[0], aOffer[1]);
+            }
         }
 
         public string DataDir { get; }
@@ -49,6 +55,9 @@ namespace PackageServer
 
         /// <summary>The decrypted x-content of the last download served ("nonce;VTApp;1.0;productId").</summary>
         public string LastDownloadContent { get; private set; }
+
+        /// <summary>Milliseconds a download waits before its package is sent (lets a test cancel a running download).</summary>
+        public int DownloadDelayMs { get; set; }
 
         /// <summary>One line per request when set.</summary>
         public TextWriter Log { get; set; }
@@ -204,6 +213,10 @@ namespace PackageServer
                 return Send(aContext, 404, null, null);
             }
             LastDownloadContent = sPlain;
+            if (DownloadDelayMs > 0)
+            {
+                System.Threading.Thread.Sleep(DownloadDelayMs);
+            }
             return Send(aContext, 200, "application/octet-stream", aPackage);
         }
 

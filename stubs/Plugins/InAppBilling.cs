@@ -1,6 +1,6 @@
 // Stand-in for Plugin.InAppBilling: the device's store. It knows the products listed in its data file (JSON array of
 // {"ProductId", "LocalizedPrice"} at the path in VTA_STORE_FILE; none without it) and answers unpaid: no purchases,
-// and PurchaseAsync ends as if the user cancelled. Only a test may mark a product bought (MarkBoughtForTest).
+// and PurchaseAsync ends as if the user cancelled (a product a test marked bought comes back purchased). Only a test may mark a product bought (MarkBoughtForTest).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -88,6 +88,15 @@ namespace Plugin.InAppBilling
             }
         }
 
+        /// <summary>For tests only: the store forgets what tests marked bought.</summary>
+        public static void ClearBoughtForTest()
+        {
+            lock (s_BoughtForTest)
+            {
+                s_BoughtForTest.Clear();
+            }
+        }
+
         private static List<InAppBillingProduct> LoadProducts()
         {
             string sFile = System.Environment.GetEnvironmentVariable("VTA_STORE_FILE");
@@ -130,10 +139,11 @@ namespace Plugin.InAppBilling
             return Task.FromResult<IEnumerable<InAppBillingPurchase>>(aList);
         }
 
-        /// <summary>No payment happens on this device: the purchase ends as cancelled by the user.</summary>
-        public Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType)
+        /// <summary>No payment happens on this device: the purchase ends as cancelled by the user, unless a test marked the product bought.</summary>
+        public async Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType)
         {
-            return Task.FromException<InAppBillingPurchase>(new InAppBillingPurchaseException(PurchaseError.UserCancelled, "Kauf abgebrochen"));
+            InAppBillingPurchase aBought = (await GetPurchasesAsync(itemType)).FirstOrDefault(p => p.ProductId == productId);
+            return aBought ?? throw new InAppBillingPurchaseException(PurchaseError.UserCancelled, "Kauf abgebrochen");
         }
 
         public Task<bool> AcknowledgePurchaseAsync(string purchaseToken)

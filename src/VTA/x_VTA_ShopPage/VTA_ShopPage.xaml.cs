@@ -75,7 +75,7 @@ namespace VTA
 
             CMyLabel captionLabel = new CMyLabel
             {
-                Margin = (Thickness)GetTemplateResource("VTA_ShopPage_aSV_LeftPadding"),
+                Margin = new Thickness((double)GetTemplateResource("VTA_ShopPage_aSV_LeftPadding"), 0, 0, 0),
                 MyFontStyle = (CMyLabelFontSizesStyles)GetTemplateResource("VTA_ShopPage_aLVLinesLabel_FontStyle"),
                 HorizontalTextAlignment = TextAlignment.Start,
                 VerticalTextAlignment = TextAlignment.Center,
@@ -101,7 +101,12 @@ namespace VTA
             Grid.SetColumnSpan(productScrollView, 3);
             productScrollView.SetBinding(CMyScrollView.LeftPaddingProperty, new Binding("SVLeftPadding", BindingMode.OneWay, source: this));
             productScrollView.SetValue(CMyScrollView.SpacingProperty, 5d);
-            productScrollView.ItemTemplate = (DataTemplate)GetTemplateResource("OwnedProdListHorz");
+            productScrollView.ItemTemplate = new DataTemplate(() =>
+            {
+                VTA_UserControl.ProductBoxControl_Light aBox = new VTA_UserControl.ProductBoxControl_Light();
+                aBox.ProductBoxControlClicked += ProductBoxControl_ProductBoxControlClicked;
+                return aBox;
+            });
             productScrollView.SetBinding(CMyScrollView.CellWidthProperty, new Binding("ProductBoxWidth", BindingMode.OneWay, source: this));
             lineGrid.Children.Add(productScrollView);
 

@@ -110,13 +110,13 @@ namespace Xamarin.Forms
         public event EventHandler<ElementEventArgs> DescendantRemoved;
 
         /// <summary>Adds a child to the logical tree and makes this its parent.</summary>
-        protected internal void AddLogicalChild(Element child)
+        protected internal void AddLogicalChild(Element child, int index = -1)
         {
             if (child == null) return;
             if (child.m_Parent != null && child.m_Parent != this)
                 child.m_Parent.RemoveLogicalChild(child);
             if (!m_LogicalChildren.Contains(child))
-                m_LogicalChildren.Add(child);
+                m_LogicalChildren.Insert(index < 0 || index > m_LogicalChildren.Count ? m_LogicalChildren.Count : index, child);
             child.Parent = this;
             OnChildAdded(child);
         }

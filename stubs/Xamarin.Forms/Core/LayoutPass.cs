@@ -147,13 +147,16 @@ namespace Xamarin.Forms
                 if (span <= 1 || idx >= n) continue;
                 int end = Math.Min(n, idx + span);
                 int grow = -1;
+                bool bSpansStar = false;
                 double have = spacing * (end - idx - 1);
                 for (int i = idx; i < end; i++)
                 {
                     have += sizes[i];
                     if (lengths[i].IsAuto || (bStarsAsAuto && lengths[i].IsStar)) grow = i;
+                    bSpansStar |= lengths[i].IsStar;
                 }
-                if (grow < 0) continue;
+                // with a finite space a spanned star entry takes what the child needs beyond the others
+                if (grow < 0 || (!bStarsAsAuto && bSpansStar)) continue;
                 double need = (measureSpan ?? measure)(c);
                 if (need > have) sizes[grow] += need - have;
             }

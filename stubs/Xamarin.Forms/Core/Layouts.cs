@@ -25,7 +25,7 @@ namespace Xamarin.Forms
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
             base.InsertItem(index, item);
-            m_Owner.AddLogicalChild(item);
+            m_Owner.AddLogicalChild(item, index);
             m_Added?.Invoke(item);
         }
 

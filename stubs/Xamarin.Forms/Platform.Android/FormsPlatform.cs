@@ -417,6 +417,7 @@ namespace Xamarin.Forms.Platform.Android
                 aCell.SendDisappearing();
                 Detach(aCell);
                 list.RemoveLogicalChild(aCell);
+                aCell.BindingContext = null; // a cell taken off the list lets go of its item: its bindings stop listening
             }
             state.Cells.Clear();
             RemoveDecoration(list, ref state.Header, state.HeaderFromTemplate);

@@ -23,7 +23,7 @@ namespace VTA
             rowGrid.BindingContextChanged += StackLayout_BindingContextChanged;
             rowGrid.SetBinding(VisualElement.IsTabStopProperty, "DoUpdate");
             rowGrid.SizeChanged += CMyGrid_SizeChanged;
-            rowGrid.PropertyChanged += CMyGrid_PropertyChanged;
+            rowGrid.PropertyChanged += OnUnitGridPropertyChanged;
 
             TapGestureRecognizer tapGesture = new TapGestureRecognizer();
             tapGesture.Tapped += TapGestureRecognizer_Tapped;
@@ -164,7 +164,7 @@ namespace VTA
             };
             arrowUp.ButtonStateControlClicked += Arrow_ButtonStateControlClicked;
 
-            CMyStackLayout arrowStack = new CMyStackLayout
+            CMyGrid arrowStack = new CMyGrid
             {
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.End,

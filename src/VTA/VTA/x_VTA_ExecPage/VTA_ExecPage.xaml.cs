@@ -240,7 +240,8 @@ namespace VTA
 
         protected override bool AParent_VTA_BasePage_BackActionEvent()
         {
-            return BackAction();
+            HandleCloseRequest();
+            return true;
         }
 
         private bool BackAction()
@@ -264,7 +265,7 @@ namespace VTA
             try
             {
                 if (type == HeaderElementTypes.Back)
-                    BackAction();
+                    HandleCloseRequest();
             }
             catch (Exception ex)
             {
@@ -304,10 +305,7 @@ namespace VTA
                         }
                     }
 
-                    if (!App.DataProvider.IsVBTA)
-                        App.Navigate(PageType.VTA_ContentSelectionPage, new CNaviParamsObj(), false, false, false, true, true);
-                    else
-                        App.Navigate(PageType.VTA_Verben_ContentSelectionPage, new CNaviParamsObj(), false, false, false, true, true);
+                    BackAction();
                 }
                 catch (Exception ex)
                 {

@@ -156,7 +156,7 @@ namespace VTA
 				aLV = new VTA_UserControl.MyProductsListView();
 				aLV.ID = this.ToString();
 				aLV.SetValue(Grid.ColumnProperty, 0);
-				aLV.ItemTemplate = (DataTemplate)Resources["aDTList"];
+				aLV.ItemTemplate = new DataTemplate(CreateUserWordsViewCell);
 				aLV.HasUnevenRows = false;
 				aLV.IsGroupingEnabled = false;
 				aLV.RowHeight = (int)(double)Application.Current.Resources["VTA_UserWordsPage_ListViewRow_HeightRequest"] + 1;
@@ -251,7 +251,7 @@ namespace VTA
 
 
                 aLV.Effects.Clear();
-                Children.Remove(aLV);
+                LayoutRoot.Children.Remove(aLV);
                 aLV = null;
 			}
 			catch (Exception aExc)
@@ -399,6 +399,20 @@ namespace VTA
 		//##########################################################
 		async void CMyGrid_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
+			try
+			{
+				// DoUpdate (an IsTabStop gebunden): Zeile neu fuellen
+				var aGrid = (CMyGrid)sender;
+				if (e.PropertyName == "IsTabStop" && aGrid.IsTabStop)
+				{
+					((CMyViewCellUserWordsList)aGrid.Parent).SetData();
+					((CUserWordsUnit)aGrid.BindingContext).DoUpdate = false;
+				}
+			}
+			catch (Exception aExc)
+			{
+				App.HandleError(aExc);
+			}
 		}
 		//##########################################################
 		private void TapGestureRecognizer_Tapped(object sender, EventArgs e)

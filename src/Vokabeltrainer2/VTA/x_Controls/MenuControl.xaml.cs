@@ -334,7 +334,7 @@ namespace VTA_UserControl
 
                 aBQVZPackageSeperator.IsVisible = !string.IsNullOrEmpty(App.DataProvider.ProductData.MetaData.sBQVZ);
                 aBQVZPackage.IsVisible = !string.IsNullOrEmpty(App.DataProvider.ProductData.MetaData.sBQVZ);
-                aMenuSettings.RowDefinitions[8].Height = (string.IsNullOrEmpty(App.DataProvider.ProductData.MetaData.sBQVZ)) ? 0 : (double)Application.Current.Resources["VTA_MenuSettings_RowHeight"];
+                aMenuSettings.RowDefinitions[8].Height = (string.IsNullOrEmpty(App.DataProvider.ProductData.MetaData.sBQVZ)) ? 0 : (GridLength)Application.Current.Resources["VTA_MenuSettings_RowHeight"];
             }
         }
 

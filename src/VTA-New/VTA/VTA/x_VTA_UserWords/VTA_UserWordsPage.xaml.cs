@@ -156,6 +156,7 @@ namespace VTA
             editGrid.InputTransparent = false;
 
             var editButton = new VTA_UserControl.ButtonStateControl();
+            ((INameScope)nameScope).RegisterName("aBtnEdit", editButton);
             editButton.SourceImageUp = (string)GetUserWordsResource("VTA_Main_UserWords_Edit");
             editButton.ButtonTypeUseDefaultColors = false;
             editButton.StretchMode = Aspect.AspectFit;

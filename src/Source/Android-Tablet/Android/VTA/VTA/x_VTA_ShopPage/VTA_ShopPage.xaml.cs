@@ -145,10 +145,10 @@ namespace VTA
                 aLV.ID = this.ToString();
                 this.Children.Insert(0, aLV);
                 aLV.Margin = (Thickness)Application.Current.Resources["VTA_ShopPage_aSV_Margin"];
-                aLV.ItemTemplate = ((DataTemplate)this.Resources["OwnedProdList"]);
-                aLV.FooterTemplate = (DataTemplate)this.Resources["FooterTemplate"];
+                aLV.ItemTemplate = new DataTemplate(LoadDataTemplate);
+                aLV.FooterTemplate = ShopListFooterTemplate;
                 aLV.Footer = new CMyGrid();
-                aLV.HeaderTemplate = (DataTemplate)this.Resources["HeaderTemplate"];
+                aLV.HeaderTemplate = ShopListHeaderTemplate;
                 aLV.Header = new CMyGrid();
             }
             catch (Exception ex)
