@@ -13,10 +13,7 @@ namespace VTA.Tests
         internal static void InstallProduct(TestPhone aPhone, string sProductID)
         {
             Plugin.InAppBilling.InAppBillingImplementation.MarkBoughtForTest(sProductID);
-            aPhone.Run("wait 300");
-            aPhone.OnMain(() => { App.DataProvider.DownloadProductByID(sProductID); });
-            for (int i = 0; i < 40 && !aPhone.OnMain(() => App.DataProvider.InstalledProducts.GetProductIdxByID(sProductID) > -1 && !App.DataProvider.InstalledProducts.GetProductByID(sProductID).bIsInDownload); i++)
-                aPhone.Run("wait 250");
+            aPhone.Install(sProductID);
         }
 
         /// <summary>Runs the command, then lets the app work until <paramref name="aPage"/> is shown.</summary>

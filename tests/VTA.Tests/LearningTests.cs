@@ -7,22 +7,13 @@ namespace VTA.Tests
     /// <summary>J10, J12-J16: open a product and select pages, choose the mode, run warm-up and training, results, pause and statistics.</summary>
     public class LearningTests
     {
-        /// <summary>Installs a served product through the app's own download code (the shop's path, J4) and waits until it is installed.</summary>
-        internal static void Install(TestPhone aPhone, string sID)
-        {
-            aPhone.Run("wait 1500");
-            aPhone.OnMain(() => { _ = App.DataProvider.DownloadProductByID(sID); });
-            for (int i = 0; i < 100 && !aPhone.OnMain(() => App.DataProvider.InstalledProducts.ProductsList.Any(p => p.sProductID == sID && !p.bIsInDownload)); i++)
-                aPhone.Run("wait 100");
-        }
-
         /// <summary>The demo installed, the app started again on it, the product opened and page 10 (6 cards) selected.</summary>
         private static TestPhone OpenDemoWithPage10()
         {
             string sDir;
             using (TestPhone aFirst = TestPhone.WithServer())
             {
-                Install(aFirst, "vta_en_kl5_demo");
+                aFirst.Install("vta_en_kl5_demo");
                 sDir = aFirst.DataDir;
             }
             TestPhone aPhone = TestPhone.WithServer(sDir);

@@ -8,15 +8,6 @@ namespace VTA.Tests
     /// <summary>J23-J28: menu settings, TTS settings, backup/restore, error log, web pages.</summary>
     public class ServiceTests
     {
-        /// <summary>Installs a served product through the app's own download code and waits until it is installed.</summary>
-        private static void InstallProduct(TestPhone aPhone, string sID)
-        {
-            aPhone.Run("wait 1000");
-            aPhone.OnMain(() => { App.DataProvider.DownloadProductByID(sID); });
-            for (int i = 0; i < 100 && !aPhone.OnMain(() => { int n = App.DataProvider.InstalledProducts.GetProductIdxByID(sID); return n > -1 && !App.DataProvider.InstalledProducts.ProductsList[n].bIsInDownload; }); i++)
-                aPhone.Run("wait 100");
-        }
-
         /// <summary>Opens the product as the box's "open" does: LoadPackage, then content selection (its menu is in settings mode).</summary>
         private static void OpenProduct(TestPhone aPhone, string sID)
         {
@@ -32,7 +23,7 @@ namespace VTA.Tests
             string sDir;
             using (TestPhone aPhone = TestPhone.WithServer())
             {
-                InstallProduct(aPhone, "vta_en_kl5");
+                aPhone.Install("vta_en_kl5");
                 OpenProduct(aPhone, "vta_en_kl5");
                 string sMenu = aPhone.Run("tap BtnMenu");
                 Assert.Contains("ToggleSwitchControl aToggleOrder [tap] [off]", sMenu);
@@ -61,7 +52,7 @@ namespace VTA.Tests
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
-                InstallProduct(aPhone, "vta_en_kl5");
+                aPhone.Install("vta_en_kl5");
                 OpenProduct(aPhone, "vta_en_kl5");
                 aPhone.Run("tap BtnMenu");
                 string sPage = aPhone.Run("tap aTTS");
@@ -84,7 +75,7 @@ namespace VTA.Tests
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
-                InstallProduct(aPhone, "vta_en_kl5");
+                aPhone.Install("vta_en_kl5");
                 OpenProduct(aPhone, "vta_en_kl5");
                 aPhone.Run("tap BtnMenu");
                 aPhone.Run("toggle aToggleOrder");
@@ -117,7 +108,7 @@ namespace VTA.Tests
                 UserWordsTests.CreateList(aPhone);
                 string sID = aPhone.OnMain(() => App.DataProvider.InstalledProducts.ProductsList.Single(p => p.sProductVersion == "0.7").sProductID);
                 // the service page is in the settings menu of a bought product
-                InstallProduct(aPhone, "vta_en_kl5");
+                aPhone.Install("vta_en_kl5");
                 OpenProduct(aPhone, "vta_en_kl5");
                 aPhone.Run("tap BtnMenu");
                 Assert.Contains("ButtonStateControl aBtnSaveUserVocabulary [tap]", aPhone.Run("tap aService"));
@@ -145,7 +136,7 @@ namespace VTA.Tests
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
-                InstallProduct(aPhone, "vta_en_kl5");
+                aPhone.Install("vta_en_kl5");
                 OpenProduct(aPhone, "vta_en_kl5");
                 aPhone.OnMain(() => App.HandleError(new InvalidOperationException("test error")));
                 aPhone.Run("tap BtnMenu");

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Launcher;
 
 namespace VTA.Tests
@@ -31,6 +32,17 @@ namespace VTA.Tests
         public static TestPhone Offline(string sDataDir = null) => new TestPhone(false, sDataDir);
 
         public string Run(string sCommand) => Phone.Run(sCommand);
+
+        /// <summary>Installs a served product through the app's own download and install code (the shop's path, J4) and waits until it is installed.</summary>
+        public void Install(string sID)
+        {
+            Run("wait 1000");
+            OnMain(() => { _ = App.DataProvider.DownloadProductByID(sID); });
+            for (int i = 0; i < 100 && !OnMain(() => App.DataProvider.InstalledProducts.ProductsList.Any(p => p.sProductID == sID && !p.bIsInDownload)); i++)
+            {
+                Run("wait 100");
+            }
+        }
 
         public T OnMain<T>(Func<T> func) => Phone.OnMain(func);
 
