@@ -920,6 +920,7 @@ namespace VTA
                 if (nID == 9)
                 {
                     App.TimerRemoveObject(this, nID);
+                    m_LastCatalogTime = 0; // Wiederholung nach Fehlschlag: nicht an die Stundensperre binden
                     this.ReadCatalogData();
                 }
             }

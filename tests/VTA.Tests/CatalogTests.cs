@@ -32,6 +32,32 @@ namespace VTA.Tests
         }
 
         [Fact]
+        public void Start_WithTheServerDown_GetsTheCatalogOnceTheServerAnswers()
+        {
+            System.Net.Sockets.TcpListener aPort = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            aPort.Start();
+            int nPort = ((System.Net.IPEndPoint)aPort.LocalEndpoint).Port;
+            aPort.Stop();
+            PackageServer.Server aServer = new PackageServer.Server();
+            string sDataDir = TestPhone.NewDataDir();
+            using (Launcher.Phone aPhone = Launcher.Phone.Start(sDataDir, "http://127.0.0.1:" + nPort, aServer.StoreFile))
+            {
+                aPhone.Run("wait 1500");
+                Assert.False(aPhone.OnMain(() => App.DataProvider.CatalogData.CatalogDataAvailable));
+                Assert.Contains("aBtnAddProduct", aPhone.Screen());
+
+                aServer.Start(nPort);
+                for (int i = 0; i < 30 && !aPhone.OnMain(() => App.DataProvider.CatalogData.CatalogDataAvailable); i++)
+                {
+                    aPhone.Run("wait 200");
+                }
+                Assert.True(aPhone.OnMain(() => App.DataProvider.CatalogData.CatalogDataAvailable));
+                Assert.StartsWith("csv.encoded", File.ReadAllText(Path.Combine(sDataDir, "catalog.json")));
+            }
+            aServer.Stop();
+        }
+
+        [Fact]
         public void ServedCatalog_ParsesWithTheRealPackageSizes_AndIsFetchedAtMostOnceAnHour()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
