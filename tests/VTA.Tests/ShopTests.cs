@@ -297,5 +297,28 @@ namespace VTA.Tests
                 Assert.Equal(0, Lines("", "", "", true, "Spanisch"));
             }
         }
-    }
+
+        [Fact]
+        public void ZipReader_CreateWritesANewPackage_UpdateKeepsItsEntries()
+        {
+            using (TestPhone aPhone = TestPhone.Offline())
+            {
+                CZipReader aZip = new CZipReader();
+                Assert.True(aZip.OpenPermanentZipFile("modes.pkg", System.IO.Compression.ZipArchiveMode.Create));
+                Assert.True(aZip.WriteStreamToZip("a.txt", new MemoryStream(System.Text.Encoding.UTF8.GetBytes("eins"))).GetAwaiter().GetResult());
+                aZip.Close();
+
+                aZip = new CZipReader();
+                Assert.True(aZip.OpenPermanentZipFile("modes.pkg", System.IO.Compression.ZipArchiveMode.Update));
+                Assert.Equal("eins", new StreamReader(aZip.ReadStreamFromZip("a.txt")).ReadToEnd());
+                Assert.True(aZip.UpdateStreamInZip("a.txt", new MemoryStream(System.Text.Encoding.UTF8.GetBytes("zwei"))));
+                aZip.Close();
+
+                aZip = new CZipReader();
+                Assert.True(aZip.OpenPermanentZipFile("modes.pkg", System.IO.Compression.ZipArchiveMode.Read));
+                Assert.Equal("zwei", new StreamReader(aZip.ReadStreamFromZip("a.txt")).ReadToEnd());
+                aZip.Close();
+            }
+        }
+}
 }
