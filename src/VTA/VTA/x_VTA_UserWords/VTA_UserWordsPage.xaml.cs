@@ -403,7 +403,7 @@ namespace VTA
 			{
 				// DoUpdate (an IsTabStop gebunden): Zeile neu fuellen
 				var aGrid = (CMyGrid)sender;
-				if (e.PropertyName == "IsTabStop" && aGrid.IsTabStop)
+				if (e.PropertyName == "IsTabStop" && aGrid.IsTabStop && aGrid.Parent is CMyViewCellUserWordsList && aGrid.BindingContext is CUserWordsUnit)
 				{
 					((CMyViewCellUserWordsList)aGrid.Parent).SetData();
 					((CUserWordsUnit)aGrid.BindingContext).DoUpdate = false;
