@@ -145,12 +145,7 @@ namespace VTA
 
         protected override void OnResume()
         {
-            try
-            {
-                Tracking?.TrackSessionStart();
-                RootFrame?.SessionStarted();
-            }
-            catch (Exception ex) { HandleError(ex); }
+            OnStart();
         }
 
         protected override void OnSleep()

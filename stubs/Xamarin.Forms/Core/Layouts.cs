@@ -126,6 +126,15 @@ namespace Xamarin.Forms
             InvalidateMeasureInternal();
         }
 
+        /// <summary>propertyChanged of a single Content (ScrollView, ContentView): re-parents the view and relayouts.</summary>
+        protected static void OnContentChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            Layout layout = (Layout)bindable;
+            if (oldValue is View o) layout.RemoveLogicalChild(o);
+            if (newValue is View n) layout.AddLogicalChild(n);
+            layout.InvalidateLayout();
+        }
+
         /// <summary>Size of the children (each measured in the area inside Padding) plus Padding.</summary>
         protected override SizeRequest OnMeasure(double widthConstraint, double heightConstraint)
         {
@@ -469,13 +478,6 @@ namespace Xamarin.Forms
             }
         }
 
-        static void OnContentChanged(BindableObject bindable, object oldValue, object newValue)
-        {
-            ScrollView sv = (ScrollView)bindable;
-            if (oldValue is View o) sv.RemoveLogicalChild(o);
-            if (newValue is View n) sv.AddLogicalChild(n);
-            sv.InvalidateLayout();
-        }
 
         /// <summary>Scrolls at once (no animation) and raises Scrolled.</summary>
         public Task ScrollToAsync(double x, double y, bool animated)
@@ -529,13 +531,6 @@ namespace Xamarin.Forms
             }
         }
 
-        static void OnContentChanged(BindableObject bindable, object oldValue, object newValue)
-        {
-            ContentView cv = (ContentView)bindable;
-            if (oldValue is View o) cv.RemoveLogicalChild(o);
-            if (newValue is View n) cv.AddLogicalChild(n);
-            cv.InvalidateLayout();
-        }
     }
 
     public class Frame : ContentView
