@@ -90,8 +90,14 @@ namespace PackageServer
                     string sTarget = (string)aContents[i]["contentTargetLocale"];
                     JObject aInfo = aSecurity != null && i < aSecurity.Count ? (JObject)aSecurity[i] : null;
                     string[] aUnits = bDemo && aInfo != null ? ((string)aInfo["demoUnits"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : null;
-                    VocabularyContent aVocab = VocabularyContent.Build(Source(sSource + "_" + sTarget + ".tsv"), sSource, sTarget, (string)aMeta["productName"], aUnits);
+                    // bqvz: the product's source list (HTML), named in the content's metadata
+                    string sBQVZ = (string)aContents[i]["bqvz"];
+                    VocabularyContent aVocab = VocabularyContent.Build(Source(sSource + "_" + sTarget + ".tsv"), sSource, sTarget, (string)aMeta["productName"], aUnits, sBQVZ);
                     aEntries.Add(((string)aContents[i]["contentPath"], aVocab.Xml));
+                    if (sBQVZ != null && aEntries.All(x => x.sName != sBQVZ))
+                    {
+                        aEntries.Add((sBQVZ, File.ReadAllBytes(Source(Path.GetFileName(sBQVZ)))));
+                    }
                     if (aInfo != null)
                     {
                         aInfo["itemCount"] = aVocab.ItemCount.ToString();

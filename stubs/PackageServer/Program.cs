@@ -1,6 +1,6 @@
 // Stand-in for Vallevia's package download service (PackageDownloadService.svc): the command line.
 //   dotnet run --project stubs/PackageServer [-- --port 5080] [--data DIR] [--resx FILE]
-// (port also from PACKAGESERVER_PORT). Runs until Ctrl+C or SIGTERM; it does not read stdin, so it can run in the background.
+// (port also from PACKAGESERVER_PORT; PACKAGESERVER_DOWNLOAD_DELAY_MS: each download waits that long before it is sent). Runs until Ctrl+C or SIGTERM; it does not read stdin, so it can run in the background.
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -21,6 +21,7 @@ namespace PackageServer
             {
                 aServer = new Server(Option(args, "--data"), Option(args, "--resx"));
                 aServer.Log = Console.Out;
+                aServer.DownloadDelayMs = int.Parse(Environment.GetEnvironmentVariable("PACKAGESERVER_DOWNLOAD_DELAY_MS") ?? "0");
                 sUrl = aServer.Start(nPort);
             }
             catch (Exception ex)

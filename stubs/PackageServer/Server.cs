@@ -53,6 +53,9 @@ namespace PackageServer
 
         public IReadOnlyDictionary<string, int> PackageSizes => m_Products.Packages.ToDictionary(x => x.Key, x => x.Value.Length);
 
+        /// <summary>The bytes /download sends for sProductID.</summary>
+        public byte[] Package(string sProductID) => m_Products.Packages[sProductID];
+
         /// <summary>The decrypted x-content of the last download served ("nonce;VTApp;1.0;productId").</summary>
         public string LastDownloadContent { get; private set; }
 

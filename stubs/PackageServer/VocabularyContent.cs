@@ -25,15 +25,15 @@ namespace PackageServer
         /// context, distractors, picture, audio, phon) and builds the XML. aUnits limits it to those units (a demo).
         /// Item ids come from the row number in the full list, so a demo and its full product share them.
         /// </summary>
-        public static VocabularyContent Build(string sTsvFile, string sSourceLang, string sTargetLang, string sBookName, ICollection<string> aUnits)
+        public static VocabularyContent Build(string sTsvFile, string sSourceLang, string sTargetLang, string sBookName, ICollection<string> aUnits, string sBQVZ = null)
         {
             List<Dictionary<string, string>> aRows = Tsv.Read(sTsvFile);
             VocabularyContent aContent = new VocabularyContent();
-            aContent.BuildXml(aRows, sSourceLang, sTargetLang, sBookName, aUnits);
+            aContent.BuildXml(aRows, sSourceLang, sTargetLang, sBookName, aUnits, sBQVZ);
             return aContent;
         }
 
-        private void BuildXml(List<Dictionary<string, string>> aRows, string sSourceLang, string sTargetLang, string sBookName, ICollection<string> aUnits)
+        private void BuildXml(List<Dictionary<string, string>> aRows, string sSourceLang, string sTargetLang, string sBookName, ICollection<string> aUnits, string sBQVZ)
         {
             List<(int nId, Dictionary<string, string> aRow)> aUsed = aRows
                 .Select((r, i) => (1001 + i, r))
@@ -98,7 +98,8 @@ namespace PackageServer
                         new XElement("sourceLang", sSourceLang),
                         new XElement("targetLang", sTargetLang),
                         new XElement("bookName", sBookName),
-                        new XElement("secondLevel", "page")),
+                        new XElement("secondLevel", "page"),
+                        sBQVZ != null ? new XElement("bqvz", sBQVZ) : null),
                     new XElement("datapool", m_Pool),
                     aItems));
 

@@ -1,6 +1,7 @@
 // Stand-in for Plugin.InAppBilling: the device's store. It knows the products listed in its data file (JSON array of
 // {"ProductId", "LocalizedPrice"} at the path in VTA_STORE_FILE; none without it) and answers unpaid: no purchases,
-// and PurchaseAsync ends as if the user cancelled (a product a test marked bought comes back purchased). Only a test may mark a product bought (MarkBoughtForTest).
+// and PurchaseAsync ends as if the user cancelled (a product a test marked bought comes back purchased, one marked pending comes back
+// with its payment pending). Only a test may mark a product bought or pending (MarkBoughtForTest, MarkPendingForTest).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -75,6 +76,7 @@ namespace Plugin.InAppBilling
     public class InAppBillingImplementation
     {
         private static readonly List<string> s_BoughtForTest = new List<string>();
+        private static readonly List<string> s_PendingForTest = new List<string>();
 
         /// <summary>For tests only: the store reports <paramref name="productId"/> as bought from now on.</summary>
         public static void MarkBoughtForTest(string productId)
@@ -88,12 +90,22 @@ namespace Plugin.InAppBilling
             }
         }
 
-        /// <summary>For tests only: the store forgets what tests marked bought.</summary>
+        /// <summary>For tests only: the store reports <paramref name="productId"/> as bought with its payment pending, until a test marks it bought.</summary>
+        public static void MarkPendingForTest(string productId)
+        {
+            lock (s_BoughtForTest)
+            {
+                s_PendingForTest.Add(productId);
+            }
+        }
+
+        /// <summary>For tests only: the store forgets what tests marked bought or pending.</summary>
         public static void ClearBoughtForTest()
         {
             lock (s_BoughtForTest)
             {
                 s_BoughtForTest.Clear();
+                s_PendingForTest.Clear();
             }
         }
 
@@ -128,11 +140,11 @@ namespace Plugin.InAppBilling
             List<InAppBillingPurchase> aList;
             lock (s_BoughtForTest)
             {
-                aList = s_BoughtForTest.Select(id => new InAppBillingPurchase
+                aList = s_BoughtForTest.Concat(s_PendingForTest.Except(s_BoughtForTest)).Select(id => new InAppBillingPurchase
                 {
                     Id = "test." + id,
                     ProductId = id,
-                    State = PurchaseState.Purchased,
+                    State = s_BoughtForTest.Contains(id) ? PurchaseState.Purchased : PurchaseState.PaymentPending,
                     PurchaseToken = "test." + id,
                 }).ToList();
             }

@@ -59,8 +59,9 @@ namespace VTA.Tests
                 Assert.Contains("\"der Hund\"", sScreen);
                 Assert.Contains("\"the dog\"", sScreen);
 
-                // the card: word, translation, phonetics, audio; closed again
+                // the card: picture, word, translation, phonetics, audio; closed again
                 sScreen = aPhone.Run("tap der Hund");
+                Assert.Contains("CMyImage aImgTarget", sScreen);
                 Assert.Contains("aCardCaption \"Unit 1: Hello!, Seite 10\"", sScreen);
                 Assert.Contains("aTextTarget \"the dog\"", sScreen);
                 Assert.Contains("aPhoneticTarget \"[dɒɡ]\"", sScreen);
@@ -70,8 +71,14 @@ namespace VTA.Tests
                 sScreen = aPhone.Run("tap aBtnCloseCard");
                 Assert.DoesNotContain("aCardGrid", sScreen);
 
-                // by unit and page
+                // the other direction: English words by their first letter, then back
                 aPhone.Run("type aSearchBar ");
+                sScreen = aPhone.Run("tap aBtnLang");
+                Assert.Contains("theText \"DE - EN\"", sScreen);
+                Assert.Contains("CMyLabel \"D\"", sScreen);
+                Assert.Contains("theText \"EN - DE\"", aPhone.Run("tap aBtnLang"));
+
+                // by unit and page
                 sScreen = aPhone.Run("tap aBtnABC");
                 Assert.Contains("theText \"A-Z\"", sScreen);
                 Assert.Contains("\"Unit 1: Hello! / Seite 10\"", sScreen);

@@ -33,6 +33,20 @@ namespace VTA.Tests
                 Assert.Contains("ToggleSwitchControl aToggleAudioOff [tap] [off]", aPhone.Run("toggle aToggleAudioOff"));
                 Assert.Contains("ToggleSwitchControl aToggleWithGapExec [tap] [off]", aPhone.Run("toggle aToggleWithGapExec"));
                 Assert.True(aPhone.OnMain(() => App.DataProvider.UserData.ProductSettingsData.bRandomTrainingOrder));
+
+                // the other direction: the list is rebuilt with its own selection, the exercise asks English -> German and, audio off, speaks nothing
+                aPhone.Run("tap BtnMenu");
+                aPhone.Run("tap Unit 1: Hello!");
+                Assert.Contains("aLabelCardsCount \"6\"", aPhone.Run("toggle Seite 10"));
+                aPhone.Run("tap BtnMenu");
+                Assert.Contains("CMyLabel aLabelCardsCount \"0\"", aPhone.Run("tap aLangPicker2"));
+                aPhone.Run("tap BtnMenu");
+                aPhone.Run("tap Unit 1: Hello!");
+                aPhone.Run("toggle Seite 10");
+                aPhone.Run("tap aBtnStartTraining");
+                string sWarmUp = aPhone.Run("tap aBtnWarmUp");
+                Assert.Matches("aTextSource_Front \"(the dog|the cat|the house|the school|the friend|Hello! How are you\\?)\"", sWarmUp);
+                Assert.DoesNotContain("[speech]", sWarmUp + aPhone.Run("tap aGridCard"));
                 sDir = aPhone.DataDir;
             }
             using (TestPhone aPhone = TestPhone.WithServer(sDir))
@@ -44,6 +58,7 @@ namespace VTA.Tests
                 Assert.Contains("ToggleSwitchControl aToggleAudioOff [tap] [off]", sMenu);
                 Assert.Contains("ToggleSwitchControl aToggleWithGapExec [tap] [off]", sMenu);
                 Assert.False(aPhone.OnMain(() => App.DataProvider.UserData.ProductSettingsData.bExecAudioOn));
+                Assert.Equal("en", aPhone.OnMain(() => App.DataProvider.CurrentLangSourceID));
             }
         }
 
@@ -175,6 +190,14 @@ namespace VTA.Tests
                 Assert.Contains("ToggleSwitchControl aToggleOptOut [tap] [on]", sPrivacy);
                 Assert.Contains("ToggleSwitchControl aToggleOptOut [tap] [off]", aPhone.Run("toggle aToggleOptOut"));
                 Assert.Contains("VTA_MyProductsPage", aPhone.Run("back"));
+
+                // the product's source list: the bqvz HTML inside the package
+                aPhone.Install("vta_en_kl5");
+                OpenProduct(aPhone, "vta_en_kl5");
+                aPhone.Run("tap BtnMenu");
+                string sSources = aPhone.Run("tap aBQVZPackage");
+                Assert.Contains("PageCaption \"Quellenverzeichnis\"", sSources);
+                Assert.Contains("aWebView \"Quellenverzeichnis / Englisch Klasse 5 / ", sSources);
                 sDir = aPhone.DataDir;
             }
             using (TestPhone aPhone = TestPhone.Offline(sDir))

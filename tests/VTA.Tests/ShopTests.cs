@@ -245,6 +245,10 @@ namespace VTA.Tests
                 string sScreen = aPhone.Run("tap BtnHome");
                 Assert.Contains("theText \"Laden\"", sScreen);
                 Assert.True(Installed(aPhone, "vta_en_kl5_demo").bIsInDownload);
+                for (int i = 0; i < 50 && !(aPhone.Server.LastDownloadContent ?? "").EndsWith(";vta_en_kl5_demo"); i++)
+                {
+                    aPhone.Run("wait 100");
+                }
 
                 sScreen = aPhone.Run("tap Laden");
                 Assert.Contains("alert", sScreen);
@@ -271,6 +275,82 @@ namespace VTA.Tests
                 Assert.Null(Installed(aPhone, "vta_en_kl5_demo"));
                 Assert.False(Directory.Exists(Path.Combine(aPhone.DataDir, "vta_en_kl5_demo", "productdata")));
                 Assert.Contains("aBtnAddProduct", sScreen);
+            }
+        }
+
+        [Fact]
+        public void PendingPurchase_DownloadedButUnusable_TheNextStartCompletesItOnceTheStoreReportsItPaid()
+        {
+            string sDataDir;
+            using (TestPhone aPhone = TestPhone.WithServer())
+            {
+                OpenShopLines(aPhone);
+                aPhone.Run("tap Anzeigen");
+                InAppBillingImplementation.MarkPendingForTest("vta_en_kl5");    // the store takes the order, the payment is pending
+                aPhone.Run("tap Kaufen");
+                aPhone.Run("wait 2000");
+                aPhone.Run("tap BtnHome");
+
+                Assert.False(Installed(aPhone, "vta_en_kl5").bIsDemo);
+                Assert.True(aPhone.OnMain(() => App.Shop.IsPurchasePending("vta_en_kl5")));
+                aPhone.Run("tap aCard");
+                aPhone.Run("wait 800");
+                Assert.Equal(PageType.VTA_MyProductsPage, aPhone.OnMain(() => App.NaviHelper.CurPageType));     // not usable while the payment is pending
+                sDataDir = aPhone.DataDir;
+            }
+
+            // the store reports the payment done: the next start acknowledges it, drops the pending record and binds the product
+            InAppBillingImplementation.MarkBoughtForTest("vta_en_kl5");
+            using (TestPhone aPhone = TestPhone.WithServer(sDataDir))
+            {
+                aPhone.Run("wait 1500");
+                Assert.False(aPhone.OnMain(() => App.Shop.IsPurchasePending("vta_en_kl5")));
+                Assert.True(Installed(aPhone, "vta_en_kl5").bIsLegal);
+                aPhone.Run("tap aCard");
+                aPhone.Run("wait 800");
+                Assert.Equal(PageType.VTA_ContentSelectionPage, aPhone.OnMain(() => App.NaviHelper.CurPageType));
+            }
+        }
+
+        [Fact]
+        public void ResumeDownload_InterruptedIsFetchedAgainAtTheNextStart_AFileOfExactSizeIsInstalledWithoutServer()
+        {
+            string sDataDir;
+            using (TestPhone aPhone = TestPhone.WithServer())
+            {
+                OpenShopLines(aPhone);
+                aPhone.Run("tap Anzeigen");
+                aPhone.Server.DownloadDelayMs = 5000;
+                aPhone.Run("tap Demo laden");
+                sDataDir = aPhone.DataDir;
+            }
+            string sFile = Path.Combine(sDataDir, "vta_en_kl5_demo.pkg");
+            File.WriteAllBytes(sFile, new byte[100]);              // the part received before the phone went off
+
+            byte[] aPackage;
+            using (TestPhone aPhone = TestPhone.WithServer(sDataDir))
+            {
+                aPhone.Run("wait 2000");
+                Assert.False(Installed(aPhone, "vta_en_kl5_demo").bIsInDownload);
+                Assert.EndsWith(";vta_en_kl5_demo", aPhone.Server.LastDownloadContent);
+
+                // the package received completely, its completion not handled before the phone went off
+                aPackage = aPhone.Server.Package("vta_en_kl5_demo");
+                aPhone.OnMain(() =>
+                {
+                    App.DataProvider.InstalledProducts.RemoveProduct("vta_en_kl5_demo");
+                    App.DataProvider.AddDownloadedProduct("vta_en_kl5_demo.pkg");
+                });
+            }
+            Directory.Delete(Path.Combine(sDataDir, "vta_en_kl5_demo"), true);
+            File.WriteAllBytes(sFile, aPackage);
+
+            using (TestPhone aPhone = TestPhone.Offline(sDataDir))
+            {
+                aPhone.Run("wait 1000");
+                Assert.Equal("12", Installed(aPhone, "vta_en_kl5_demo").sCardCount);
+                Assert.False(File.Exists(sFile));
+                Assert.Empty(aPhone.OnMain(() => App.DataProvider.RequestedDownloads));
             }
         }
 

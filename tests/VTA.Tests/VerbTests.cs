@@ -153,7 +153,6 @@ namespace VTA.Tests
                 sScreen = aPhone.Run("tap gehen");
                 Assert.Contains("CMyLabel \"Klasse 5\"", sScreen);
                 Assert.Contains("CMyLabel \"Klasse 6\"", sScreen);
-                aPhone.Run("tap aInfoBox");
                 sScreen = aPhone.Run("tap Klasse 6");
                 Assert.Contains("CMyLabel \"ich bin gegangen\"", sScreen);
                 Assert.Contains("CMyLabel \"I have gone\"", sScreen);

@@ -54,7 +54,7 @@ namespace VTA
                 }
                 else
                 {
-                    if (aPBTraining.CardsMax == 0 && aPBBattle.CardsMax == 0)
+                    if (aPBTraining.CardsDone == 0 && aPBBattle.CardsDone == 0)
                     {
                         aBtnAction.Text = "VTA_StatisticsPage_BtnStart";
                     }

@@ -501,9 +501,11 @@ namespace Xamarin.Forms
             return ScrollToAsync(Math.Max(0, x), Math.Max(0, y), animated);
         }
 
-        /// <summary>Sets the scroll position (the platform calls this when the user scrolls).</summary>
+        /// <summary>Sets the scroll position (the platform calls this when the user scrolls); Scrolled only when it moved and there is content to scroll.</summary>
         public void SetScrolledPosition(double x, double y)
         {
+            if (Content == null || (x == ScrollX && y == ScrollY))
+                return;
             ScrollX = x;
             ScrollY = y;
             Scrolled?.Invoke(this, new ScrolledEventArgs(x, y));

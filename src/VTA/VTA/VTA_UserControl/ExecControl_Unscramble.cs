@@ -162,7 +162,7 @@ namespace VTA_UserControl
                 DoSplit(sText.Trim(), m_nMode, ref aParts);
                 m_Parts = aParts;
 
-                aLabelSolution.Text = string.Join(m_nMode == 1 ? " " : "", m_Parts);
+                aLabelSolution.Text = sText.Trim();
 
                 // Buttons anlegen
                 for (int i = 0; i < m_Parts.Count; i++)
