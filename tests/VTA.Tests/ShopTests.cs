@@ -240,7 +240,7 @@ namespace VTA.Tests
             {
                 OpenShopLines(aPhone);
                 aPhone.Run("tap Anzeigen");
-                aPhone.Server.DownloadDelayMs = 3000;
+                aPhone.Server.DownloadDelayMs = 20000;
                 aPhone.Run("tap Demo laden");
                 string sScreen = aPhone.Run("tap BtnHome");
                 Assert.Contains("theText \"Laden\"", sScreen);
