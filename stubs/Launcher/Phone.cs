@@ -308,7 +308,7 @@ namespace Launcher
         {
             foreach (ScreenItem aCandidate in m_Screen.TouchablesAt(item.Bounds.Center))
             {
-                string sResult = bHold ? HoldElement(aCandidate.Element) : TapElement(aCandidate.Element);
+                string sResult = bHold ? HoldElement(aCandidate) : TapElement(aCandidate);
                 if (sResult == null)
                 {
                     continue;
@@ -343,8 +343,9 @@ namespace Launcher
         }
 
         /// <summary>A tap on one element: null if it does not take touches.</summary>
-        private string TapElement(Element e)
+        private string TapElement(ScreenItem item)
         {
+            Element e = item.Element;
             if (e is Button aButton)
             {
                 m_Main.Invoke(() => aButton.SendClicked());
@@ -363,7 +364,7 @@ namespace Launcher
             }
             if (e is VisualElement aTouched && Platform.GetPlatformEffects(e).Any())
             {
-                return Touch(aTouched, false) ? "tapped " + Describe(e) + " (touch: Pressed, Released)" : null;
+                return Touch(aTouched, item.Bounds, false) ? "tapped " + Describe(e) + " (touch: Pressed, Released)" : null;
             }
             if (e is Cell aCell && aCell.Parent is ListView)
             {
@@ -374,20 +375,22 @@ namespace Launcher
         }
 
         /// <summary>A long press on one element: its touch listeners get Down, the long click, Up. Null if it does not take touches.</summary>
-        private string HoldElement(Element e)
+        private string HoldElement(ScreenItem item)
         {
+            Element e = item.Element;
             if (e is VisualElement aVisual && Platform.GetPlatformEffects(e).Any())
             {
-                return Touch(aVisual, true) ? "held " + Describe(e) + " (touch: Pressed, long click, Released)" : null;
+                return Touch(aVisual, item.Bounds, true) ? "held " + Describe(e) + " (touch: Pressed, long click, Released)" : null;
             }
             return e is Button || e is Cell || e is View ? "held " + Describe(e) + ": it has no long-press action" : null;
         }
 
         /// <summary>
         /// A finger on the element's native view, in its middle: Down, (for a long press the view's long click), Up - delivered
-        /// through the view's touch listeners (the platform effects). False if the view did not take the Down.
+        /// through the view's touch listeners (the platform effects). <paramref name="bounds"/>: the element's rectangle on the screen (dp).
+        /// False if the view did not take the Down.
         /// </summary>
-        private bool Touch(VisualElement element, bool bLong)
+        private bool Touch(VisualElement element, Rectangle bounds, bool bLong)
         {
             AView aNative = null;
             float fX = 0, fY = 0;
@@ -399,8 +402,7 @@ namespace Launcher
                     return false;
                 }
                 float fDensity = aNative.Context?.Resources.DisplayMetrics.Density ?? Android.App.Application.Context.Resources.DisplayMetrics.Density;
-                Rectangle aBounds = ScreenBounds(element);
-                aNative.Layout((int)(aBounds.X * fDensity), (int)(aBounds.Y * fDensity), (int)((aBounds.X + aBounds.Width) * fDensity), (int)((aBounds.Y + aBounds.Height) * fDensity));
+                aNative.Layout((int)(bounds.X * fDensity), (int)(bounds.Y * fDensity), (int)((bounds.X + bounds.Width) * fDensity), (int)((bounds.Y + bounds.Height) * fDensity));
                 fX = (float)(element.Width * fDensity / 2);
                 fY = (float)(element.Height * fDensity / 2);
                 return aNative.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 0, Android.Views.MotionEventActions.Down, fX, fY, 0));
@@ -417,26 +419,6 @@ namespace Launcher
             }
             m_Main.Invoke(() => aNative.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 100, Android.Views.MotionEventActions.Up, fX, fY, 0)));
             return true;
-        }
-
-        /// <summary>The element's rectangle on the screen (dp).</summary>
-        private static Rectangle ScreenBounds(VisualElement element)
-        {
-            double dX = 0, dY = 0;
-            for (Element e = element; e != null; e = e.Parent)
-            {
-                if (e is VisualElement v)
-                {
-                    dX += v.X + v.TranslationX;
-                    dY += v.Y + v.TranslationY;
-                }
-                if (e.Parent is ScrollView aScroll)
-                {
-                    dX -= aScroll.ScrollX;
-                    dY -= aScroll.ScrollY;
-                }
-            }
-            return new Rectangle(dX, dY, element.Width, element.Height);
         }
 
         private string TypeText(string sArgs)
@@ -619,13 +601,19 @@ namespace Launcher
             }
             sPath = sPath.Trim().Trim('"');
             // "create document" (save as) names a new file in an existing folder; "open document" an existing file
-            Android.Content.Intent aIntent = ActivityThread.PendingRequest.Intent.GetParcelableExtra(Android.Content.Intent.ExtraIntent) as Android.Content.Intent ?? ActivityThread.PendingRequest.Intent;
+            Android.Content.Intent aIntent = ChosenIntent(ActivityThread.PendingRequest);
             if (aIntent.Action == Android.Content.Intent.ActionCreateDocument ? !Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(sPath))) : !File.Exists(sPath))
             {
                 return "no such file: " + sPath;
             }
             m_Main.Invoke(() => ActivityThread.AnswerFile(sPath));
             return "chose " + Path.GetFullPath(sPath);
+        }
+
+        /// <summary>The intent of the file request: the one a chooser wraps, else the request's own.</summary>
+        private static Android.Content.Intent ChosenIntent(ActivityRequest request)
+        {
+            return request.Intent.GetParcelableExtra(Android.Content.Intent.ExtraIntent) as Android.Content.Intent ?? request.Intent;
         }
         #endregion
 
@@ -652,7 +640,7 @@ namespace Launcher
             ActivityRequest aRequest = ActivityThread.PendingRequest;
             if (aRequest != null)
             {
-                Android.Content.Intent aIntent = aRequest.Intent.GetParcelableExtra(Android.Content.Intent.ExtraIntent) as Android.Content.Intent ?? aRequest.Intent;
+                Android.Content.Intent aIntent = ChosenIntent(aRequest);
                 aSB.Append("[file chooser] ").Append(aIntent.Action).Append(" type ").Append(aIntent.Type ?? "*")
                     .Append(aRequest.Intent.GetStringExtra(Android.Content.Intent.ExtraTitle) is string sTitle ? " \"" + sTitle + "\"" : "")
                     .Append(" (answer: file <path>, or back)\n");
