@@ -42,6 +42,7 @@ namespace Launcher
         private const int IdleMs = 150;
         private const int SettleCapMs = 10000;
         private const int StartCapMs = 30000;
+        private const int TapCapMs = 1000;    // a tap's finger is up again before the app's long press (1.5 s) even when the app is busy
 
         private readonly MainThread m_Main;
         private readonly List<string> m_Events = new List<string>();
@@ -411,7 +412,7 @@ namespace Launcher
             {
                 return false;
             }
-            Settle(2000);
+            Settle(bLong ? 2000 : TapCapMs);
             if (bLong)
             {
                 m_Main.Invoke(() => aNative.PerformLongClick());
