@@ -337,7 +337,7 @@ namespace VTA
 				{
 					if (String.IsNullOrEmpty(m_Products[i].sDeviceID) || m_Products[i].sDeviceID == "unsupported")
 					{
-						if (m_Products[i].sProductID.IndexOf("_demo")>-1)
+						if (m_Products[i].sProductID.IndexOf("_demo")>-1 || m_Products[i].aMetaObj?.sIsVBTA == "-1")
 						{
 							m_Products[i].sDeviceID = "unsupported";
 						}

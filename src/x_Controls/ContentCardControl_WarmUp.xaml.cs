@@ -437,7 +437,7 @@ namespace VTA_UserControl
 				{
 					if ((sender as Button)?.StyleId == "btnAudio" || !String.IsNullOrEmpty(m_Data.Audio) || App.TTS.IsTTSAvailable())
 					{
-						PlayAudio((sender as Button)?.CommandParameter.ToString().ToInt() ?? 0);
+						PlayAudio((sender as Button)?.CommandParameter.ToString().ToInt() ?? (sender == aBtnAudio_Front ? 1 : 2));
 					}
 				}
 			}

@@ -127,6 +127,21 @@ namespace VTA.Tests
         }
 
         [Fact]
+        public void J12_WarmUp_SpeakerButtonsPlayFrontAndBack_NotWithAudioOff()
+        {
+            using (TestPhone aPhone = OpenDemo())
+            {
+                aPhone.Run("tap aBtnStartTraining");
+                aPhone.Run("tap aBtnWarmUp");
+                Assert.Contains("[audio] played", aPhone.Run("tap aBtnAudio_Front"));
+                aPhone.Run("tap aGridCard");
+                Assert.Contains("[audio] played", aPhone.Run("tap aBtnAudio"));
+                aPhone.OnMain(() => App.DataProvider.UserData.ProductSettingsData.bExecAudioOn = false);
+                Assert.DoesNotContain("[audio]", aPhone.Run("tap aBtnAudio"));
+            }
+        }
+
+        [Fact]
         public void J13_J16_Training_YesNoAfterReveal_SavedAndShownInStatistics()
         {
             using (TestPhone aPhone = OpenDemo())

@@ -66,6 +66,8 @@ namespace VTA.Tests
                 string sSaved = CreateList(aPhone);
                 Assert.Contains("aLabelSaveBox \"Deine Vokabeln wurden gespeichert.\"", sSaved);
                 Assert.Contains("ButtonStateControl aBtnTrainingSaveBox [tap]", sSaved);
+                foreach (string sText in new[] { "Lektion hinzufügen", "Speichern", "Jetzt lernen", "Weiter bearbeiten" })
+                    Assert.Contains("theText \"" + sText + "\"", sSaved);
                 Assert.DoesNotContain("[app error]", sSaved);
 
                 string sID = OwnListID(aPhone);
@@ -153,6 +155,31 @@ namespace VTA.Tests
                 aPhone.Run("tap aLangPicker2");
                 aPhone.Run("tap BtnMenu");
                 Assert.Contains("aTextSource_Front \"the dog\"", TrainTiere(aPhone));
+            }
+        }
+
+        [Fact]
+        public void J18_J19_OwnList_OpensAndEditsAfterRestarts_NotBoundToAPurchase()
+        {
+            string sDir;
+            using (TestPhone aPhone = TestPhone.WithServer())
+            {
+                CreateList(aPhone);
+                sDir = aPhone.DataDir;
+            }
+            // started again twice, the store's purchase list loaded each time (the device check runs then)
+            using (TestPhone aPhone = TestPhone.WithServer(sDir))
+            {
+                aPhone.Run("wait 1500");
+                Assert.True(aPhone.OnMain(() => App.Shop.PurchaseListLoaded));
+            }
+            using (TestPhone aPhone = TestPhone.WithServer(sDir))
+            {
+                aPhone.Run("wait 1500");
+                Assert.True(aPhone.OnMain(() => App.Shop.PurchaseListLoaded));
+                Assert.Contains("PageCaption \"Meine Tiere\"", aPhone.Run("tap Öffnen"));
+                aPhone.Run("back");
+                Assert.Contains("VTA_UserWordsPage", aPhone.Run("tap Bearbeiten"));
             }
         }
 

@@ -218,6 +218,7 @@ namespace VTA
 
         public void AddObject(object aObj, MyTimerEvent aEvent, double aInterval, bool bSingleEvent = true, int nID = 1)
         {
+            m_MRE.WaitOne();
             try
             { 
                 if (!m_bInDestruction && m_List != null && m_Timer != null && aObj != null && aEvent != null && nID > -1 && aInterval > 0)
@@ -238,6 +239,7 @@ namespace VTA
                                 App.HandleError(er);
 
             }
+            m_MRE.Set();
         }
 
         public void RemoveObject(object aObj, int nID = 1)
