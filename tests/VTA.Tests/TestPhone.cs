@@ -21,7 +21,27 @@ namespace VTA.Tests
                 Server = new PackageServer.Server();
                 sUrl = Server.Start(0);
             }
+            DateTime dtStart = DateTime.UtcNow;
             Phone = Phone.Start(DataDir, sUrl, Server?.StoreFile);
+            if (bWithServer)
+            {
+                WaitForCatalog(dtStart);
+            }
+        }
+
+        /// <summary>
+        /// Waits until the app has taken the catalog it downloads at each start (_catalog.json renamed to catalog.json): a changed
+        /// catalog (each test server has its own port in it) reloads the store lists, and MyProducts builds its boxes anew then;
+        /// a tap before that can land on a box that is gone before the finger is lifted.
+        /// </summary>
+        private void WaitForCatalog(DateTime dtStart)
+        {
+            string sCatalog = Path.Combine(DataDir, "catalog.json");
+            for (int i = 0; i < 100 && (File.Exists(Path.Combine(DataDir, "_catalog.json")) || !File.Exists(sCatalog) || File.GetLastWriteTimeUtc(sCatalog) < dtStart); i++)
+            {
+                Phone.Run("wait 100");
+            }
+            Phone.Run("wait 100");
         }
 
         public static string NewDataDir() => Path.Combine(Path.GetTempPath(), "vta-tests-" + Guid.NewGuid().ToString("N"));
