@@ -19,6 +19,12 @@ namespace Launcher
         private bool m_bStopped;
         private long m_nLastWork;
 
+        /// <summary>Set on this thread, the value flows with all the app starts from here (tasks, downloads, its timers).</summary>
+        private static readonly AsyncLocal<MainThread> s_Owner = new AsyncLocal<MainThread>();
+
+        /// <summary>The main thread of the app whose code is running (null outside every app, e.g. on a test's thread).</summary>
+        public static MainThread Owner => s_Owner.Value;
+
         public MainThread(Action<Exception> onCrash)
         {
             m_OnCrash = onCrash;
@@ -132,6 +138,7 @@ namespace Launcher
         private void Loop()
         {
             SetSynchronizationContext(this);
+            s_Owner.Value = this;
             while (true)
             {
                 KeyValuePair<SendOrPostCallback, object> aWork;

@@ -150,7 +150,8 @@ namespace Launcher
         private void Connect()
         {
             Device.Idiom = TargetIdiom.Phone;
-            Device.MainThreadDispatcher = a => m_Main.Post(_ => a(), null);
+            // an app's work goes to its own phone's main thread: what an app of an earlier phone still posts (its timers) is dropped there
+            Device.MainThreadDispatcher = a => (MainThread.Owner ?? m_Main).Post(_ => a(), null);
             Device.IsInvokeRequiredHook = () => !m_Main.IsCurrent;
             Device.OpenUriHandler = uri => AddEvent("[open] " + uri);
             Page.AlertHandler = OnAlert;
