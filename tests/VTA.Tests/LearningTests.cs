@@ -63,6 +63,10 @@ namespace VTA.Tests
         private static string Saved(TestPhone aPhone, UserDataSaveMode eList, int nMode, string sTarget) =>
             aPhone.OnMain(() => App.DataProvider.UserData.LoadUserData<List<CUserDataListObj>>(-1, eList).First(u => Target(u.sID) == sTarget).sState[nMode]);
 
+        /// <summary>The exercise mode (LEM) as the app reads it back at its next start.</summary>
+        private static int SavedExecMode(TestPhone aPhone) =>
+            aPhone.OnMain(() => App.DataProvider.UserData.LoadUserData<CProductSettingsData>(-1, UserDataSaveMode.ProductSettingsData).nLastExecMode);
+
         private static IEnumerable<Element> Descendants(Element aElement) =>
             new[] { aElement }.Concat(aElement.LogicalChildren.SelectMany(Descendants));
 
@@ -113,16 +117,17 @@ namespace VTA.Tests
                 Assert.Contains("\"the dog\"", aPhone.Run("tap aGridCard"));
                 for (int i = 1; i < 11; i++)
                     sScreen = aPhone.Run("tap aGridCard");
-                Assert.Contains("CMyLabel aCardsCount \"Karte 6 von 6\"", sScreen);
+                Assert.Contains("CMyLabel aCardsCount \"6 von 6 Karten\"", sScreen);
                 Assert.Contains("VTA_ResultPage m_ResultScreen", sScreen);
                 Assert.Contains("\"Wiederholen\"", sScreen);
-                Assert.Equal(0, aPhone.OnMain(() => App.DataProvider.UserData.ProductSettingsData.nLastExecMode));
+                Assert.Equal(0, SavedExecMode(aPhone));
                 Assert.All(States(aPhone, 0), s => Assert.Equal("2", s));
 
-                // the next mode
+                // the next mode, kept for the next start
                 sScreen = aPhone.Run("tap aBtnAction");
                 Assert.Contains("CMyLabel aText \"Training\"", sScreen);
                 Assert.Contains("aBtnShowSolution", sScreen);
+                Assert.Equal(1, SavedExecMode(aPhone));
             }
         }
 
@@ -199,7 +204,7 @@ namespace VTA.Tests
                     aPhone.Run("tap aBtnOK");
                 }
                 sScreen = aPhone.Run("wait 500");
-                Assert.Contains("CMyLabel aCardsCount \"Karte 1 von 6\"", sScreen);
+                Assert.Contains("CMyLabel aCardsCount \"1 von 6 Karten\"", sScreen);
                 Assert.Equal(new[] { "2" }, States(aPhone, 2).Where(s => s != "0").ToArray());
             }
         }

@@ -238,26 +238,37 @@ namespace VTA.Tests
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
-                OpenShopLines(aPhone);
-                aPhone.Run("tap Anzeigen");
                 aPhone.Server.DownloadDelayMs = 20000;
-                aPhone.Run("tap Demo laden");
-                string sScreen = aPhone.Run("tap BtnHome");
-                Assert.Contains("theText \"Laden\"", sScreen);
-                Assert.True(Installed(aPhone, "vta_en_kl5_demo").bIsInDownload);
-                for (int i = 0; i < 50 && !(aPhone.Server.LastDownloadContent ?? "").EndsWith(";vta_en_kl5_demo"); i++)
+                // cancelled on the shop's product box, then on the My products box
+                foreach (bool bFromShop in new[] { true, false })
                 {
-                    aPhone.Run("wait 100");
+                    OpenShopLines(aPhone);
+                    aPhone.Run("tap Anzeigen");
+                    string sLastRequest = aPhone.Server.LastDownloadContent;
+                    aPhone.Run("tap Demo laden");
+                    for (int i = 0; i < 50 && (aPhone.Server.LastDownloadContent == sLastRequest || !aPhone.Server.LastDownloadContent.EndsWith(";vta_en_kl5_demo")); i++)
+                    {
+                        aPhone.Run("wait 100");
+                    }
+                    if (bFromShop)
+                    {
+                        aPhone.Run("back");
+                    }
+                    string sScreen = aPhone.Run(bFromShop ? "tap Anzeigen" : "tap BtnHome");
+                    Assert.Contains("theText \"Laden\"", sScreen);
+                    Assert.True(Installed(aPhone, "vta_en_kl5_demo").bIsInDownload);
+
+                    sScreen = aPhone.Run("tap Laden");
+                    Assert.Contains("alert", sScreen);
+                    aPhone.Run("answer Ja");
+                    aPhone.Run("wait 3500");
+                    Assert.DoesNotContain("theText \"Laden\"", aPhone.Run("answer OK"));
+
+                    Assert.Null(Installed(aPhone, "vta_en_kl5_demo"));
+                    Assert.False(File.Exists(Path.Combine(aPhone.DataDir, "vta_en_kl5_demo.pkg")));
+                    Assert.False(File.Exists(Path.Combine(aPhone.DataDir, "vta_en_kl5_demo", "productdata", "vta_en_kl5_demo.pkg")));
+                    aPhone.Run("tap BtnHome");
                 }
-
-                sScreen = aPhone.Run("tap Laden");
-                Assert.Contains("alert", sScreen);
-                aPhone.Run("answer Ja");
-                aPhone.Run("wait 3500");
-
-                Assert.Null(Installed(aPhone, "vta_en_kl5_demo"));
-                Assert.False(File.Exists(Path.Combine(aPhone.DataDir, "vta_en_kl5_demo.pkg")));
-                Assert.False(File.Exists(Path.Combine(aPhone.DataDir, "vta_en_kl5_demo", "productdata", "vta_en_kl5_demo.pkg")));
             }
         }
 

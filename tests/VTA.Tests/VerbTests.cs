@@ -117,7 +117,7 @@ namespace VTA.Tests
                 Assert.Contains("aBtnTraining", sScreen);
                 Assert.DoesNotContain("aBtnBattle", sScreen);
                 sScreen = aPhone.Run("tap aBtnTraining");
-                Assert.Contains("aCardsCount \"Karte 0 von 2\"", sScreen);
+                Assert.Contains("aCardsCount \"0 von 2 Karten\"", sScreen);
                 List<string> aAsked = new List<string>();
                 for (int i = 0; i < 2; i++)
                 {

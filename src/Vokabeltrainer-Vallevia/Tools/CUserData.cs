@@ -352,10 +352,12 @@ namespace VTA
     public class CProductSettingsData
     {
         [JsonProperty("LEM")] 
+        [DefaultValue(-1)]
         public int nLastExecMode { get; set; } = -1;
         [JsonProperty("RTO")] 
         public bool bRandomTrainingOrder { get; set; }
         [JsonProperty("LI")] 
+        [DefaultValue(-1)]
         public int nLangIdx { get; set; } = -1;
         [JsonProperty("TTSV")] 
         public string TTSVoice { get; set; }

@@ -236,6 +236,7 @@ namespace VTA
                     }
                 
                     App.DataProvider.UserData.ProductSettingsData.nLastExecMode = nNewMode;
+                    App.DataProvider.UserData.SaveProductSettingsData();
 
                     // Movement of the page to the right
                     this.TranslationX = 5000;

@@ -440,10 +440,14 @@ namespace VTA
                 }
                 else if ((string)aParam == "cancel")
                 {
-                    bool bDone = await m_Logic.CancelDownload(sPID.Replace("_demo", ""));
+                    bool bDone = await m_Logic.CancelDownload(sPID);
                     if (bDone)
                     {
                         CreateLists_Helper();
+                        if (aProductSelection.IsVisible == true)
+                        {
+                            await ShowProductDetails(m_sProductName, false);
+                        }
                     }
                 }
 
