@@ -267,7 +267,10 @@ namespace VTA.Tests
                     Assert.Null(Installed(aPhone, "vta_en_kl5_demo"));
                     Assert.False(File.Exists(Path.Combine(aPhone.DataDir, "vta_en_kl5_demo.pkg")));
                     Assert.False(File.Exists(Path.Combine(aPhone.DataDir, "vta_en_kl5_demo", "productdata", "vta_en_kl5_demo.pkg")));
-                    aPhone.Run("tap BtnHome");
+                    if (bFromShop)
+                    {
+                        aPhone.Run("tap BtnHome");
+                    }
                 }
             }
         }
