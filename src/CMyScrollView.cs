@@ -91,7 +91,7 @@ namespace VTA
             }
         }
 
-        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(CMyScrollView), null);
+        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(CMyScrollView), null, propertyChanged: HandleBindingPropertyChangedDelegate);
         public IList ItemsSource
         {
             get { return (IList)GetValue(ItemsSourceProperty); }
@@ -257,6 +257,7 @@ namespace VTA
 
         void RenderTimer(int nID)
         {
+            if (this.Orientation != ScrollOrientation.Horizontal) return;
             if (m_bOrientationChanged)
             {
                 m_bOrientationChanged = false;
@@ -432,7 +433,7 @@ namespace VTA
                     _Temp.View.TranslationX = 5000f;
                     _Grid.Children.Add(_Temp.View);
                     var SizeSelection = _Temp.View.Measure(2000, (double)1000, MeasureFlags.IncludeMargins);
-                    _Grid.Children.Clear();
+                    _Grid.Children.Remove(_Temp.View);
                     this.HeaderHeight = SizeSelection.Minimum.Height;
                     this.CellHeight = SizeSelection.Request.Height + SizeSelection.Minimum.Height;
                 }
@@ -461,7 +462,7 @@ namespace VTA
                 int n = 0;
                 double i = 0;
                 bool IsHeader = false;
-                while (i < m_dblThisHeight + _CellHeight())
+                while (i < m_dblThisHeight + _CellHeight() && n < ItemsSource.Count)
                 {
                     if (Created || n >= _Grid.Children.Count)
                     {
@@ -471,7 +472,7 @@ namespace VTA
                         _Cell.View.HeightRequest = ((CVTA_ShopPageLogicProductLines)ItemsSource[n]).Count > 0 ? _CellHeight() - Spacing : _HeaderHeight() - Spacing;
                         _Cell.Parent = this;
 
-                        _Grid.Children.Insert(_Grid.Children.Count - 1, _Cell.View);
+                        _Grid.Children.Insert(m_dblFooterHeight > 0 ? Math.Max(0, _Grid.Children.Count - 1) : _Grid.Children.Count, _Cell.View);
                     }
                     else
                     {
@@ -633,7 +634,7 @@ namespace VTA
                 bool IsLastOne = false;
                 if ((_StartPos + VisibleCells) > ItemsSource.Count)
                 {
-                    _StartPos -= _StartPos + VisibleCells - ItemsSource.Count;
+                    _StartPos = Math.Max(0, ItemsSource.Count - VisibleCells);
                     IsLastOne = true;
                 }
                 for (int i = 0; i < VisibleCells; i++)
