@@ -53,11 +53,8 @@ namespace VTA
         ~CProductMetadata()
         {
             m_DictFilter = null;
-            if (m_Bandlist != null) m_Bandlist.Clear();
             m_Bandlist = null;
-            if (m_FilterGroupsOrder != null) m_FilterGroupsOrder.Clear();
             m_FilterGroupsOrder = null;
-            if (m_Exercises != null) m_Exercises.Clear();
             m_Exercises = null;
         }
     }
