@@ -186,6 +186,7 @@ namespace VTA
         //constructor
         public CVTA_ShopPageLogic()
         {
+            ProductList = new List<CVTA_ShopPageLogicProductLines>();
         }
 
         //destructor
@@ -435,7 +436,7 @@ namespace VTA
                                                 }
                                             }
 
-                                            LineList = outLines.FirstOrDefault(x => ((x[0].ProductList.Count > 0) && (x[0].ProductList[0].aPackageMetaObj.sProductName == aProductName)));
+                                            LineList = outLines.FirstOrDefault(x => ((x[0].ProductList.Count > 0) && (x[0].ProductList[0].aPackageMetaObj.sProductName.Replace("Verbentrainer", "").Replace("Verbentrainer", "").Trim() == aProductName)));
 
                                             if (LineList == null)
                                             {
@@ -684,6 +685,7 @@ namespace VTA
                 bool anAnswer = await CheckDataVolume(sPID);
                 if (anAnswer)
                 {
+                    App.DataProvider.OperationCompleted -= DataProvider_OperationCompleted;
                     App.DataProvider.OperationCompleted += DataProvider_OperationCompleted;
                     return await App.DataProvider.BuyProduct(sPID);
                 }
