@@ -175,7 +175,10 @@ namespace VTA
                     {
                         aParentLoc.Items.Add(aNew);
                         int nIndex = m_UnitListFlat.IndexOf(aParentLoc);
-                        m_UnitListFlat.Insert(nIndex + aParentLoc.Items.Count + 1, aNew);
+                        if (nIndex >= 0 && aParentLoc.IsExpanded)
+                        {
+                            m_UnitListFlat.Insert(nIndex + aParentLoc.Items.Count + 1, aNew);
+                        }
                     }
                 }
             }
@@ -248,7 +251,11 @@ namespace VTA
                         }
                         aItem.Items.Clear();
 
-                        m_UnitListFlat.RemoveAt(m_UnitListFlat.IndexOf(aItem) + 1);
+                        int nFlatIndex = m_UnitListFlat.IndexOf(aItem);
+                        if (nFlatIndex >= 0 && nFlatIndex + 1 < m_UnitListFlat.Count && m_UnitListFlat[nFlatIndex + 1].IsFake)
+                        {
+                            m_UnitListFlat.RemoveAt(nFlatIndex + 1);
+                        }
                         m_UnitListFlat.Remove(aItem);
                         m_UnitListAll.Remove(aItem);
                     }
@@ -841,7 +848,7 @@ namespace VTA
                     }
 
                     ObservableRangeCollection<CUserWordsUnit> m_UnitListAllOrdered = new ObservableRangeCollection<CUserWordsUnit>();
-                    m_UnitListAllOrdered.AddRange(m_UnitListAll.OrderBy(x => x.ID), true);
+                    m_UnitListAllOrdered.AddRange(m_UnitListAll.OrderBy(x => x.ID.Length).ThenBy(x => x.ID), true);
                     m_UnitListAll = m_UnitListAllOrdered;
                     aReader.Clear();
                     aReader = null;
