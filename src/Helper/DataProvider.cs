@@ -459,17 +459,19 @@ namespace VTA
                             m_ProductItems.Clear();
                             m_DataPool.Clear();
                             UserData.LoadProductSettingsData();
-                            m_CurrentLangSourceID = m_ProductLangList.LangList[m_nLangIdx].LangID_Source;
-                            m_CurrentLangTargetID = m_ProductLangList.LangList[m_nLangIdx].LangID_Target;
-
-                            if (!IsVBTA)
+                            if (!IsVBTA || m_nLangIdx >= m_ProductLangList.LangList.Count)
                             {
                                 m_nLangIdx = UserData.ProductSettingsData.nLangIdx;
                                 if (m_nLangIdx < 0)
                                 {
                                     m_nLangIdx = m_PackageMetaData.GetPrimaryLanguageIndex();
                                 }
+                            }
+                            m_CurrentLangSourceID = m_ProductLangList.LangList[m_nLangIdx].LangID_Source;
+                            m_CurrentLangTargetID = m_ProductLangList.LangList[m_nLangIdx].LangID_Target;
 
+                            if (!IsVBTA)
+                            {
                                 this.LoadProductData(m_nLangIdx);
                                 Task.Run(async () =>
                                 {

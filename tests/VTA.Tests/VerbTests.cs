@@ -102,6 +102,23 @@ namespace VTA.Tests
         }
 
         [Fact]
+        public void VerbDemo_OpensAfterAVocabularyProductWasUsedInItsOtherDirection()
+        {
+            string sDir = InstallVerbDemo();
+            using (TestPhone aPhone = TestPhone.WithServer(sDir))
+            {
+                DictionaryTests.InstallProduct(aPhone, "vta_en_kl5");
+                aPhone.OnMain(() => { App.DataProvider.LoadPackage("vta_en_kl5"); App.Navigate(PageType.VTA_ContentSelectionPage, new CNaviParamsObj() { sItemID = "vta_en_kl5" }); });
+                aPhone.Run("wait 500");
+                aPhone.Run("tap BtnMenu");
+                aPhone.Run("tap aLangPicker2");
+                Assert.Equal(1, aPhone.OnMain(() => App.DataProvider.LangIdx));
+                aPhone.Run("back");
+                Assert.Contains("aLabelCardsCount \"12\"", OpenVerbProduct(aPhone, "Testen"));
+            }
+        }
+
+        [Fact]
         public void VerbTraining_AsksTheChosenVerbsForms_PlaysServerAudio_AndEndsInTheStatistics()
         {
             string sDir = InstallVerbDemo();
