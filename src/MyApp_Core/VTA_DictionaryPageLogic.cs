@@ -234,8 +234,9 @@ namespace VTA
             try
             {
                 CDictListObj aRootObj;
+                int nListIdx = (aList == m_SearchList) ? 0 : m_LangIndex;
                 ObservableRangeCollection<CDictListObj> aRemoveList = new ObservableRangeCollection<CDictListObj>();
-                IEnumerable<CDictListObj> rows = aList[m_LangIndex].Where(x => x.IsRoot == true);
+                IEnumerable<CDictListObj> rows = aList[nListIdx].Where(x => x.IsRoot == true);
                 for (int ii = 0; ii < rows.Count(); ii++)
                 {
                     aRootObj = rows.ElementAt(ii);
@@ -246,27 +247,27 @@ namespace VTA
                         {
                             aRemoveList.Add(aRootObj.Items[jj]);
                         }
-                        int itemIdx = aList[m_LangIndex].IndexOf(aRootObj);
+                        int itemIdx = aList[nListIdx].IndexOf(aRootObj);
                         itemIdx++;
-                        if (itemIdx >= aList[m_LangIndex].Count || (itemIdx < aList[m_LangIndex].Count && aList[m_LangIndex].ElementAt(itemIdx).IsRoot))
+                        if (itemIdx >= aList[nListIdx].Count || (itemIdx < aList[nListIdx].Count && aList[nListIdx].ElementAt(itemIdx).IsRoot))
                         {
                             IOrderedEnumerable<CDictListObj> sortedReverse = aRemoveList.OrderBy(x => x.SortKey != null ? x.SortKey : "");
-                            aList[m_LangIndex].InsertRange(sortedReverse, itemIdx);
+                            aList[nListIdx].InsertRange(sortedReverse, itemIdx);
                         }
                         aRemoveList.Clear();
                     }
                     else
                     {
-                        int itemIdx = aList[m_LangIndex].IndexOf(aRootObj);
+                        int itemIdx = aList[nListIdx].IndexOf(aRootObj);
                         itemIdx++;
                         int ii2 = 0;
-                        for (; itemIdx+ii2 < aList[m_LangIndex].Count && !aList[m_LangIndex].ElementAt(itemIdx+ii2).IsRoot; ii2++)
+                        for (; itemIdx+ii2 < aList[nListIdx].Count && !aList[nListIdx].ElementAt(itemIdx+ii2).IsRoot; ii2++)
                         {
-                            aRemoveList.Add(aList[m_LangIndex].ElementAt(itemIdx+ii2));
+                            aRemoveList.Add(aList[nListIdx].ElementAt(itemIdx+ii2));
                         }
                         if (ii2 > 0)
                         {
-                            aList[m_LangIndex].RemoveRange(aRemoveList);
+                            aList[nListIdx].RemoveRange(aRemoveList);
                             aRemoveList.Clear();
                         }
                     }
