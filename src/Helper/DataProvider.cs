@@ -939,10 +939,9 @@ namespace VTA
                 {
                     if (aDLType == DownloadType.DLT_Catalog)
                     {
-                        if (bSuccess)
                         {
                             bool bEqual = false;
-                            if (App.DPFF.GetIsolatedStorageFileSize("_catalog.json") > 0)
+                            if (bSuccess && App.DPFF.GetIsolatedStorageFileSize("_catalog.json") > 0)
                             {
                                 string sStrOld = App.DPFF.EncryptDecrypt(false, App.DPFF.ReadIsolatedStorageFile("catalog.json"));
                                 string sStrNew = App.DPFF.ReadIsolatedStorageFile("_catalog.json");

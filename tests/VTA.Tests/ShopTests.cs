@@ -94,6 +94,29 @@ namespace VTA.Tests
         }
 
         [Fact]
+        public void J4_Demo_ADownloadTheServerBreaksOff_IsReportedAbortedAndNotInstalled()
+        {
+            using (TestPhone aPhone = TestPhone.WithServer())
+            {
+                aPhone.Server.DownloadDelayMs = 20000;
+                OpenShopLines(aPhone);
+                aPhone.Run("tap Anzeigen");
+                aPhone.Run("tap Demo laden");
+                for (int i = 0; i < 50 && !(aPhone.Server.LastDownloadContent ?? "").EndsWith(";vta_en_kl5_demo"); i++)
+                {
+                    aPhone.Run("wait 100");
+                }
+                aPhone.Server.Stop();
+
+                string sScreen = aPhone.Run("wait 1000");
+                Assert.Contains("Der Download von \"Englisch Klasse 5\" wurde abgebrochen.", sScreen);
+                CVMAAvailableProduct aDemo = Installed(aPhone, "vta_en_kl5_demo");
+                Assert.False(aDemo.bIsInDownload);
+                Assert.False(aDemo.bIsActive);
+            }
+        }
+
+        [Fact]
         public void J5_Buy_UnpaidStaysAnOffer_BoughtConvertsTheDemoAndBindsTheFullPackage()
         {
             string sDataDir;

@@ -198,7 +198,7 @@ namespace VTA
             }
 
             if (!bAborted) AddRemoveDownloadToList((WebClient)sender, false);
-            HandleDownloadAsync(((WebClient)sender).Headers.Get("DownloadFileName"), bAborted);
+            HandleDownloadAsync(((WebClient)sender).Headers.Get("DownloadFileName"), bAborted || e.Error != null || e.Cancelled);
 
             try
             {
