@@ -55,6 +55,7 @@ namespace VTA
         {
             try
             {
+                m_bCanShow = false;
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     var okText = "OK";
@@ -102,15 +103,14 @@ namespace VTA
                             
                         }
                     }
-                    catch { }
+                    catch { m_bCanShow = true; }
                 });
             }
             catch (Exception er)
             {
                                 App.HandleError(er);
-
+                m_bCanShow = true;
             }
-            m_bCanShow = true;
         }
 
         public bool Show(string messageBoxText, string caption, MyMsgBoxButtons buttons, Action<MyMsgBoxResults> callbackMethod, bool bIsError = false)
