@@ -31,6 +31,7 @@ namespace VTA
     private async System.Threading.Tasks.Task<bool> DoImportAndroid()
     {
       bool bRet = false;
+      bool bAllRead = true;
 
       try
       {
@@ -150,6 +151,10 @@ namespace VTA
                 aPackageVMA.WriteFile("packages.json", true);
                 aMemStream = null;
               }
+              else
+              {
+                bAllRead = false;
+              }
               aZip.Close();
               aZip = null;
               streamMeta = null;
@@ -160,7 +165,8 @@ namespace VTA
 
           }
 
-          App.DPFF.DeleteIsolatedStorageDir("products");
+          if (bAllRead)
+            App.DPFF.DeleteIsolatedStorageDir("products");
         }
       }
       catch (Exception ex)
