@@ -93,16 +93,21 @@ namespace VTA
         }
         private void RemoveHandler()
         {
+            TouchEffect aTouchEffect = this.m_aTouchEffect;
             Device.BeginInvokeOnMainThread(() =>
             {
                 try
                 {
-                    if (this.m_aTouchEffect != null)
+                    if (aTouchEffect != null)
                     {
-                        this.m_aTouchEffect.TouchAction -= TouchActionHandler;
-                        this.Effects.Remove(this.m_aTouchEffect);
+                        aTouchEffect.TouchAction -= TouchActionHandler;
+                        this.Effects.Remove(aTouchEffect);
                     }
-                    this.m_aTouchEffect = null;
+                    if (this.m_aTouchEffect == aTouchEffect)
+                        this.m_aTouchEffect = null;
+
+                    if (this.Parent != null)
+                        return;
 
                     if (this.TouchActionEventHandler != null)
                     {
