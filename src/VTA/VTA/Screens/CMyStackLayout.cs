@@ -119,7 +119,7 @@ namespace VTA
                 {
                     if (this.Parent != null)
                     {
-                        if (this.TouchActionEventHandler != null)
+                        if (this.TouchActionEventHandler != null && this.m_aTouchEffect == null)
                         {
                             this.m_aTouchEffect = new TouchEffect();
                             this.m_aTouchEffect.TouchAction += TouchActionHandler;
@@ -143,6 +143,10 @@ namespace VTA
             {
                 try
                 {
+                    if (this.Parent != null)
+                    {
+                        return;
+                    }
                     if (this.m_aTouchEffect != null)
                     {
                         this.m_aTouchEffect.TouchAction -= TouchActionHandler;
