@@ -145,6 +145,7 @@ namespace VTA_UserControl
 				App.TimerRemoveObject(this, 1);
 				App.TimerRemoveObject(this, 2);
 				App.TimerRemoveObject(this, 3);
+				App.TimerRemoveObject(this, 898989);
 
 				if (theText != null)
 				{
