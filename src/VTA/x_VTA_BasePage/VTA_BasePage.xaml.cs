@@ -138,7 +138,7 @@ namespace VTA
 			VTA_BasePage_OrientationChangedEvent?.Invoke();
 		}
 
-		protected override void OnAppearing()
+		protected override async void OnAppearing()
 		{
 			try
 			{
@@ -147,7 +147,7 @@ namespace VTA
 				int nWaitCounter = 0;
 				while (!App.DataProvider.CatalogData.CatalogDataAvailable)
 				{
-					Task.Delay(100);
+					await Task.Delay(100);
 
 					if (nWaitCounter >= 20) { break; }
 					nWaitCounter++;
