@@ -366,7 +366,14 @@ namespace VTA
 						sJson = sr.ReadToEnd();
 						if (sJson != "")
 						{
+							CPackageMetaObj aPrevMetaData = m_PackageMetaData;
+							m_PackageMetaData = null;
 							JsonDataToObjList(sJson);
+							if (m_PackageMetaData == null)
+							{
+								m_PackageMetaData = aPrevMetaData;
+								return false;
+							}
 							bSuccess = true;
 							if (m_PackageMetaData.m_NewMetaData == null)
 							{
