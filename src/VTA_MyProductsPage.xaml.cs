@@ -337,9 +337,9 @@ namespace VTA
     //******************************************************************
     private async Task ProductBoxControl_ProductBoxControlClicked(object sender, object aParam)
     {
+      bool bDisableIsBusy = true;
       try
       {
-        bool bDisableIsBusy = true;
         aParent.IsBusy = true;
         CVTA_ShopPageLogicListObjListView aDataCtx = null;
         if (sender.GetType() == typeof(VTA_UserControl.ProductBoxControl))
@@ -450,6 +450,10 @@ namespace VTA
             HandlePackageDownload(!aDataCtx.aHasUpdate);
           }
         }
+      }
+      catch (Exception e) { App.HandleError(e); }
+      finally
+      {
         if (bDisableIsBusy)
         {
           aParent.IsBusy = false;
@@ -457,7 +461,6 @@ namespace VTA
           ((VisualElement)sender).InputTransparent = false;
         }
       }
-      catch (Exception e) { App.HandleError(e); }
     }
     //******************************************************************
     private bool CreateLists_Helper(bool bCreateNew)
