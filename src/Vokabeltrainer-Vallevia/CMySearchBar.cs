@@ -12,7 +12,8 @@ namespace VTA
                                                              typeof(CMySearchBar), default(string), BindingMode.TwoWay);
 
         public static readonly BindableProperty TintColorProperty = BindableProperty.Create("TintColor", typeof(Color),
-                                                            typeof(CMySearchBar), Color.FromUint(0), BindingMode.TwoWay);
+                                                            typeof(CMySearchBar), Color.FromUint(0), BindingMode.TwoWay,
+                                                            propertyChanged: (bindable, oldValue, newValue) => ((CMySearchBar)bindable).m_bTintColorSet = true);
 
         private bool m_bTintColorSet;
         public bool IsTintColorSet
