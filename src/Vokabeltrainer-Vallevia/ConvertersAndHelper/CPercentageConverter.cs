@@ -9,7 +9,7 @@ namespace VTA
         {
             double result = 0;
             double lValue = System.Convert.ToDouble(value);
-            double lParam = System.Convert.ToDouble(((string)parameter).ToString().Replace(".", ","));
+            double lParam = System.Convert.ToDouble(((string)parameter).ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
             result = lValue * lParam;
 
             return result;
