@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xamarin.Forms;
 
 using Android.Content;
@@ -16,7 +17,12 @@ namespace VTA
 
         public static readonly BindableProperty TextIDProperty = BindableProperty.Create("TextID", typeof(string), typeof(CMyLabel), null, BindingMode.TwoWay, null, TextIDChanged);
 
-        public static readonly BindableProperty MyFontStyleProperty = BindableProperty.Create("MyFontStyle", typeof(CMyLabelFontSizesStyles), typeof(CMyLabel), CMyLabelFontSizesStyles.MR, BindingMode.TwoWay, null, null, null, null, null);
+        public static readonly BindableProperty MyFontStyleProperty = BindableProperty.Create("MyFontStyle", typeof(CMyLabelFontSizesStyles), typeof(CMyLabel), CMyLabelFontSizesStyles.MR, BindingMode.TwoWay, null, MyFontStyleChanged, null, null, null);
+
+        private static void MyFontStyleChanged(BindableObject d, object OldValue, object NewValue)
+        {
+            CFontStyle.Get(d as CMyPicker, (CMyLabelFontSizesStyles)NewValue);
+        }
 
         public object MyTag
         {
@@ -49,7 +55,7 @@ namespace VTA
             {
                 try
                 {
-                    if (Double.TryParse(value.ToString(), out m_Size))
+                    if (Double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out m_Size))
                     {  
                         FontSize = m_Size;
                     } else
