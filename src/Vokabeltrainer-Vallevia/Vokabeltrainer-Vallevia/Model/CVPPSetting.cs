@@ -95,7 +95,10 @@ namespace VTA
             try
             {
                 if (m_List == null)
-                    this.Initialize();
+                {
+                    _dataToParse = App.DPFF.ReadIsolatedStorageFile("vta_vppsettings.json");
+                    ParseData();
+                }
 
                 if (!string.IsNullOrEmpty(sID) && m_List != null)
                 {
