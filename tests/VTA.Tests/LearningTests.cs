@@ -301,6 +301,7 @@ namespace VTA.Tests
                 Assert.Equal(0, Evaluate("the dog", "The dog"));
                 Assert.Equal(0, Evaluate("the dog", "the dg"));
                 Assert.Equal(0, Evaluate("the dog", "the dogs"));
+                Assert.Equal(0, Evaluate("the dog", "the"));
                 Assert.Equal(0, Evaluate("the dog", "the cat"));
             }
         }

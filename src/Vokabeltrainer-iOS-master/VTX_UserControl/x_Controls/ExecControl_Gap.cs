@@ -243,11 +243,11 @@ namespace VTA_UserControl
                 List<string> aList = DoSplit(((CMyEntry)aGridContent.Children[0]).Text.Trim());
 
                 string sRetGreen = "";
-                for (int n = 0; n < aList.Count; n++)
+                for (int n = 0; n < Math.Max(aList.Count, aOrgList.Count); n++)
                 {
                     string sResGreen = "";
                     string sTarget = n < aOrgList.Count ? aOrgList[n].Replace("´", "'").Trim() : "";
-                    string sInput = (aList[n].Replace("  ", " ").Replace("\r", "").Replace("\n", "").Replace("´", "'").Trim());
+                    string sInput = n < aList.Count ? (aList[n].Replace("  ", " ").Replace("\r", "").Replace("\n", "").Replace("´", "'").Trim()) : "";
                     int nResOrg = lf(sTarget, sInput, aLbl.FontSize, ref sResGreen, ref sTargetLang);
                     sRetGreen += sResGreen + "  ";
                     nRet += nResOrg;
