@@ -132,7 +132,7 @@ namespace VTA
         public bool IsLast { get; set; }
 
         [JsonIgnore()]
-        public List<object> Items { get { return m_Items; } set { OnPropertyChanged("Items"); } }
+        public List<object> Items { get { return m_Items; } set { m_Items = value; OnPropertyChanged("Items"); } }
 
         [JsonProperty("IsExpanded")]
         public bool IsExpanded { get { return (bool)GetValue(m_IsExpanded); } set { SetValue(m_IsExpanded, value); OnPropertyChanged("IsExpanded"); } }
