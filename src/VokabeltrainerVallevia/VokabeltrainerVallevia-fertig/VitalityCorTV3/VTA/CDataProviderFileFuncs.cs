@@ -230,7 +230,8 @@ namespace VTA
 					try
 					{
 						// Direct from filesystem
-						return ImageSource.FromFile(Path.Combine(App.DPFF.GetLocalPath(), sInstalledFile));
+						if (File.Exists(Path.Combine(App.DPFF.GetLocalPath(), sInstalledFile)))
+							return ImageSource.FromFile(Path.Combine(App.DPFF.GetLocalPath(), sInstalledFile));
 					}
 					catch
 					{
