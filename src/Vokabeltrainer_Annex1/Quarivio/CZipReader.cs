@@ -442,7 +442,7 @@ namespace VTA
 					IEnumerable<string> oFolders = Directory.EnumerateDirectories(sFolder);
 					foreach (string sSubFolder in oFolders)
 					{
-						await WriteZipHelper(sBaseDir, sSourceDir + Path.GetFileName(sSubFolder) + "/", archive, bWithSubfolders);
+						await WriteZipHelper(sBaseDir, sSourceDir + Path.GetFileName(sSubFolder) + "/", archive, bWithSubfolders, sFilter);
 					}
 				}
 			}
