@@ -24,7 +24,7 @@ namespace VTA
 	public class CVTA_MyProductsPageLogic : BindableObject, INotifyPropertyChanged
 	{
 		public static readonly BindableProperty m_ListInstalled = BindableProperty.Create(nameof(InstalledList), typeof(ObservableCollection<CVTA_ShopPageLogicProductLines>),
-			typeof(CVTA_MyProductsPageLogic), new ObservableCollection<CVTA_ShopPageLogicProductLines>());
+			typeof(CVTA_MyProductsPageLogic), null, defaultValueCreator: bindable => new ObservableCollection<CVTA_ShopPageLogicProductLines>());
 		public ObservableCollection<CVTA_ShopPageLogicProductLines> InstalledList
 		{
 			get { return (ObservableCollection<CVTA_ShopPageLogicProductLines>)GetValue(m_ListInstalled); }
