@@ -1017,7 +1017,7 @@ namespace VTA
                     return;
                 }
 
-                DateTime dtNow = DateTime.Now;
+                DateTime dtNow = DateTime.UtcNow;
 
                 m_DataList.Add(new CTrackingObj() { Flag = Flag, Param = sParam, DateTime = string.Format("{0}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}.{6:D3}Z", dtNow.Year, dtNow.Month, dtNow.Day, dtNow.Hour, dtNow.Minute, dtNow.Second, dtNow.Millisecond) });
 
