@@ -134,9 +134,7 @@ namespace VTA_UserControl
                     bDone = nGiven == nCount;
                 }
 
-                dblProg = 0.5;
                 
-                nGiven = 1;
                 sStatistic2 = string.Format(App.GetResString("VTA_ShopPage_ProductWidget_ProgressText"), nGiven, nCount);
                 sStatistic = string.Format(App.GetResString("VTA_ShopPage_ProductWidget_ProgressCorrectText"), nVoc, nCount);
                 
