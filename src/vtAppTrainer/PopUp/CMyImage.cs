@@ -362,6 +362,7 @@ namespace VTA
                 if (sFile != null)
                 {
                     m_sURLFile = sFile;
+                    m_aSVG = null;
                     if ((sFile.ToLower().IndexOf("http:") > -1) ||
                         (sFile.ToLower().IndexOf("https:") > -1))
                     {
@@ -457,6 +458,7 @@ namespace VTA
             {
                 if (aStream != null)
                 {
+                    m_aSVG = null;
                     long aStreamLen = aStream.Length;
                     aStream.Position = 0;
                     m_aBmp = SKBitmap.Decode(aStream);
@@ -607,6 +609,7 @@ namespace VTA
                             m_aRect.Offset(0, (int)(OffsetY * fDens));
                         }
 
+                        canvas.Clear();
                         if (BorderWidth > 0)
                         {
                             canvas.DrawRect(m_aRect,
@@ -635,7 +638,6 @@ namespace VTA
                             float currentScale = Math.Min(scalex, scaley);
 
                             canvas.Scale(currentScale);
-                            canvas.Clear();
                             if (m_aPaint != null)
                             {
                                 canvas.DrawPicture(m_aSVG.Picture, m_aPaint);
@@ -649,7 +651,6 @@ namespace VTA
                         else
                         {
                             SKRect aRectSource = new SKRect(m_aSize.Width * m_nFrame, 0, m_aSize.Width * m_nFrame + m_aSize.Width, m_aSize.Height);
-                            canvas.Clear();
                             if (m_aPaint != null)
                             {
                                 canvas.DrawBitmap(m_aBmp, aRectSource, m_aRect, m_aPaint);
