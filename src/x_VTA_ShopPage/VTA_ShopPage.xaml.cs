@@ -33,6 +33,8 @@ namespace VTA
 
         public bool Button_Allowed_To_Be_Clicked = true;
 
+        private bool Is_System_Msgs_Page_Pushed = false;
+
 		public int I_Timer_Countdown_Billing_Connect_Response = 0;
 
 		public VTA_ShopPage()
@@ -66,7 +68,11 @@ namespace VTA
                 CSourceData.T_TaskCompletionSources.SyncContextEventType = SyncContextEventType.SystemAndOfferPanelDisplay;
                 CSourceData.T_TaskCompletionSources.SetSyncContextResult(CSourceData.T_TaskCompletionSources.SyncContextEventType);
 
-                await Navigation.PushAsync(new VTA_SystemMsgsPage());
+                if (Is_System_Msgs_Page_Pushed == false)
+                {
+                    Is_System_Msgs_Page_Pushed = true;
+                    await Navigation.PushAsync(new VTA_SystemMsgsPage());
+                }
 
                 if (DetectNetworkStateInfo() == ENetworkStateInfo.HasInternet)
                 {
