@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xamarin.Forms;
 
 namespace VTA
@@ -28,7 +29,7 @@ namespace VTA
             get { return m_Size; }
             set
             {
-                if (Double.TryParse(value.ToString(), out m_Size))
+                if (Double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out m_Size))
                 {
                     FontSize = m_Size;
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Plugin.CurrentActivity;
 using Xamarin.Forms;
 using Xamarin.Essentials;
@@ -17,7 +18,12 @@ namespace VTA
     {
         public static readonly BindableProperty MyTagProperty = BindableProperty.Create("MyTag", typeof(object), typeof(CMyEntry), null, BindingMode.TwoWay, null, null, null, null, null);
 
-        public static readonly BindableProperty MyFontStyleProperty = BindableProperty.Create("MyFontStyle", typeof(CMyLabelFontSizesStyles), typeof(CMyLabel), CMyLabelFontSizesStyles.MR, BindingMode.TwoWay, null, null, null, null, null);
+        public static readonly BindableProperty MyFontStyleProperty = BindableProperty.Create("MyFontStyle", typeof(CMyLabelFontSizesStyles), typeof(CMyLabel), CMyLabelFontSizesStyles.MR, BindingMode.TwoWay, null, MyFontStyleChanged, null, null, null);
+
+        private static void MyFontStyleChanged(BindableObject d, object OldValue, object NewValue)
+        {
+            CFontStyle.Get(d as CMyEntry, (CMyLabelFontSizesStyles)NewValue);
+        }
 
         public object MyTag
         {
@@ -40,7 +46,7 @@ namespace VTA
             {
                 try
                 {
-                    if (Double.TryParse(value.ToString(), out m_Size))
+                    if (Double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out m_Size))
                     {
                         FontSize = m_Size;
                     }
