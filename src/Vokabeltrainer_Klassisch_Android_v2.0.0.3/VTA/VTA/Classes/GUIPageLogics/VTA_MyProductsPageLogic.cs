@@ -395,6 +395,7 @@ namespace VTA
 				bool aResult = await CheckDataVolume(sPID);
 				if (aResult)
 				{
+					App.DataProvider.OperationCompleted -= DataProvider_OperationCompleted;
 					App.DataProvider.OperationCompleted += DataProvider_OperationCompleted;
 					bool rResult = await App.DataProvider.BuyProduct(sPID);
 					return rResult;
