@@ -354,9 +354,9 @@ namespace VTA
 
         private async Task ProductBoxControl_ProductBoxControlClicked(object sender, object aParam)
         {
+            bool        bDisableIsBusy = true;
             try
             {
-                bool        bDisableIsBusy = true;
                 CVTA_ShopPageLogicListObjListView aPackage = null;
 
                 aParent.IsBusy = true;
@@ -450,18 +450,19 @@ namespace VTA
                         }
                     }
                 }
-
-
+            }
+            catch (Exception ex)
+            {
+                App.HandleError(ex);
+            }
+            finally
+            {
                 if (bDisableIsBusy)
                 {
                     aParent.IsBusy = false;
                     ((VisualElement)sender).IsEnabled = true;
                     ((VisualElement)sender).InputTransparent = false;
                 }
-            }
-            catch (Exception ex)
-            {
-                App.HandleError(ex);
             }
         }
 
