@@ -78,7 +78,7 @@ namespace VTA
                 {
                     if (this.Parent != null)
                     {
-                        if (TouchActionEventHandler != null)
+                        if (TouchActionEventHandler != null && m_aTouchEffect == null)
                         {
                             m_aTouchEffect = new TouchEffect();
                             m_aTouchEffect.TouchAction += TouchActionHandler;
@@ -103,6 +103,10 @@ namespace VTA
             {
                 try
                 {
+                    if (Parent != null)
+                    {
+                        return;
+                    }
                     if (m_aTouchEffect != null)
                     {
                         m_aTouchEffect.TouchAction -= TouchActionHandler;

@@ -70,7 +70,7 @@ namespace VTA
                 {
                     if (Parent != null)
                     {
-                        if (TouchActionEventHandler != null)
+                        if (TouchActionEventHandler != null && m_aTouchEffect == null)
                         {
                             m_aTouchEffect = new TouchEffect();
                             m_aTouchEffect.TouchAction += TouchActionHandler;
@@ -95,6 +95,10 @@ namespace VTA
             {
                 try
                 {
+                    if (Parent != null)
+                    {
+                        return;
+                    }
                     if (m_aTouchEffect != null)
                     {
                         m_aTouchEffect.TouchAction -= TouchActionHandler;

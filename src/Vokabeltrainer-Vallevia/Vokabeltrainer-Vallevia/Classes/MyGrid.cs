@@ -87,7 +87,7 @@ namespace VTA
                 {
                     if (Parent != null)
                     {
-                        if (TouchActionEventHandler != null)
+                        if (TouchActionEventHandler != null && m_aTouchEffect == null)
                         {
                             m_aTouchEffect = new TouchEffect();
                             m_aTouchEffect.TouchAction += TouchActionHandler;
@@ -96,7 +96,7 @@ namespace VTA
                     }
                     else
                     {
-                        RemoveHandler();
+                        RemoveHandler(true);
                     }
                 }
             }
@@ -106,12 +106,16 @@ namespace VTA
             }
         }
 
-        private void RemoveHandler()
+        private void RemoveHandler(bool bDetached = false)
         {
             Device.BeginInvokeOnMainThread(() =>
             {
                 try
                 {
+                    if (bDetached && Parent != null)
+                    {
+                        return;
+                    }
 
                     if (m_aTouchEffect != null)
                     {
