@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Xamarin.Forms;
@@ -31,7 +33,8 @@ namespace VTA
 
         private static CMyTimer m_Timer;
         private static CMyMsgBox m_MsgBox;
-        private static global::VTA.EventHandler m_OrientationChanged;
+        // schwach gehalten: Controls melden sich erst in ihrem Finalizer ab, die Liste darf sie nicht am Leben halten
+        private static readonly List<KeyValuePair<WeakReference, MethodInfo>> m_OrientationChanged = new List<KeyValuePair<WeakReference, MethodInfo>>();
         private static readonly object m_OrientationLock = new object();
         private static readonly object m_LogLock = new object();
         private static readonly int[] m_AppObjects = new int[Enum.GetValues(typeof(AppObjects)).Length];
@@ -253,18 +256,19 @@ namespace VTA
 
         private static void RaiseOrientationChanged(object sender)
         {
-            global::VTA.EventHandler aHandlers;
+            List<KeyValuePair<WeakReference, MethodInfo>> aHandlers;
             lock (m_OrientationLock)
             {
-                aHandlers = m_OrientationChanged;
+                m_OrientationChanged.RemoveAll(x => !x.Key.IsAlive);
+                aHandlers = new List<KeyValuePair<WeakReference, MethodInfo>>(m_OrientationChanged);
             }
-            if (aHandlers == null)
-                return;
-            foreach (global::VTA.EventHandler aHandler in aHandlers.GetInvocationList())
+            foreach (KeyValuePair<WeakReference, MethodInfo> aHandler in aHandlers)
             {
                 try
                 {
-                    aHandler(sender, EventArgs.Empty);
+                    object aTarget = aHandler.Key.Target;
+                    if (aTarget != null)
+                        ((global::VTA.EventHandler)Delegate.CreateDelegate(typeof(global::VTA.EventHandler), aTarget, aHandler.Value))(sender, EventArgs.Empty);
                 }
                 catch (Exception ex) { HandleError(ex); }
             }
@@ -277,8 +281,8 @@ namespace VTA
             lock (m_OrientationLock)
             {
                 // nicht doppelt eintragen (Seiten melden sich in OnAppearing an)
-                m_OrientationChanged -= aHandler;
-                m_OrientationChanged += aHandler;
+                RemoveOrientationChangedHandler(aHandler);
+                m_OrientationChanged.Add(new KeyValuePair<WeakReference, MethodInfo>(new WeakReference(aHandler.Target), aHandler.Method));
             }
         }
 
@@ -288,7 +292,7 @@ namespace VTA
                 return;
             lock (m_OrientationLock)
             {
-                m_OrientationChanged -= aHandler;
+                m_OrientationChanged.RemoveAll(x => x.Key.Target == aHandler.Target && x.Value == aHandler.Method);
             }
         }
 
