@@ -156,7 +156,7 @@ namespace Launcher
             Device.OpenUriHandler = uri => AddEvent("[open] " + uri);
             Page.AlertHandler = OnAlert;
             Page.ActionSheetHandler = OnActionSheet;
-            EssentialsWELREREN.TextToSpeech.Spoken += OnSpoken;
+            Xamarin.Essentials.TextToSpeech.Spoken += OnSpoken;
             Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Played += OnPlayed;
             Xamarin.Essentials.Email.Composed += OnComposed;
             Trace.Listeners.Add(m_Log);
@@ -167,7 +167,7 @@ namespace Launcher
             Trace.Listeners.Remove(m_Log);
             Xamarin.Essentials.Email.Composed -= OnComposed;
             Plugin.SimpleAudioPlayer.CrossSimpleAudioPlayer.Played -= OnPlayed;
-            EssentialsWELREREN.TextToSpeech.Spoken -= OnSpoken;
+            Xamarin.Essentials.TextToSpeech.Spoken -= OnSpoken;
             Page.AlertHandler = null;
             Page.ActionSheetHandler = null;
             Device.OpenUriHandler = null;
@@ -819,9 +819,9 @@ namespace Launcher
             });
         }
 
-        private void OnSpoken(string sText, EssentialsWELREREN.SpeechOptions aOptions)
+        private void OnSpoken(string sText, Xamarin.Essentials.SpeechOptions aOptions)
         {
-            EssentialsWELREREN.Locale aLocale = aOptions?.Locale;
+            Xamarin.Essentials.Locale aLocale = aOptions?.Locale;
             string sLocale = aLocale != null ? aLocale.Language + "-" + aLocale.Country : "default voice";
             string sSpeed = aOptions?.Speed != null ? ", speed " + aOptions.Speed.Value.ToString("0.##", CultureInfo.InvariantCulture) : "";
             AddEvent("[speech] \"" + sText + "\" (" + sLocale + sSpeed + ")");

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace EssentialsWELREREN
+namespace Xamarin.Essentials
 {
     public class LocaleComparer : IEqualityComparer<Locale>
     {

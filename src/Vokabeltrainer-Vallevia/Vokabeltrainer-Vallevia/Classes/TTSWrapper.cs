@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using EssentialsWELREREN;
+using Xamarin.Essentials;
 using System.Threading;
 
 namespace VTA
