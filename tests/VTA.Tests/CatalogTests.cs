@@ -5,7 +5,7 @@ using Xunit;
 
 namespace VTA.Tests
 {
-    /// <summary>Step 3: the catalog downloaded at start from the PackageServer, and the rules it rests on.</summary>
+    /// <summary>The catalog downloaded at start from the PackageServer, and the rules it rests on.</summary>
     public class CatalogTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace VTA.Tests
 {
-    /// <summary>J17 "search and browse the dictionary" on the installed vta_en_kl5, and the rules of VTA_DictionaryPageLogic.</summary>
+    /// <summary>Search and browse the dictionary on the installed vta_en_kl5, and the rules of VTA_DictionaryPageLogic.</summary>
     public class DictionaryTests
     {
         private const string ProductID = "vta_en_kl5";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace VTA.Tests
 {
-    /// <summary>J10, J12-J16: open a product and select pages, choose the mode, run the exercises (warm-up, yes/no, gap, unscramble, MC), results, pause and statistics; then the rules they rest on.</summary>
+    /// <summary>Open a product and select pages, choose the mode, run the exercises (warm-up, yes/no, gap, unscramble, MC), results, pause and statistics; then the rules they rest on.</summary>
     public class LearningTests
     {
         /// <summary>The demo installed once through the app's own install code; each test starts on a copy of that data folder.</summary>
@@ -71,7 +71,7 @@ namespace VTA.Tests
             new[] { aElement }.Concat(aElement.LogicalChildren.SelectMany(Descendants));
 
         /// <summary>The product's allowedExecTypes (read when the exercise page opens; battle needs "3"), e.g. "1,3": battle has only the gap exercise;
-        /// with bNoGap the menu's gap switch is off (J27), so "1,3,5" gives MC only.</summary>
+        /// with bNoGap the menu's gap switch is off, so "1,3,5" gives MC only.</summary>
         private static void AllowOnly(TestPhone aPhone, string sTypes, bool bNoGap = false) =>
             aPhone.OnMain(() =>
             {
@@ -80,7 +80,7 @@ namespace VTA.Tests
             });
 
         [Fact]
-        public void J10_OpenProduct_SelectPage_CountAndSelectionKept()
+        public void OpenProduct_SelectPage_CountAndSelectionKept()
         {
             using (TestPhone aPhone = OpenDemo())
             {
@@ -105,7 +105,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J12_J13_J14_WarmUp_FlipsAllCards_ThenResultOffersTraining()
+        public void WarmUp_FlipsAllCards_ThenResultOffersTraining()
         {
             using (TestPhone aPhone = OpenDemo())
             {
@@ -132,7 +132,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J12_WarmUp_SpeakerButtonsPlayFrontAndBack_NotWithAudioOff()
+        public void WarmUp_SpeakerButtonsPlayFrontAndBack_NotWithAudioOff()
         {
             using (TestPhone aPhone = OpenDemo())
             {
@@ -147,7 +147,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J13_J16_Training_YesNoAfterReveal_SavedAndShownInStatistics()
+        public void Training_YesNoAfterReveal_SavedAndShownInStatistics()
         {
             using (TestPhone aPhone = OpenDemo())
             {
@@ -177,11 +177,11 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J13_Battle_DrawsAnExercise_RightAnswerIsSavedForBattle()
+        public void Battle_DrawsAnExercise_RightAnswerIsSavedForBattle()
         {
             using (TestPhone aPhone = OpenDemo())
             {
-                // the menu's "gap exercise" switch off (J27): battle draws among yes/no, unscramble and MC
+                // the menu's "gap exercise" switch off: battle draws among yes/no, unscramble and MC
                 aPhone.OnMain(() => App.DataProvider.UserData.ProductSettingsData.bWithGapExec = false);
                 aPhone.Run("tap aBtnStartTraining");
                 string sScreen = aPhone.Run("tap aBtnBattle");
@@ -210,7 +210,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J13_J14_Battle_Gap_TypedAnswerShownAndConfirmed_ResultLeadsToStatistics()
+        public void Battle_Gap_TypedAnswerShownAndConfirmed_ResultLeadsToStatistics()
         {
             using (TestPhone aPhone = OpenDemo())
             {
@@ -257,7 +257,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J16_Statistics_StartFirst_ThenSelectContentAndRepeatWhenAllKnown()
+        public void Statistics_StartFirst_ThenSelectContentAndRepeatWhenAllKnown()
         {
             using (TestPhone aPhone = OpenDemo())
             {
@@ -429,7 +429,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J15_BackPauses_ContinueHides_AbortGoesToContentSelection()
+        public void BackPauses_ContinueHides_AbortGoesToContentSelection()
         {
             using (TestPhone aPhone = OpenDemo())
             {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace VTA.Tests
 {
-    /// <summary>J23-J28: menu settings, TTS settings, backup/restore, error log, web pages.</summary>
+    /// <summary>Menu settings, TTS settings, backup/restore, error log, web pages.</summary>
     public class ServiceTests
     {
         /// <summary>Opens the product as the box's "open" does: LoadPackage, then content selection (its menu is in settings mode).</summary>
@@ -18,7 +18,7 @@ namespace VTA.Tests
         private static string Find(string sDir, string sName) => Directory.GetFiles(sDir, sName, SearchOption.AllDirectories).FirstOrDefault();
 
         [Fact]
-        public void J27_ProductSettingsInTheMenu_AreSavedAndReloaded()
+        public void ProductSettingsInTheMenu_AreSavedAndReloaded()
         {
             string sDir;
             using (TestPhone aPhone = TestPhone.WithServer())
@@ -63,7 +63,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J26_TTSSettings_VoiceAndSample()
+        public void TTSSettings_VoiceAndSample()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -86,7 +86,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J23_BackupAndRestoreLearningProgress()
+        public void BackupAndRestoreLearningProgress()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -116,7 +116,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J24_BackupAndRestoreOwnVocabulary()
+        public void BackupAndRestoreOwnVocabulary()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -147,7 +147,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J25_SendErrorLog_FromTheServicePage()
+        public void SendErrorLog_FromTheServicePage()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -163,7 +163,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J28_WebPages_ImpressumLicencesAndPrivacyOptOut()
+        public void WebPages_ImpressumLicencesAndPrivacyOptOut()
         {
             string sDir;
             using (TestPhone aPhone = TestPhone.WithServer())

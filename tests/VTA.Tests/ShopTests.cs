@@ -6,7 +6,7 @@ using Xunit;
 
 namespace VTA.Tests
 {
-    /// <summary>Step 4: the shop jobs J2-J9 through the app against the PackageServer and the store stand-in.</summary>
+    /// <summary>The shop through the app against the PackageServer and the store stand-in.</summary>
     public class ShopTests
     {
         public ShopTests()
@@ -14,7 +14,7 @@ namespace VTA.Tests
             InAppBillingImplementation.ClearBoughtForTest();
         }
 
-        /// <summary>J2 up to the product line: MyProducts "add product" -> filter page (pupil, English, Bayern, class 5) -> shop page.</summary>
+        /// <summary>Up to the product line: MyProducts "add product" -> filter page (pupil, English, Bayern, class 5) -> shop page.</summary>
         private static string OpenShopLines(TestPhone aPhone)
         {
             aPhone.Run("wait 1500");
@@ -25,7 +25,7 @@ namespace VTA.Tests
             return aPhone.Run("tap BtnFilterPackages");
         }
 
-        /// <summary>J4 through the app: details, Demo, the download, then home to MyProducts.</summary>
+        /// <summary>The demo through the app: details, Demo, the download, then home to MyProducts.</summary>
         private static string InstallDemo(TestPhone aPhone)
         {
             OpenShopLines(aPhone);
@@ -39,7 +39,7 @@ namespace VTA.Tests
             aPhone.OnMain(() => App.DataProvider.InstalledProducts.GetProductByID(sID));
 
         [Fact]
-        public void J2_Browse_FilterPageLeadsToTheProductLinesOfTheLanguage()
+        public void Browse_FilterPageLeadsToTheProductLinesOfTheLanguage()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -56,7 +56,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J3_Details_ShowVocabularyAndVerbBoxesWithStorePrices()
+        public void Details_ShowVocabularyAndVerbBoxesWithStorePrices()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -74,7 +74,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J4_Demo_IsDownloadedInstalledAndShownInMyProductsAsTestVersion()
+        public void Demo_IsDownloadedInstalledAndShownInMyProductsAsTestVersion()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -94,7 +94,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J4_Demo_ADownloadTheServerBreaksOff_IsReportedAbortedAndNotInstalled()
+        public void Demo_ADownloadTheServerBreaksOff_IsReportedAbortedAndNotInstalled()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -117,7 +117,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J5_Buy_UnpaidStaysAnOffer_BoughtConvertsTheDemoAndBindsTheFullPackage()
+        public void Buy_UnpaidStaysAnOffer_BoughtConvertsTheDemoAndBindsTheFullPackage()
         {
             string sDataDir;
             using (TestPhone aPhone = TestPhone.WithServer())
@@ -197,7 +197,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J6_Restore_DownloadsTheBoughtProductThatIsNotInstalled()
+        public void Restore_DownloadsTheBoughtProductThatIsNotInstalled()
         {
             InAppBillingImplementation.MarkBoughtForTest("vta_en_kl5");
             string sDataDir;
@@ -223,7 +223,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J7_Update_NewerCatalogVersionIsOfferedAndReplacesThePackage()
+        public void Update_NewerCatalogVersionIsOfferedAndReplacesThePackage()
         {
             string sDataDir;
             using (TestPhone aPhone = TestPhone.WithServer())
@@ -257,7 +257,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J8_Cancel_ARunningDemoDownload_ConfirmRemovesItsEntryAndFile()
+        public void Cancel_ARunningDemoDownload_ConfirmRemovesItsEntryAndFile()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {
@@ -299,7 +299,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J9_Delete_HoldTheDemoBox_ConfirmRemovesTheDemoAndItsPackage()
+        public void Delete_HoldTheDemoBox_ConfirmRemovesTheDemoAndItsPackage()
         {
             using (TestPhone aPhone = TestPhone.WithServer())
             {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace VTA.Tests
 {
-    /// <summary>J1 "see my products": the start through MainActivity and App on the Launcher's phone, and the rules it rests on.</summary>
+    /// <summary>"See my products": the start through MainActivity and App on the Launcher's phone, and the rules it rests on.</summary>
     public class StartTests
     {
         private static string NewDataDir() => Path.Combine(Path.GetTempPath(), "vta-tests-" + Guid.NewGuid().ToString("N"));

@@ -53,7 +53,7 @@ namespace VTA.Tests
 
         public string Run(string sCommand) => Phone.Run(sCommand);
 
-        /// <summary>Installs a served product through the app's own download and install code (the shop's path, J4) and waits until it is installed.</summary>
+        /// <summary>Installs a served product through the app's own download and install code (the shop's path) and waits until it is installed.</summary>
         public void Install(string sID)
         {
             Run("wait 1000");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace VTA.Tests
 {
-    /// <summary>J18-J22: own word lists - create, edit/delete, train, import from a file, save the import template; and the rules they rest on.</summary>
+    /// <summary>Own word lists - create, edit/delete, train, import from a file, save the import template; and the rules they rest on.</summary>
     public class UserWordsTests
     {
         private const string Header = "Vallevia Vokabeltrainer MyWords";
@@ -59,7 +59,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J18_CreateList_WritesThePackage_AndMyProductsShowsIt()
+        public void CreateList_WritesThePackage_AndMyProductsShowsIt()
         {
             using (TestPhone aPhone = TestPhone.Offline())
             {
@@ -83,7 +83,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J19_EditAndDeleteWords_RewritesThePackage_AndTheListCanBeDeleted()
+        public void EditAndDeleteWords_RewritesThePackage_AndTheListCanBeDeleted()
         {
             using (TestPhone aPhone = TestPhone.Offline())
             {
@@ -131,7 +131,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J20_TrainOwnWords_InBothDirections()
+        public void TrainOwnWords_InBothDirections()
         {
             string sDir;
             using (TestPhone aPhone = TestPhone.WithServer())
@@ -159,7 +159,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J18_J19_OwnList_OpensAndEditsAfterRestarts_NotBoundToAPurchase()
+        public void OwnList_OpensAndEditsAfterRestarts_NotBoundToAPurchase()
         {
             string sDir;
             using (TestPhone aPhone = TestPhone.WithServer())
@@ -184,7 +184,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J21_ImportFromAFile_ReplacesTheList_WrongFilesAreRefused()
+        public void ImportFromAFile_ReplacesTheList_WrongFilesAreRefused()
         {
             using (TestPhone aPhone = TestPhone.Offline())
             {
@@ -216,7 +216,7 @@ namespace VTA.Tests
         }
 
         [Fact]
-        public void J22_SaveTemplate_WritesTheSampleToTheChosenFile()
+        public void SaveTemplate_WritesTheSampleToTheChosenFile()
         {
             using (TestPhone aPhone = TestPhone.Offline())
             {

@@ -7,8 +7,8 @@ using Xunit;
 namespace VTA.Tests
 {
     /// <summary>
-    /// The verb trainer (VBTA, packageType "1"): J4 install of the served verb demo, J11 filter selection, J13/J14/J16 training
-    /// on verb forms ending in the statistics, J17 the dictionary on a verb product; then the rules of CVBTAFilterLogic and CVBTABase.
+    /// The verb trainer (VBTA, packageType "1"): install of the served verb demo, filter selection, training
+    /// on verb forms ending in the statistics, the dictionary on a verb product; then the rules of CVBTAFilterLogic and CVBTABase.
     /// </summary>
     public class VerbTests
     {
