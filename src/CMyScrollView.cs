@@ -36,7 +36,7 @@ namespace VTA
             set { SetValue(SpacingProperty, value); }
         }
 
-        public static readonly BindableProperty CellWidthProperty = BindableProperty.Create(nameof(CellWidth), typeof(object), typeof(CMyScrollView), defaultValue: (int)200, defaultBindingMode: BindingMode.Default, propertyChanged: HandleBindingDoublePropertyChangedDelegate);
+        public static readonly BindableProperty CellWidthProperty = BindableProperty.Create(nameof(CellWidth), typeof(object), typeof(CMyScrollView), defaultValue: 200, defaultBindingMode: BindingMode.Default, propertyChanged: HandleBindingDoublePropertyChangedDelegate);
         public double CellWidth
         {
             get { return (double)GetValue(CellWidthProperty); }

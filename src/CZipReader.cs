@@ -334,7 +334,7 @@ namespace VTA
 					{
 						for (int i = 0; i < archive.Entries.Count; i++)
 						{
-							aEntry = (ZipArchiveEntry)archive.Entries[i];
+							aEntry = archive.Entries[i];
 							if (!IsEntryNameInsideTarget(aEntry.FullName))
 							{
 								continue;

@@ -233,9 +233,9 @@ namespace VTA_UserControl
                                 double dDiff = Math.Abs(args.Location.Y - m_ptStart.Y);
                                 if (dDiff < 30)
                                 {
-                                    await this.ScaleTo((double)0.95, 50);
+                                    await this.ScaleTo(0.95, 50);
                                     await Task.Delay(5);
-                                    await this.ScaleTo((double)1.00, 50);
+                                    await this.ScaleTo(1.00, 50);
                                     await Task.Delay(5);
                                     if (ProductBoxControlClicked != null)
                                         ProductBoxControlClicked(this, (string)(BtnGoOn.MyTag));

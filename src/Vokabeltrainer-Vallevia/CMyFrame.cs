@@ -32,7 +32,7 @@ namespace VTA
         }
 
         public static readonly BindableProperty m_Elevation = BindableProperty.Create("Elevation", typeof(double),
-                                                              typeof(CMyGrid), (double)0.0, BindingMode.TwoWay);
+                                                              typeof(CMyGrid), 0.0, BindingMode.TwoWay);
 
         private bool m_bElevationSet;
         public double Elevation

@@ -418,7 +418,7 @@ namespace VTA
             try
             {
                 this.m_AppGlobalsData = null;
-                this.m_AppGlobalsData = (CAppGlobalsData)LoadUserData<CAppGlobalsData>(-1, UserDataSaveMode.AppGlobals);
+                this.m_AppGlobalsData = LoadUserData<CAppGlobalsData>(-1, UserDataSaveMode.AppGlobals);
                 if(this.m_AppGlobalsData == null)
                 {
                     this.m_AppGlobalsData = new CAppGlobalsData();
@@ -440,7 +440,7 @@ namespace VTA
             try
             {
                 this.m_ProductSettingsData = null;
-                this.m_ProductSettingsData = (CProductSettingsData)LoadUserData<CProductSettingsData>(-1, UserDataSaveMode.ProductSettingsData);
+                this.m_ProductSettingsData = LoadUserData<CProductSettingsData>(-1, UserDataSaveMode.ProductSettingsData);
                 if (this.m_ProductSettingsData == null)
                 {
                     this.m_ProductSettingsData = new CProductSettingsData();
@@ -462,7 +462,7 @@ namespace VTA
             try
             {
                 this.m_OverviewData = null;
-                this.m_OverviewData = (COverviewUserData)LoadUserData<COverviewUserData>(-1, UserDataSaveMode.Overview);
+                this.m_OverviewData = LoadUserData<COverviewUserData>(-1, UserDataSaveMode.Overview);
                 if (this.m_OverviewData == null)
                 {
                     this.m_OverviewData = new COverviewUserData();

@@ -19,7 +19,7 @@ namespace VTA
 
         public object MyTag
         {
-            get { return (object)GetValue(MyTagProperty); }
+            get { return GetValue(MyTagProperty); }
             set { SetValue(MyTagProperty, value); }
         }
 

@@ -994,7 +994,7 @@ namespace VTA_UserControl
 				CheckTheIcon();
 				theIcon.Rotation = m_IconRotation;
 			}
-			get { return (double)m_IconRotation; }
+			get { return m_IconRotation; }
 		}
 
 		public string SourceImageUp
@@ -1617,7 +1617,7 @@ namespace VTA_UserControl
 			}
 			get
 			{
-				return (bool)base.IsEnabled;
+				return base.IsEnabled;
 			}
 		}
 

@@ -59,7 +59,7 @@ namespace VTA
             lblItemTitle.Margin = GetStaticResource<Thickness>("VTA_Verben_ContentSelectionPage_ItemLabel1_Margin");
             lblItemTitle.TextColor = GetStaticResource<Color>("VTA_Black");
             lblItemTitle.LineBreakMode = LineBreakMode.TailTruncation;
-            ((Layout<View>)textStack).Children.Add(lblItemTitle);
+            textStack.Children.Add(lblItemTitle);
 
             var subtitleGrid = new CMyGrid();
 
@@ -98,7 +98,7 @@ namespace VTA
             infoGrid.Children.Add(imgDot);
 
             subtitleGrid.Children.Add(infoGrid);
-            ((Layout<View>)textStack).Children.Add(subtitleGrid);
+            textStack.Children.Add(subtitleGrid);
             aGrid.Children.Add(textStack);
 
             // Expand / collapse arrows

@@ -17,7 +17,7 @@ namespace VTA.Droid
             {
                 CMyViewCellDictList anItem = (CMyViewCellDictList)item;
 
-                if (anItem.MyTag == (object)null)
+                if (anItem.MyTag == null)
                 {
                     if (parent is Android.Widget.ListView)
                     {
@@ -25,7 +25,7 @@ namespace VTA.Droid
                         ((Android.Widget.ListView)parent).CacheColorHint = Color.Transparent.ToAndroid();
                     }
 
-                    anItem.MyTag = (object)1;
+                    anItem.MyTag = 1;
                     item.Appearing += Item_Appearing;
                 }
 

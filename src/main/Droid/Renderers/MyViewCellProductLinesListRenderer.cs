@@ -24,9 +24,9 @@ namespace VTA.Droid
 
                 CMyViewCellProductLinesList anItem = (CMyViewCellProductLinesList)item;
 
-                if (anItem.MyTag == (object)null)
+                if (anItem.MyTag == null)
                 {
-                    anItem.MyTag = (object)1;
+                    anItem.MyTag = 1;
                     item.Appearing += Item_Appearing;
                 }
 

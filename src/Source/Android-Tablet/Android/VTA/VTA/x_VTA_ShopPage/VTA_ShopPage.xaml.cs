@@ -554,7 +554,7 @@ namespace VTA
 
                 if (aParent.ParamObject.sStartCommand == null)
                 {
-                    aParent.ParamObject.sStartCommand = (string)App.NaviHelper.TargetParam.sStartCommand;
+                    aParent.ParamObject.sStartCommand = App.NaviHelper.TargetParam.sStartCommand;
                 }
 
                 string[] aHelper = aParent.ParamObject.sStartCommand.Split('#');
