@@ -1062,8 +1062,7 @@ namespace VTA
         {
             try
             {
-                var aListToLoop = DictList;
-                return aListToLoop.FirstOrDefault(x => x.ID == sID);
+                return DictList.FirstOrDefault(x => x.ID == sID);
             }
             catch (Exception ex)
             {

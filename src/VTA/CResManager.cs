@@ -207,8 +207,7 @@ namespace VTA
         {
             try
             {
-				string[] aFiles = m_Assembly.GetManifestResourceNames();
-				return aFiles;
+				return m_Assembly.GetManifestResourceNames();
 			}
             catch (Exception e)
             {

@@ -42,8 +42,7 @@ namespace VTA
 		public object Convert(object value, Type targetType, object parameter, CultureInfo language)
 		{
 			string sKey = (String)value;
-			string sText = (App.GetResString (sKey, false)).Replace ("\\n", "</Run><LineBreak/><Run>").Replace("<br/>", "</Run><LineBreak/><Run>");
-			return sText;
+			return App.GetResString (sKey, false).Replace ("\\n", "</Run><LineBreak/><Run>").Replace("<br/>", "</Run><LineBreak/><Run>");
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo language)
@@ -58,8 +57,7 @@ namespace VTA
         public object Convert(object value, Type targetType, object parameter, CultureInfo language)
         {
 			string sKey = (String)value;
-			string sText = (App.GetResString (sKey, true));
-            return sText;
+			return App.GetResString (sKey, true);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo language)
@@ -72,8 +70,7 @@ namespace VTA
 	{
 		public object Convert(object value, Type targetType, object parameter, CultureInfo language)
 		{
-			String sText = "";
-			return sText;
+			return "";
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo language)

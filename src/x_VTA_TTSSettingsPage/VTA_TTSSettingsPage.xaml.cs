@@ -241,8 +241,7 @@ namespace VTA
                         dRoundingBase = aSliderSpeed.Value * 10 - dFloatValue;
                     else
                         dRoundingBase = aSliderSpeed.Value * 10 + 1 - dFloatValue;
-                    double aRoundedValue = Math.Round((dRoundingBase / 10), 1);
-                    aSliderSpeed.Value = aRoundedValue;
+                    aSliderSpeed.Value = Math.Round(dRoundingBase / 10, 1);
                 }
                 
                 App.DataProvider.UserData.ProductSettingsData.TTSSpeed = aSliderSpeed.Value;
@@ -271,8 +270,7 @@ namespace VTA
                             if (aObj.GetType() == typeof(CUnit)) {
                                 if (((CUnit)aObj).Items != null && ((CUnit)aObj).Items.Count > 0) {
                                     iIndex = App.Random.Next(((CUnit)aObj).Items.Count);
-                                    Object aObj2 = ((CUnit)aObj).Items[iIndex];
-                                    aItemsListObj = (CProductItemsListObj)aObj2;
+                                    aItemsListObj = (CProductItemsListObj)((CUnit)aObj).Items[iIndex];
                                 }
                             } else {
                                 aItemsListObj = (CProductItemsListObj)aObj;

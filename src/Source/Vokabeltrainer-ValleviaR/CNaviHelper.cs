@@ -50,9 +50,7 @@ namespace VTA
 
         int OrientationHelper()
         {
-            int nOrientation = 0;        
-
-            return nOrientation;
+            return 0;
         }
 
         public Type PageTypeToType(PageType aType)

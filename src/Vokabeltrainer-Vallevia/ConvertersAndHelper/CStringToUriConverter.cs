@@ -7,8 +7,7 @@ namespace VTA
     {
         public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo language)
         {
-            Uri result = new Uri((string)value, UriKind.RelativeOrAbsolute);
-            return result;
+            return new Uri((string)value, UriKind.RelativeOrAbsolute);
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo language)

@@ -43,9 +43,7 @@ namespace VTA
 
         public override int GetHashCode()
         {
-            int hashID = sID == null ? 0 : sID.GetHashCode();
-            
-            return hashID;
+            return sID == null ? 0 : sID.GetHashCode();
         }
     }
 

@@ -429,8 +429,7 @@ namespace VTA
 
                 if (App.CheckInternet.HasInternetAccess)
                 {
-                    Task<byte[]> t = App.DownloadProvider.GetHTTPByteStream(sFile);
-                    byte[] aByte = await t;
+                    byte[] aByte = await App.DownloadProvider.GetHTTPByteStream(sFile);
                     if (aByte != null)
                     {
                         try

@@ -73,18 +73,15 @@ namespace VTA_UserControl
                     string response = "";
                     if (CrossMedia.Current.IsPickPhotoSupported == true && CrossMedia.Current.IsTakePhotoSupported == true)
                     {
-                        string action = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Menu caption", "Abbrechen", null, new[] { "Aus der Galerie auswählen", "Foto aunehmen" });
-                        response = action;
+                        response = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Menu caption", "Abbrechen", null, new[] { "Aus der Galerie auswählen", "Foto aunehmen" });
                     }
                     else if (CrossMedia.Current.IsPickPhotoSupported == true)
                     {
-                        string action = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Menu caption", "Abbrechen", null, new[] { "Aus der Galerie auswählen" });
-                        response = action;
+                        response = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Menu caption", "Abbrechen", null, new[] { "Aus der Galerie auswählen" });
                     }
                     else if (CrossMedia.Current.IsTakePhotoSupported == true)
                     {
-                        string action = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Menu caption", "Abbrechen", null, new[] { "Foto aunehmen" });
-                        response = action;
+                        response = await Xamarin.Forms.Application.Current.MainPage.DisplayActionSheet("Menu caption", "Abbrechen", null, new[] { "Foto aunehmen" });
                     }
 
                     Plugin.Media.Abstractions.MediaFile aFile = null;
@@ -98,14 +95,13 @@ namespace VTA_UserControl
                     {
                         if (CrossMedia.Current.IsPickPhotoSupported == true)
                         {
-                            MediaFile file = await CrossMedia.Current.PickPhotoAsync(new PickMediaOptions() { PhotoSize = PhotoSize.Medium });
-                            aFile = file;
+                            aFile = await CrossMedia.Current.PickPhotoAsync(new PickMediaOptions() { PhotoSize = PhotoSize.Medium });
                         }
                     }else if(response == "Foto aunehmen")
                     {
                         if (CrossMedia.Current.IsTakePhotoSupported == true)
                         {
-                            MediaFile file = await CrossMedia.Current.TakePhotoAsync(
+                            aFile = await CrossMedia.Current.TakePhotoAsync(
                             new StoreCameraMediaOptions()
                             {
                                 Directory = "",
@@ -116,9 +112,6 @@ namespace VTA_UserControl
                                 MaxWidthHeight = 2000,
                                 DefaultCamera = CameraDevice.Rear
                             });
-
-
-                            aFile = file;
                         }
                     }
 

@@ -31,8 +31,7 @@ namespace VTA
 			{
 				return 1;
 			}
-			int iRes = sCaption.CompareTo(other.sCaption);
-			return iRes;
+			return sCaption.CompareTo(other.sCaption);
 		}
 		protected override void OnPropertyChanged(string name)
 		{

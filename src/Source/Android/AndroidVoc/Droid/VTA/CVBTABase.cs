@@ -287,8 +287,7 @@ namespace VTA {
 
         public bool HasUnits(CProductMetadata aMetaData, int nBID) {
             try {
-                    var nFilterGroupCount = GetFilterCountForFilterGroup(aMetaData, nBID, 2);
-                    return nFilterGroupCount > 1;
+                    return GetFilterCountForFilterGroup(aMetaData, nBID, 2) > 1;
             }
             catch(Exception exe) {
                 App.HandleError(exe);
