@@ -43,9 +43,9 @@ namespace VTA_UserControl
         {
             if ( this.m_bOK == false )
             {
-                return 0;
+                return (int)eExecEvalutions.eEval_NOK;
             }
-            return 1;
+            return (int)eExecEvalutions.eEval_OK;
         }
 
         private void aBtn_ButtonStateControlClicked( Object sender )

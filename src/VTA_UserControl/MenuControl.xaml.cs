@@ -314,17 +314,17 @@ namespace VTA_UserControl
 
         public void SetMenuMode(int nMode)
         {
-            aMenuContent.IsVisible = (nMode == 0);
-            aMenuSettings.IsVisible = (nMode == 1);
-            aMenuUserWords.IsVisible = (nMode == 2);
+            aMenuContent.IsVisible = (nMode == MenuModes.Startpage);
+            aMenuSettings.IsVisible = (nMode == MenuModes.SelectContent);
+            aMenuUserWords.IsVisible = (nMode == MenuModes.UserWords);
 
-            if(nMode == 0)
+            if(nMode == MenuModes.Startpage)
             {
                 aBQVZSeperator.IsVisible = false;
                 aBQVZ.IsVisible = false;
                 aMenuContent.RowDefinitions[10].Height = 0;
             }
-            else if(nMode == 1)
+            else if(nMode == MenuModes.SelectContent)
             {
                 aWithGapExec.IsVisible = !App.DataProvider.IsVBTA;
                 aWithGapExecSeperator.IsVisible = !App.DataProvider.IsVBTA;

@@ -273,7 +273,7 @@ namespace VTA
                     App.GetResString("VTA_ShopPage_Caption_AvailProducts", true) + "#" + App.GetResString("VTA_ShopFilterPage_BackText", true),
                     null,
                     null);
-                aParent.Menu.SetMenuMode(0);
+                aParent.Menu.SetMenuMode(MenuModes.Startpage);
 
                 App.DataProvider.DataProviderEvent += new DataProviderEvent(DataProvider_DataProviderEvent);
                 Initialize();

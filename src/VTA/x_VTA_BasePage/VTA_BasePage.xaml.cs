@@ -293,9 +293,9 @@ namespace VTA
 				        string strExecMode = "";
 				        switch(App.DataProvider.UserData.ProductSettingsData.nLastExecMode)
 				        {
-					        case 0: strExecMode = "WarmUpPage"; break;
-					        case 1: strExecMode = "TrainingPage"; break;
-					        case 2: strExecMode = "BattlePage"; break;
+					        case (int)CurrentExecMode.WarmUp: strExecMode = "WarmUpPage"; break;
+					        case (int)CurrentExecMode.Training: strExecMode = "TrainingPage"; break;
+					        case (int)CurrentExecMode.Battle: strExecMode = "BattlePage"; break;
 				        }
 				        App.Tracking.TrackEvent(TrackingFlags.Tracking_LearningTime, strExecMode+"#"+((Environment.TickCount - m_lTicksStartExec) / 1000).ToString()); 
 			        }

@@ -128,9 +128,9 @@ namespace VTA
         BackgroundColor = aWhite;
         aLabelCaption.TextColor = aBlack;
 
-        Helper(aBtnWarmUp, App.DataProvider.UserData.ProductSettingsData.nLastExecMode != 0);
-        Helper(aBtnTraining, App.DataProvider.UserData.ProductSettingsData.nLastExecMode != 1);
-        Helper(aBtnBattle, App.DataProvider.UserData.ProductSettingsData.nLastExecMode != 2);
+        Helper(aBtnWarmUp, App.DataProvider.UserData.ProductSettingsData.nLastExecMode != (int)CurrentExecMode.WarmUp);
+        Helper(aBtnTraining, App.DataProvider.UserData.ProductSettingsData.nLastExecMode != (int)CurrentExecMode.Training);
+        Helper(aBtnBattle, App.DataProvider.UserData.ProductSettingsData.nLastExecMode != (int)CurrentExecMode.Battle);
       }
       catch(Exception e)
       {
@@ -266,13 +266,13 @@ namespace VTA
 
         //merken des Mode für das nächste Öffnen
         if(sender == aBtnWarmUp)
-          App.DataProvider.UserData.ProductSettingsData.nLastExecMode = 0;
+          App.DataProvider.UserData.ProductSettingsData.nLastExecMode = (int)CurrentExecMode.WarmUp;
         else
           if(sender == aBtnTraining)
-          App.DataProvider.UserData.ProductSettingsData.nLastExecMode = 1;
+          App.DataProvider.UserData.ProductSettingsData.nLastExecMode = (int)CurrentExecMode.Training;
         else
           if(sender == aBtnBattle)
-          App.DataProvider.UserData.ProductSettingsData.nLastExecMode = 2;
+          App.DataProvider.UserData.ProductSettingsData.nLastExecMode = (int)CurrentExecMode.Battle;
         
         App.DataProvider.UserData.SaveProductSettingsData();
 

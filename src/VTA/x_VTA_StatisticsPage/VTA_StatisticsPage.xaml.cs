@@ -203,7 +203,7 @@ namespace VTA
                         App.DataProvider.ProductData.SaveUserDataSelected();
                         App.Navigate(PageType.VTA_ExecTypeSelectionPage, new CNaviParamsObj());
                     }
-                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == -1)
+                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.None)
                     {
                         App.Navigate(PageType.VTA_ExecTypeSelectionPage, new CNaviParamsObj());
                     }

@@ -362,7 +362,7 @@ namespace VTA
             try {
                 CNaviParamsObj aParamObject = new CNaviParamsObj();
                 DoSaveData (true);
-                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == -1 || m_bSelectionChanged) {
+                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.None || m_bSelectionChanged) {
                     App.Navigate (PageType.VTA_ExecTypeSelectionPage, aParamObject, false, false, false, false, true);
                 }
                 else {

@@ -173,7 +173,7 @@ namespace VTA_UserControl
                 return m_nEvaluated;
             }
 
-            int nRet = 0;
+            int nRet = (int)eExecEvalutions.eEval_NOK;
 
             // ein kleiner Helper
             void Helper(ButtonStateControl aBtn)
@@ -185,7 +185,7 @@ namespace VTA_UserControl
                 {
                     if (aBtn.FrameColor == m_aBlueLight)
                     {
-                        nRet = 1;
+                        nRet = (int)eExecEvalutions.eEval_OK;
                     }
 
                     aBtn.IconImage = (string)Application.Current.Resources["VTA_Main_Icon_Correct"];

@@ -118,18 +118,18 @@ namespace VTA
 
                 switch (App.DataProvider.UserData.ProductSettingsData.nLastExecMode)
                 {
-                    case 0:
+                    case (int)CurrentExecMode.WarmUp:
                         App.Tracking.TrackEvent(TrackingFlags.Tracking_WarmUpDone, App.DataProvider.CurrentProductID);
                         break;
-                    case 1:
+                    case (int)CurrentExecMode.Training:
                         App.Tracking.TrackEvent(TrackingFlags.Tracking_TrainingDone, App.DataProvider.CurrentProductID);
                         break;
-                    case 2:
+                    case (int)CurrentExecMode.Battle:
                         App.Tracking.TrackEvent(TrackingFlags.Tracking_BattleDone, App.DataProvider.CurrentProductID);
                         break;
                 }
 
-                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 0)
+                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.WarmUp)
                 {
                     aSV.Content = null;
                     aSV1.Content = null;
@@ -172,7 +172,7 @@ namespace VTA
                     aExecHeader.AutoUpdateProgress = true;
                     if (GetNextItem())
                     {
-                        aGridExec.IsVisible = App.DataProvider.UserData.ProductSettingsData.nLastExecMode != 0;
+                        aGridExec.IsVisible = App.DataProvider.UserData.ProductSettingsData.nLastExecMode != (int)CurrentExecMode.WarmUp;
                         if (!InitialzeCard(true))
                             DoNextCard(false);
 
@@ -202,11 +202,11 @@ namespace VTA
         private string GetCaptionText()
         {
             string sCaption = "";
-            if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 0)
+            if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.WarmUp)
                 sCaption = App.GetResString("VTA_ResultPage_BtnWarmUp", true);
-            else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1)
+            else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training)
                 sCaption = App.GetResString("VTA_ResultPage_BtnTraining", true);
-            else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 2)
+            else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Battle)
                 sCaption = App.GetResString("VTA_ResultPage_BtnBattle", true);
             return sCaption;
         }
@@ -489,10 +489,10 @@ namespace VTA
 
                     if (sResult == "1")
                     {
-                        if (!bWasUnscrambleRetry && m_nCurExecType != 2 && App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 2)
+                        if (!bWasUnscrambleRetry && m_nCurExecType != 2 && App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Battle)
                             m_NextExecTypeTrainingOnFalse = m_nCurExecType != 4 ? ExerciseTypes.Unscramble : ExerciseTypes.YesNo;
 
-                        if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1)
+                        if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training)
                         {
                             CUserDataListObj aUserData = m_UserDataSelected.First(x => x.sID == aParent.ParamObject.sItemID);
                             m_UserDataSelected.Remove(aUserData);
@@ -560,7 +560,7 @@ namespace VTA
             try
             {
                 m_bIsFrontView = true;
-                aGridButton.IsVisible = App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1;
+                aGridButton.IsVisible = App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training;
                 aExecHeader.CardsMax = m_UserDataSelected.Count;
                 aExecHeader.CardsDone = m_UserDataSelected.FindAll(x => x.sState[App.DataProvider.UserData.ProductSettingsData.nLastExecMode] == "2").Count;
                 aExecHeader.UpdateProgress(true);
@@ -601,10 +601,10 @@ namespace VTA
                     ((ContentCardControl_WarmUp)aSV1.Content).Initialize(aParent.ParamObject.sItemID);
                 }
 
-                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode != 0)
+                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode != (int)CurrentExecMode.WarmUp)
                 {
                     bool bResult = false;
-                    if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 2)
+                    if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Battle)
                         bResult = InitializeExec(ExerciseTypes.None, m_NextExecTypeTrainingOnFalse);
                     else
                         bResult = InitializeExec(ExerciseTypes.None, ExerciseTypes.None);
@@ -665,7 +665,7 @@ namespace VTA
                 m_nCurExecType = Convert.ToInt32(sExecTypes[nIndex].ToString());
                 if (ExecTypePreferred != ExerciseTypes.None)
                     m_nCurExecType = (int)ExecTypePreferred;
-                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1)
+                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training)
                     m_nCurExecType = 2;
 
                 switch (m_nCurExecType)

@@ -142,7 +142,7 @@ namespace VTA
                 App.NavigateCompleted(PageType.VTA_ContentSelectionPage);
                 aParent.PageHeader.SetHeaderElements(HeaderElementTypes.BackHome | HeaderElementTypes.MenuWheel, App.DataProvider.ProductData.MetaData.sProductName, null, null);     // z.B. Kraftfahrer
 
-                aParent.Menu.SetMenuMode(1);
+                aParent.Menu.SetMenuMode(MenuModes.SelectContent);
                 App.DataProvider.ProductData.CreateUserDataListSelected(true, App.DataProvider.LangIdx); // Selektionen speichern
                 App.DataProvider.ProductData.CreateUserDataList(App.DataProvider.LangIdx);
                 App.DataProvider.UserData.OverviewData.SetLastLearningMode(UserDataSaveMode.ContentSelectionMode, UserDataSaveMode.ContentSelectionMode);
@@ -447,7 +447,7 @@ namespace VTA
             try
             {                
                 DoSaveData();
-                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == -1 || m_bSelectionChanged)
+                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.None || m_bSelectionChanged)
                 {
                     App.Navigate(PageType.VTA_ExecTypeSelectionPage, new CNaviParamsObj(), false, false, false, false, true);
                 }

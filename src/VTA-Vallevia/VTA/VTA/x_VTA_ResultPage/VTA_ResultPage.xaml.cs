@@ -34,12 +34,12 @@ namespace VTA
                 aImageGrid.ColumnDefinitions[1].Width = new GridLength(App.Orientation == Orientation.DeviceOrientations.Landscape ? 4 : 8, GridUnitType.Star);
                 aImageGrid.ColumnDefinitions[2].Width = new GridLength(App.Orientation == Orientation.DeviceOrientations.Landscape ? 3 : 1, GridUnitType.Star);
 
-                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 0)
+                if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.WarmUp)
                 {
                     aBtnAction.Text = "VTA_ResultPage_BtnTraining";
                     aBtnAction.IconImage = (string)Application.Current.Resources["VTA_Main_Icon_Training"];
                 }
-                else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1)
+                else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training)
                 {
                     if (!App.DataProvider.IsVBTA)
                     {
@@ -52,7 +52,7 @@ namespace VTA
                         aBtnAction.IconImage = (string)Application.Current.Resources["VTA_Main_Icon_HighFive"];
                     }
                 }
-                else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 2)
+                else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Battle)
                 {
                     aBtnAction.Text = "VTA_ResultPage_BtnHighFive";
                     aBtnAction.IconImage = (string)Application.Current.Resources["VTA_Main_Icon_HighFive"];
@@ -198,11 +198,11 @@ namespace VTA
 
                 if (sender == aBtnRepeat)
                 {
-                    if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 0)
+                    if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.WarmUp)
                         nType = 0;
-                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1)
+                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training)
                         nType = 1;
-                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 2)
+                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Battle)
                         nType = 2;
 
                     App.DataProvider.ProductData.UserDataListSelected.ForEach(x => x.sState[nType] = "0");
@@ -215,8 +215,8 @@ namespace VTA
                 }
                 else if (sender == aBtnAction)
                 {
-                    if ((App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 2) && (App.DataProvider.IsVBTA == false) ||
-                        (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1) && (App.DataProvider.IsVBTA == true))
+                    if ((App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Battle) && (App.DataProvider.IsVBTA == false) ||
+                        (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training) && (App.DataProvider.IsVBTA == true))
                     {
                         App.Navigate(PageType.VTA_StatisticsPage, new CNaviParamsObj(), false, false, false, false, true);
                         return;
@@ -224,12 +224,12 @@ namespace VTA
 
                     int nNewMode = -1;
 
-                    if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 0)
+                    if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.WarmUp)
                     {
                         nType = 1;
                         nNewMode = 1;
                     }
-                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == 1)
+                    else if (App.DataProvider.UserData.ProductSettingsData.nLastExecMode == (int)CurrentExecMode.Training)
                     {
                         nType = 2;
                         nNewMode = 2;
