@@ -225,7 +225,7 @@ namespace VTA {
 
 
                 string sTitle = "";
-                string sMyHTlMLPage = null;
+                string sMyHTMLPage = null;
                 bool bMakeBody = true;
 
                 VTA_WebPage_OnOrientationChanged(this, null);
@@ -238,58 +238,58 @@ namespace VTA {
                 else if (aParent.ParamObject.sStartCommand == App.GetResString("VTA_caption_Datenschutz", true))
                 {
                     aOptOutGrid.IsVisible = true;
-                    sMyHTlMLPage = App.Impressum.Datenschutz;
-                    if (string.IsNullOrEmpty(sMyHTlMLPage))
-                        sMyHTlMLPage = App.GetResString("VTA_datenschutz_text", false);
+                    sMyHTMLPage = App.Impressum.Datenschutz;
+                    if (string.IsNullOrEmpty(sMyHTMLPage))
+                        sMyHTMLPage = App.GetResString("VTA_datenschutz_text", false);
 
                     sTitle = aParent.ParamObject.sStartCommand;
                     App.Tracking.TrackEvent(TrackingFlags.Tracking_PrivacyVisited, "1");
                 }
                 else if (aParent.ParamObject.sStartCommand == App.GetResString("VTA_caption_feedback", true))
                 {
-                    sMyHTlMLPage = App.GetResString("VTA_feedback_text_xamarin_android", false);
+                    sMyHTMLPage = App.GetResString("VTA_feedback_text_xamarin_android", false);
                     sTitle = aParent.ParamObject.sStartCommand;
                     App.Tracking.TrackEvent(TrackingFlags.Tracking_FeedbackVisited, "1");
                 }
                 else if (aParent.ParamObject.sStartCommand == App.GetResString("VTA_caption_impressum", true))
                 {
-                    sMyHTlMLPage = App.Impressum.Impressum;
-                    if (string.IsNullOrEmpty(sMyHTlMLPage))
-                        sMyHTlMLPage = App.GetResString("VTA_impressum_text", false);
+                    sMyHTMLPage = App.Impressum.Impressum;
+                    if (string.IsNullOrEmpty(sMyHTMLPage))
+                        sMyHTMLPage = App.GetResString("VTA_impressum_text", false);
                     sTitle = aParent.ParamObject.sStartCommand;
 
                     string sCurVer = "<div></br>App-Version: {0}<br/><br/></div>";
                     sCurVer = string.Format(sCurVer, Android.App.Application.Context.PackageManager.GetPackageInfo(Android.App.Application.Context.PackageName, 0).VersionName.ToString() + "." + Android.App.Application.Context.PackageManager.GetPackageInfo(Android.App.Application.Context.PackageName, 0).VersionCode.ToString());
-                    sMyHTlMLPage += sCurVer;
-                    sMyHTlMLPage += string.Format("<div>Rechte und Lizenzen:<br/><br/><a href=\"www.csvosl.de\">{0}</a><br/><br/></div>", App.GetResString("VTA_caption_openSourceLicences", true));
+                    sMyHTMLPage += sCurVer;
+                    sMyHTMLPage += string.Format("<div>Rechte und Lizenzen:<br/><br/><a href=\"www.csvosl.de\">{0}</a><br/><br/></div>", App.GetResString("VTA_caption_openSourceLicences", true));
 
                     App.Tracking.TrackEvent(TrackingFlags.Tracking_ImpressumVisited, "1");
 
                 }
                 else if (aParent.ParamObject.sStartCommand == App.GetResString("VTA_caption_hilfe", true))
                 {
-                    sMyHTlMLPage = App.GetResString("VTA_hilfe_text", false);
+                    sMyHTMLPage = App.GetResString("VTA_hilfe_text", false);
                     sTitle = aParent.ParamObject.sStartCommand;
                 }
                 else if (aParent.ParamObject.sStartCommand.IndexOf(App.GetResString("VTA_caption_quellenverzeichnis", true)) > -1)
                 {
                     if (aParent.ParamObject.sStartCommand.IndexOf("_global") < 0)
                     {
-                        sMyHTlMLPage = App.DPFF.ReadZipFile(App.DataProvider.ProductMetaData.sBQVZ);
+                        sMyHTMLPage = App.DPFF.ReadZipFile(App.DataProvider.ProductMetaData.sBQVZ);
                         sTitle = App.GetResString("VTA_caption_quellenverzeichnis", true);
                     }
                     else
                     {
-                        sMyHTlMLPage = App.DPFF.ReadFileAsString("App_Rechte_Lizenzen.html");
+                        sMyHTMLPage = App.DPFF.ReadFileAsString("App_Rechte_Lizenzen.html");
                         sTitle = aParent.ParamObject.sStartCommand.Replace("_global", "");
                     }
 
-                    int nStart = sMyHTlMLPage.IndexOf("<body>");
+                    int nStart = sMyHTMLPage.IndexOf("<body>");
                     if (nStart > -1)
                     {
                         nStart += "<body>".Length;
-                        sMyHTlMLPage = sMyHTlMLPage.Substring(nStart, sMyHTlMLPage.Length - nStart);
-                        sMyHTlMLPage = sMyHTlMLPage.Replace("</body>", "").Replace("</html>", "");
+                        sMyHTMLPage = sMyHTMLPage.Substring(nStart, sMyHTMLPage.Length - nStart);
+                        sMyHTMLPage = sMyHTMLPage.Replace("</body>", "").Replace("</html>", "");
                     }
                 }
 
@@ -301,14 +301,14 @@ namespace VTA {
                     {
                         sEmFont = reader.ReadToEnd();
                     }
-                    var htmlContent = sMyHTlMLPage;
+                    var htmlContent = sMyHTMLPage;
                     string sCenter = "html, body { height: 100%; } .parent { height: 100%; display: table; text-align: justify; margin-left: auto; margin-right: auto; } .parent > .child { display: table-cell; vertical-align: middle; horizontal-align: middle; }";
                     sCenter = "";
                     if (bMakeBody)
                     {
                         htmlContent = "<head><meta charset='UTF-8'><style>" + sEmFont
                             + " " + sCenter + " body {font-family: CV Source Sans; font-size: 16px;} h1 {font-family: CV Source Sans; font-size: 20px;} h2 {font-family: CV Source Sans; font-size: 18px;} .text {font-family: CV Source Sans; font-size: 16px;}</style></head><html><body><section class='parent' ><div class='child'>"
-                            + ReplaceHRef(sMyHTlMLPage)
+                            + ReplaceHRef(sMyHTMLPage)
                             + "</div></section></body></html>";
                     }
 

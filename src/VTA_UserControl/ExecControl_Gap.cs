@@ -248,7 +248,7 @@ namespace VTA_UserControl
                     string sResGreen = "";
                     string sTarget = n < aOrgList.Count ? aOrgList[n].Replace("´", "'").Trim() : "";
                     string sInput = n < aList.Count ? (aList[n].Replace("  ", " ").Replace("\r", "").Replace("\n", "").Replace("´", "'").Trim()) : "";
-                    int nResOrg = lf(sTarget, sInput, aLbl.FontSize, ref sResGreen, ref sTargetLang);
+                    int nResOrg = CompareLetters(sTarget, sInput, aLbl.FontSize, ref sResGreen, ref sTargetLang);
                     sRetGreen += sResGreen + "  ";
                     nRet += nResOrg;
                 } // for
@@ -383,7 +383,7 @@ namespace VTA_UserControl
         const string SS_FORMAT = "<font color=\"{0}\" size=\"{1}\" face=\"{2}\">{3}</font>";
         const string SS_BOLD_FORMAT = "<b>" + SS_FORMAT + "</b>";
 
-        static string le(bool bCorrect)
+        static string GetResultColor(bool bCorrect)
         {
 
             Color col = bCorrect ? App.GetResColor("VTA_Blatt") : App.GetResColor("VTA_Feuer");
@@ -392,7 +392,7 @@ namespace VTA_UserControl
         }
 
         
-        static int lf(string sTarget, string sInput, double dblFontSize, ref string sOut, ref string sTargetLang)
+        static int CompareLetters(string sTarget, string sInput, double dblFontSize, ref string sOut, ref string sTargetLang)
         {
 
             try
@@ -424,7 +424,7 @@ namespace VTA_UserControl
 
                 if (sTarget == sInput)
                 {
-                    sOut = String.Format(SS_BOLD_FORMAT, le(true), dblFontSize, sSSNameBold, sTarget);
+                    sOut = String.Format(SS_BOLD_FORMAT, GetResultColor(true), dblFontSize, sSSNameBold, sTarget);
                 }
                 else
                 {
@@ -442,20 +442,20 @@ namespace VTA_UserControl
                                 if (nPlaceholderCount <= nNumOfChars)
                                 {
                                     sInput = sInput.Insert(n, sPlaceholder);
-                                    sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sPlaceholder);
+                                    sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sPlaceholder);
                                 }
                                 else
                                 {
-                                    sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sC);
+                                    sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sC);
                                 }
                             }
                             else if (sC != sTarget.Substring(n, 1)) // ggf. case mismatch
                             {
-                                sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sC);
+                                sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sC);
                             }
                             else
                             {
-                                sOut += String.Format(SS_BOLD_FORMAT, le(true), dblFontSize, sSSNameBold, sC);
+                                sOut += String.Format(SS_BOLD_FORMAT, GetResultColor(true), dblFontSize, sSSNameBold, sC);
                             }
 
                         } // for
@@ -464,7 +464,7 @@ namespace VTA_UserControl
                             for (int n = nPlaceholderCount; n < nPlaceholderCount + (nNumOfChars - nPlaceholderCount); n++)
                             {
                                 sInput += sPlaceholder;
-                                sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sPlaceholder);
+                                sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sPlaceholder);
                                 nErrors++;
                             }
                         }
@@ -486,11 +486,11 @@ namespace VTA_UserControl
                                     sInput = sInput.Remove(n, 1);
                                     n--;
                                 }
-                                sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sC);
+                                sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sC);
                             }
                             else
                             {
-                                sOut += String.Format(SS_BOLD_FORMAT, le(true), dblFontSize, sSSNameBold, sC);
+                                sOut += String.Format(SS_BOLD_FORMAT, GetResultColor(true), dblFontSize, sSSNameBold, sC);
                             }
                         }
                         if (nErrorCnt < nNumOfChars)
@@ -499,7 +499,7 @@ namespace VTA_UserControl
                             {
                                 sC = sInput[n].ToString();
                                 sInput = sInput.Remove(n, 1);
-                                sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sC);
+                                sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sC);
                                 nErrors++;
                             }
                         }
@@ -511,18 +511,18 @@ namespace VTA_UserControl
                             sC = sInput[n].ToString();
                             if (n < sTarget.Length && sC == sTarget.Substring(n, 1))
                             {
-                                sOut += String.Format(SS_BOLD_FORMAT, le(true), dblFontSize, sSSNameBold, sC);
+                                sOut += String.Format(SS_BOLD_FORMAT, GetResultColor(true), dblFontSize, sSSNameBold, sC);
                             }
                             else
                             {
-                                sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sC);
+                                sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sC);
                                 nErrors++;
                             }
                         }
                     }
                     if (nErrors == 0 && sInput.Length < sTarget.Length)
                     {
-                        sOut += String.Format(SS_FORMAT, le(false), dblFontSize, sSSNameRegular, sPlaceholder);
+                        sOut += String.Format(SS_FORMAT, GetResultColor(false), dblFontSize, sSSNameRegular, sPlaceholder);
                         nErrors++;
                     }
                 }

@@ -116,27 +116,27 @@ namespace VTA
 
                     if (flatlist != null)
                     {
-                        List<CUnit> derp = flatlist.Where(x => x.ParentID == -1).ToList();
-                        if (derp != null && derp.Count > 0)
+                        List<CUnit> aRootUnits = flatlist.Where(x => x.ParentID == -1).ToList();
+                        if (aRootUnits != null && aRootUnits.Count > 0)
                         {
                             m_FilterList.Clear();
-                            m_FilterList.AddRange(derp);
+                            m_FilterList.AddRange(aRootUnits);
 
                             for (int i = 0; i < m_FilterList.Count; i++)
                             {
-                                List<CUnit> derp2 = flatlist.Where(x => x.ParentID == m_FilterList[i].ID).ToList();
-                                if (derp2 != null && derp2.Count > 0)
+                                List<CUnit> aChildUnits = flatlist.Where(x => x.ParentID == m_FilterList[i].ID).ToList();
+                                if (aChildUnits != null && aChildUnits.Count > 0)
                                 {
-                                    m_FilterList[i].Items.AddRange(derp2);
+                                    m_FilterList[i].Items.AddRange(aChildUnits);
                                 
-                                    var query = derp2.Where(x => x.IsSelected == true);
+                                    var query = aChildUnits.Where(x => x.IsSelected == true);
 
-                                    List<CUnit> derp3 = query.ToList();
-                                    if (derp3 != null && derp3.Count > 0)
+                                    List<CUnit> aSelectedChildren = query.ToList();
+                                    if (aSelectedChildren != null && aSelectedChildren.Count > 0)
                                     {
                                         List<int> ListSelections = new List<int>();
-                                        for (int j = 0; j < derp3.Count; j++)
-                                            ListSelections.Add(derp3[j].ID);
+                                        for (int j = 0; j < aSelectedChildren.Count; j++)
+                                            ListSelections.Add(aSelectedChildren[j].ID);
 
                                         SetFilterSelection(m_FilterList[i].ID, ListSelections, false);
                                     }
@@ -190,7 +190,7 @@ namespace VTA
 
 
                                 ItemsAdd.Clear();
-                                CUnit derp = new CUnit
+                                CUnit aSelectAll = new CUnit
                                 {
                                     ID = FilterList[i].ID,
                                     ParentID = FilterList[i].ID,
@@ -198,7 +198,7 @@ namespace VTA
                                     IsFake = true,
                                     IsSelected = FilterList[i].IsSelected
                                 };
-                                ItemsAdd.Add(derp);
+                                ItemsAdd.Add(aSelectAll);
 
                                 for (int j = 0; j < FilterList[i].Items.Count; j++)
                                     ItemsAdd.Add((CUnit)FilterList[i].Items[j]);
@@ -261,28 +261,28 @@ namespace VTA
                             m_FilterList.Add(Group);
 
                         // add default
-                        List<int> derp = GetFilterSelection(item.m_FilterGroups[i].nNumber);
-                        if (derp == null)
+                        List<int> aSelection = GetFilterSelection(item.m_FilterGroups[i].nNumber);
+                        if (aSelection == null)
                             SetFilterSelection(item.m_FilterGroups[i].nNumber, new List<int>(), false);
 
                         if (item.m_FilterGroups[i].m_Filter.Count > 1 || item.m_FilterGroups[i].nNumber == App.VBTA.FGIDUnit)
                         {
-                            derp = new List<int>();
+                            aSelection = new List<int>();
                             for (int j = 0; j < item.m_FilterGroups[i].m_Filter.Count; j++)
-                                derp.Add(item.m_FilterGroups[i].m_Filter[j].nNumber);
+                                aSelection.Add(item.m_FilterGroups[i].m_Filter[j].nNumber);
 
                             if (item.m_FilterGroups[i].nNumber == App.VBTA.FGIDUnit)
-                                derp.Insert(0, 0);
+                                aSelection.Insert(0, 0);
 
-                            CFilterSelectionsObj derpObj = GetFilterSelectionObject(item.m_FilterGroups[i].nNumber);
-                            if (derpObj != null)
+                            CFilterSelectionsObj aSelectionObj = GetFilterSelectionObject(item.m_FilterGroups[i].nNumber);
+                            if (aSelectionObj != null)
                             {
-                                derpObj.m_FilterSelectionsFull.Clear();
-                                derpObj.m_FilterSelectionsFull.AddRange(derp);
+                                aSelectionObj.m_FilterSelectionsFull.Clear();
+                                aSelectionObj.m_FilterSelectionsFull.AddRange(aSelection);
                             }
 
-                            derp.Clear();
-                            derp = null;
+                            aSelection.Clear();
+                            aSelection = null;
                         }
 
                         if (!string.IsNullOrEmpty(Group.CaptionPlain))
@@ -339,9 +339,9 @@ namespace VTA
                     CFilter Unit = null;
                     CUnit Root = null;
                     CUnit Add = null;
-                    List<DBT_Items> derpItems = new List<DBT_Items>();
-                    List<DBT_Filter> derpFilter = new List<DBT_Filter>();
-                    List<DBT_Items> derpIDs = new List<DBT_Items>();
+                    List<DBT_Items> aDBItems = new List<DBT_Items>();
+                    List<DBT_Filter> aDBFilters = new List<DBT_Filter>();
+                    List<DBT_Items> aDBItemIDs = new List<DBT_Items>();
                     for (int i = 0; i < item.m_FilterGroups.Count; i++)
                     {
                         if (item.m_FilterGroups[i].nNumber == nFGID)
@@ -376,45 +376,45 @@ namespace VTA
                                 {
                                     string sTemp = "";
                                     int nThreshold = 50;
-                                    List<int> derpInt = GetFilterSelection(App.VBTA.FGIDUnit);
-                                    if (derpInt == null)
-                                        derpInt = new List<int>();
+                                    List<int> aUnitSelection = GetFilterSelection(App.VBTA.FGIDUnit);
+                                    if (aUnitSelection == null)
+                                        aUnitSelection = new List<int>();
 
-                                    if (derpInt != null && derpInt.Count > 0)
+                                    if (aUnitSelection != null && aUnitSelection.Count > 0)
                                     {
-                                        nThreshold = derpInt[derpInt.Count - 1];
+                                        nThreshold = aUnitSelection[aUnitSelection.Count - 1];
                                         if (nThreshold == 0)
                                             nThreshold = 50;
                                     }
 
                                     string sOperator = "=";
-                                    if (derpInt != null && derpInt.IndexOf(0) > -1)
+                                    if (aUnitSelection != null && aUnitSelection.IndexOf(0) > -1)
                                     {
-                                        sOperator = derpInt.Count <= 1 ? "<" : "<=";
+                                        sOperator = aUnitSelection.Count <= 1 ? "<" : "<=";
                                     }
 
                                     // most likely first time with productintegration
-                                    if (derpInt != null && derpInt.Count == 0)
+                                    if (aUnitSelection != null && aUnitSelection.Count == 0)
                                     {
-                                        CFilterSelectionsObj derpObj = GetFilterSelectionObject(App.VBTA.FGIDUnit);
-                                        if (derpObj != null)
+                                        CFilterSelectionsObj aUnitSelectionObj = GetFilterSelectionObject(App.VBTA.FGIDUnit);
+                                        if (aUnitSelectionObj != null)
                                         {
-                                            derpInt = derpObj.m_FilterSelectionsFull;
-                                            if (derpInt != null && derpInt.Count > 0)
-                                                nThreshold = derpInt[derpInt.Count - 1];
+                                            aUnitSelection = aUnitSelectionObj.m_FilterSelectionsFull;
+                                            if (aUnitSelection != null && aUnitSelection.Count > 0)
+                                                nThreshold = aUnitSelection[aUnitSelection.Count - 1];
                                         }
 
                                         if (!App.VBTA.HasUnits(App.DataProvider.ProductMetaData, App.VBTA.BID))
                                             sOperator = "<=";
                                     }
 
-                                    if (derpInt != null)
+                                    if (aUnitSelection != null)
                                     {
-                                        for (int j = 0; j < derpInt.Count; j++)
+                                        for (int j = 0; j < aUnitSelection.Count; j++)
                                         {
-                                            sTemp += derpInt[j];
+                                            sTemp += aUnitSelection[j];
 
-                                            if (j < derpInt.Count - 1)
+                                            if (j < aUnitSelection.Count - 1)
                                                 sTemp += ",";
                                         }
                                     }
@@ -422,11 +422,11 @@ namespace VTA
                                     if (App.VBTA.GetFilterCountForFilterGroup(App.DataProvider.ProductMetaData, App.VBTA.BID, nFGID) > 1)
                                     {
                                         if (sOperator == "<")
-                                            derpFilter.AddRange(App.VBTA.DBQueryFilter(string.Format("select * from Filter where (BID < {0} and GID = {1})", App.VBTA.BID, nFGID), App.VBTA.DBPath(-1)));
+                                            aDBFilters.AddRange(App.VBTA.DBQueryFilter(string.Format("select * from Filter where (BID < {0} and GID = {1})", App.VBTA.BID, nFGID), App.VBTA.DBPath(-1)));
                                         else if (sOperator == "=")
-                                            derpFilter.AddRange(App.VBTA.DBQueryFilter(string.Format("select F1.ID, F1.BID, F1.GID, F1.FID from Filter F1, Filter F2 where (F1.ID = F2.ID) and (F1.BID = {0} and F1.GID = {1}) and (F2.BID = {0} and F2.GID = {2} and F2.FID in ({3}))", App.VBTA.BID, nFGID, App.VBTA.FGIDUnit, sTemp), App.VBTA.DBPath(-1)));
+                                            aDBFilters.AddRange(App.VBTA.DBQueryFilter(string.Format("select F1.ID, F1.BID, F1.GID, F1.FID from Filter F1, Filter F2 where (F1.ID = F2.ID) and (F1.BID = {0} and F1.GID = {1}) and (F2.BID = {0} and F2.GID = {2} and F2.FID in ({3}))", App.VBTA.BID, nFGID, App.VBTA.FGIDUnit, sTemp), App.VBTA.DBPath(-1)));
                                         else if (sOperator == "<=")
-                                            derpFilter.AddRange(App.VBTA.DBQueryFilter(string.Format("select * from Filter where (BID < {0} and GID = {1}) union select F1.ID, F1.BID, F1.GID, F1.FID from Filter F1, Filter F2 where (F1.ID = F2.ID) and (F1.BID = {0} and F1.GID = {1}) and (F2.BID = {0} and F2.GID = {2} and F2.FID in ({3}))", App.VBTA.BID, nFGID, App.VBTA.FGIDUnit, sTemp), App.VBTA.DBPath(-1)));
+                                            aDBFilters.AddRange(App.VBTA.DBQueryFilter(string.Format("select * from Filter where (BID < {0} and GID = {1}) union select F1.ID, F1.BID, F1.GID, F1.FID from Filter F1, Filter F2 where (F1.ID = F2.ID) and (F1.BID = {0} and F1.GID = {1}) and (F2.BID = {0} and F2.GID = {2} and F2.FID in ({3}))", App.VBTA.BID, nFGID, App.VBTA.FGIDUnit, sTemp), App.VBTA.DBPath(-1)));
                                     }
                                     else
                                     {
@@ -488,7 +488,7 @@ namespace VTA
 
 
                                             // Hole alle Karteikarten
-                                            derpIDs.AddRange(App.VBTA.DBQueryItems(sSelect, App.VBTA.DBPath(-1)));
+                                            aDBItemIDs.AddRange(App.VBTA.DBQueryItems(sSelect, App.VBTA.DBPath(-1)));
                                             
                                             if (sData2.Count > 0)
                                             {
@@ -499,7 +499,7 @@ namespace VTA
                                                 }
 
                                                 // Hole alle Karteikarten
-                                                derpIDs.AddRange(App.VBTA.DBQueryItems(sSelect, App.VBTA.DBPath(-1)));
+                                                aDBItemIDs.AddRange(App.VBTA.DBQueryItems(sSelect, App.VBTA.DBPath(-1)));
                                             }
 
                                             sData1.Clear();
@@ -517,9 +517,9 @@ namespace VTA
                                     {
                                         Unit = item.m_FilterGroups[i].m_Filter[j];
                                         
-                                        if (derpFilter.Count != 0 || nFGID != App.VBTA.FGIDUnit)
+                                        if (aDBFilters.Count != 0 || nFGID != App.VBTA.FGIDUnit)
                                         {
-                                            if (derpFilter.Find(x => x.FID == Unit.nNumber) == null)
+                                            if (aDBFilters.Find(x => x.FID == Unit.nNumber) == null)
                                                 continue;
                                         }
 
@@ -542,20 +542,20 @@ namespace VTA
                                 }
                                 else
                                 {
-                                    derpItems.Clear();
-                                    derpItems.AddRange(App.VBTA.DBQueryItems(string.Format("select * from Items where ID = IID and BID <= {0}", App.VBTA.BID), App.VBTA.DBPath(-1)));
+                                    aDBItems.Clear();
+                                    aDBItems.AddRange(App.VBTA.DBQueryItems(string.Format("select * from Items where ID = IID and BID <= {0}", App.VBTA.BID), App.VBTA.DBPath(-1)));
 
                                     CProductItemsListObj aActualItem = null;
                                     string jsontmp2 = null;
                                     string sSnippet = sSearch;
 
-                                    for (int iItem = 0; iItem < derpItems.Count; iItem++)
+                                    for (int iItem = 0; iItem < aDBItems.Count; iItem++)
                                     {
                                         try
                                         {
-                                            if (derpIDs.Find(x => x.ID == derpItems[iItem].ID) != null)
+                                            if (aDBItemIDs.Find(x => x.ID == aDBItems[iItem].ID) != null)
                                             {
-                                                byte[] dataBytes = Convert.FromBase64String(derpItems[iItem].DATA);
+                                                byte[] dataBytes = Convert.FromBase64String(aDBItems[iItem].DATA);
                                                 jsontmp2 = System.Text.Encoding.UTF8.GetString(dataBytes, 0, dataBytes.Length);
                                                 if (!string.IsNullOrEmpty(jsontmp2))
                                                 {
@@ -610,12 +610,12 @@ namespace VTA
                                     });
                                 }
 
-                                List<int> derp = GetFilterSelection(nFGID);
-                                if (derp != null)
+                                List<int> aSelection = GetFilterSelection(nFGID);
+                                if (aSelection != null)
                                 {
-                                    for (int j = 0; j < derp.Count; j++)
+                                    for (int j = 0; j < aSelection.Count; j++)
                                     {
-                                        CUnit tmp = (CUnit)(Root.Items.FirstOrDefault(x => ((CUnit)x).ID == derp[j] + IDOffset * Root.ID));
+                                        CUnit tmp = (CUnit)(Root.Items.FirstOrDefault(x => ((CUnit)x).ID == aSelection[j] + IDOffset * Root.ID));
                                         if (tmp != null)
                                             tmp.IsSelected = true;
                                     }
@@ -624,14 +624,14 @@ namespace VTA
                         }
                     }
 
-                    derpItems.Clear();
-                    derpItems = null;
+                    aDBItems.Clear();
+                    aDBItems = null;
                     
-                    derpFilter.Clear();
-                    derpFilter = null;
+                    aDBFilters.Clear();
+                    aDBFilters = null;
 
-                    derpIDs.Clear();
-                    derpIDs = null;
+                    aDBItemIDs.Clear();
+                    aDBItemIDs = null;
                 }
             }
             catch (Exception ex)

@@ -150,7 +150,7 @@ namespace VTA
             }
         }
 
-        internal static String to(Color aColor)
+        internal static String ToHexColor(Color aColor)
         {
             return String.Format("#{0:X02}{1:X02}{2:X02}", (int)(aColor.R * 255), (int)(aColor.G * 255), (int)(aColor.B * 255)).ToLower();
         }
