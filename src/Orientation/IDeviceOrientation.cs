@@ -1,9 +1,7 @@
 namespace Orientation
 {
-	public enum DeviceOrientations
+	public interface IDeviceOrientation
 	{
-		Undefined,
-		Landscape,
-		Portrait
+		DeviceOrientations GetOrientation();
 	}
 }

@@ -1,0 +1,9 @@
+namespace Orientation
+{
+	public enum DeviceOrientations
+	{
+		Undefined,
+		Landscape,
+		Portrait
+	}
+}

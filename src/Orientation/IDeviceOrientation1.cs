@@ -1,7 +1,0 @@
-namespace Orientation
-{
-	public interface IDeviceOrientation
-	{
-		DeviceOrientations GetOrientation();
-	}
-}
