@@ -1001,8 +1001,8 @@ namespace VTA
                                 {
                                     aP.bIsActive = false;
                                 }
+                                App.ShowMessage(String.Format(App.GetResString("VTA_ShopPage_ProductWidget_Message_DownloadAborted"), aP.sProductName));
                             }
-                            App.ShowMessage(String.Format(App.GetResString("VTA_ShopPage_ProductWidget_Message_DownloadAborted"), aP.sProductName));
                         }
                     }
                     else if (aDLType == DownloadType.DLT_Toc)
