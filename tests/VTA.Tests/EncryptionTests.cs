@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace VTA.Tests
@@ -9,15 +8,15 @@ namespace VTA.Tests
         [Fact]
         public void CsvEncodedEnvelope_RoundTripsThroughTheAppsKey()
         {
-            Environment.SetEnvironmentVariable("VTA_DATA_DIR", Path.Combine(Path.GetTempPath(), "vta-tests-" + Guid.NewGuid().ToString("N")));
-            Android.App.ActivityThread.Launch(typeof(VTA.Droid.MainActivity));
+            using (TestPhone aPhone = TestPhone.Offline())
+            {
+                string sText = "Vallevia Vokabeltrainer: Äpfel und Birnen";
+                string sEncoded = aPhone.OnMain(() => App.DPFF.EncryptDecrypt(true, sText));
 
-            string sText = "Vallevia Vokabeltrainer: Äpfel und Birnen";
-            string sEncoded = App.DPFF.EncryptDecrypt(true, sText);
-
-            Assert.StartsWith("csv.encoded", sEncoded);
-            Assert.DoesNotContain("Birnen", sEncoded);
-            Assert.Equal(sText, App.DPFF.EncryptDecrypt(false, sEncoded));
+                Assert.StartsWith("csv.encoded", sEncoded);
+                Assert.DoesNotContain("Birnen", sEncoded);
+                Assert.Equal(sText, aPhone.OnMain(() => App.DPFF.EncryptDecrypt(false, sEncoded)));
+            }
         }
     }
 }
