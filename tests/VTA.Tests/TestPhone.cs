@@ -27,6 +27,11 @@ namespace VTA.Tests
             {
                 WaitForCatalog(dtStart);
             }
+            // the start page waits up to 2 s for the catalog before it shows the first page; a user can't act before that
+            for (int i = 0; i < 50 && OnMain(() => App.NaviHelper.CurPageType) == PageType.None; i++)
+            {
+                Phone.Run("wait 100");
+            }
         }
 
         /// <summary>
