@@ -9,7 +9,7 @@ namespace VTA.Tests
     public class ServiceTests
     {
         /// <summary>Opens the product as the box's "open" does: LoadPackage, then content selection (its menu is in settings mode).</summary>
-        private static void OpenProduct(TestPhone aPhone, string sID)
+        internal static void OpenProduct(TestPhone aPhone, string sID)
         {
             aPhone.OnMain(() => { App.DataProvider.LoadPackage(sID); App.Navigate(PageType.VTA_ContentSelectionPage, new CNaviParamsObj() { sItemID = sID }); });
             aPhone.Run("wait 500");

@@ -108,8 +108,7 @@ namespace VTA.Tests
             using (TestPhone aPhone = TestPhone.WithServer(sDir))
             {
                 DictionaryTests.InstallProduct(aPhone, "vta_en_kl5");
-                aPhone.OnMain(() => { App.DataProvider.LoadPackage("vta_en_kl5"); App.Navigate(PageType.VTA_ContentSelectionPage, new CNaviParamsObj() { sItemID = "vta_en_kl5" }); });
-                aPhone.Run("wait 500");
+                ServiceTests.OpenProduct(aPhone, "vta_en_kl5");
                 aPhone.Run("tap BtnMenu");
                 aPhone.Run("tap aLangPicker2");
                 Assert.Equal(1, aPhone.OnMain(() => App.DataProvider.LangIdx));
