@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Xamarin.Forms;
 
 namespace VTA
@@ -29,7 +28,7 @@ namespace VTA
             get { return m_Size; }
             set
             {
-                if (Double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out m_Size))
+                if (CFontStyle.TryParseSize(value, out m_Size))
                 {
                     FontSize = m_Size;
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xamarin.Forms;
 
 namespace VTA
@@ -77,6 +78,14 @@ namespace VTA
             {
                 App.HandleError(ex);
             }
+        }
+
+        /// <summary>
+        /// Schriftgröße (Zahl oder Text mit Dezimalpunkt), unabhängig von der Kultur des Geräts
+        /// </summary>
+        public static bool TryParseSize(object value, out double dblSize)
+        {
+            return Double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out dblSize);
         }
 
         #endregion

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Plugin.CurrentActivity;
 using Xamarin.Forms;
 using Xamarin.Essentials;
@@ -46,7 +45,7 @@ namespace VTA
             {
                 try
                 {
-                    if (Double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out m_Size))
+                    if (CFontStyle.TryParseSize(value, out m_Size))
                     {
                         FontSize = m_Size;
                     }

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Xamarin.Forms;
 
 using Android.Content;
@@ -55,7 +54,7 @@ namespace VTA
             {
                 try
                 {
-                    if (Double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out m_Size))
+                    if (CFontStyle.TryParseSize(value, out m_Size))
                     {  
                         FontSize = m_Size;
                     } else
