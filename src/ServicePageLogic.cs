@@ -384,6 +384,7 @@ namespace VTA
         {
             try
             {
+#if __ANDROID__
                 var intent = new Intent(bSave ? Intent.ActionCreateDocument : Intent.ActionOpenDocument);
                 intent.SetType("*/*");
                 intent.AddCategory(Intent.CategoryOpenable);
@@ -392,7 +393,6 @@ namespace VTA
                 {
                     intent.PutExtra(Intent.ExtraTitle, m_sFile);
                 }
-#if __ANDROID__
                 (CrossCurrentActivity.Current.Activity as MainActivity).OnActivityResultHandler += OnActivityResultHandler;
                 CrossCurrentActivity.Current.Activity.StartActivityForResult(
                         Intent.CreateChooser(intent, "Dateiname zum Speichern..."), bSave ? WRITE_REQUEST_CODE : READ_REQUEST_CODE);
