@@ -19,10 +19,10 @@ namespace VTA
     public class CDataProvider : BindableObject
     {
         // strings
-        public string URL_BASE = "http://packages.example/VTDLSRV/PackageDownloadService.svc/";
-        public string URL_CATALOG = "http://packages.example/VTDLSRV/PackageDownloadService.svc/catalog?r=3";
-        public string URL_PACKAGE = "http://packages.example/VTDLSRV/PackageDownloadService.svc";
-        public string URL_TOC = "http://packages.example/VTDLSRV/PackageDownloadService.svc/catalogPackageTOC/";
+        public string URL_BASE = "https://packages.example/VTDLSRV/PackageDownloadService.svc/";
+        public string URL_CATALOG = "https://packages.example/VTDLSRV/PackageDownloadService.svc/catalog?r=3";
+        public string URL_PACKAGE = "https://packages.example/VTDLSRV/PackageDownloadService.svc";
+        public string URL_TOC = "https://packages.example/VTDLSRV/PackageDownloadService.svc/catalogPackageTOC/";
 
         private Color m_ProductColor = Color.FromUint(1);
         private string m_sAssetsFile;
