@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
+using AndroidX.DocumentFile.Provider;
 using Plugin.CurrentActivity;
 
 namespace VTA.Droid
@@ -13,6 +15,8 @@ namespace VTA.Droid
     {
         // Ergebnis der Dateiauswahl (ACTION_OPEN_DOCUMENT / ACTION_CREATE_DOCUMENT): Dateipfad oder null
         public event OnActivityResultHandler OnActivityResultHandler;
+        // Anfragecode von "Speichern unter" (ACTION_CREATE_DOCUMENT) in CVTA_ServicePageLogic und CVTA_UserWordsPageLogic
+        private const int WRITE_REQUEST_CODE = 43;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -33,9 +37,23 @@ namespace VTA.Droid
                 string sPath = null;
                 if (resultCode == Result.Ok && data != null && data.Data != null)
                 {
-                    sPath = data.Data.Path;
+                    // Die Dateiauswahl liefert eine content://-Uri, keinen Dateipfad: die App liest und schreibt eine Kopie im Cache
+                    sPath = Path.Combine(CacheDir.AbsolutePath, DocumentFile.FromSingleUri(this, data.Data).Name);
+                    using (Stream aIn = ContentResolver.OpenInputStream(data.Data))
+                    using (Stream aOut = File.Create(sPath))
+                        aIn.CopyTo(aOut);
                 }
                 OnActivityResultHandler?.Invoke(sPath, requestCode);
+                if (sPath != null)
+                {
+                    if (requestCode == WRITE_REQUEST_CODE)
+                    {
+                        using (Stream aIn = File.OpenRead(sPath))
+                        using (Stream aOut = ContentResolver.OpenOutputStream(data.Data))
+                            aIn.CopyTo(aOut);
+                    }
+                    File.Delete(sPath);
+                }
             }
             catch (Exception ex)
             {

@@ -145,7 +145,11 @@ namespace Android.App
             aOld?.Deliver(Result.Canceled, null);
         }
 
-        /// <summary>The user chose the file <paramref name="sPath"/>: the request gets Ok with Data = the file's Uri.</summary>
+        /// <summary>
+        /// The user chose the file <paramref name="sPath"/>: the request gets Ok with Data = its Uri. The documents UI
+        /// (open or create document, also in a chooser) hands a document's content:// Uri and creates a new document empty;
+        /// other requests get the file's Uri.
+        /// </summary>
         public static bool AnswerFile(string sPath)
         {
             ActivityRequest aRequest = PendingRequest;
@@ -154,7 +158,13 @@ namespace Android.App
                 return false;
             }
             PendingRequest = null;
-            aRequest.Deliver(Result.Ok, new Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.GetFullPath(sPath))) });
+            string sAction = (aRequest.Intent.GetParcelableExtra(Intent.ExtraIntent) as Intent ?? aRequest.Intent).Action;
+            if (sAction == Intent.ActionCreateDocument && !System.IO.File.Exists(sPath))
+            {
+                System.IO.File.Create(sPath).Dispose();
+            }
+            aRequest.Deliver(Result.Ok, new Intent { Data = sAction == Intent.ActionOpenDocument || sAction == Intent.ActionCreateDocument
+                ? ContentResolver.AddDocument(sPath) : Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.GetFullPath(sPath))) });
             return true;
         }
 

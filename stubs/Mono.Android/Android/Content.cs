@@ -1,5 +1,5 @@
 // Stand-in for Mono.Android (Android.Content, Android.Content.PM, Android.Content.Res): Context with the app's
-// storage and package info, Intent, and the manifest enums MainActivity's [Activity] uses.
+// storage and package info, the documents' ContentResolver, Intent, and the manifest enums MainActivity's [Activity] uses.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,11 +31,57 @@ namespace Android.Content
             }
         }
 
+        /// <summary>The app's cache folder: beside the files folder, named like it with ".cache" appended. Created on demand.</summary>
+        public virtual Java.IO.File CacheDir
+        {
+            get
+            {
+                string sDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(FilesDir.Path)) + ".cache";
+                Directory.CreateDirectory(sDir);
+                return new Java.IO.File(sDir);
+            }
+        }
+
+        public virtual ContentResolver ContentResolver { get; } = new ContentResolver();
+
         public virtual string PackageName => PackageManager.AppPackage.PackageName;
 
         public virtual PM.PackageManager PackageManager => s_PackageManager ?? (s_PackageManager = new PM.PackageManager());
 
         public virtual Res.Resources Resources { get; } = new Res.Resources();
+    }
+
+    /// <summary>
+    /// The device's documents provider: a file that the user chose in the file chooser reaches the app as a content:// Uri,
+    /// whose Path is no file path (as on Android); only the resolver opens it.
+    /// </summary>
+    public class ContentResolver : Java.Lang.Object
+    {
+        private static readonly Dictionary<string, string> s_Documents = new Dictionary<string, string>();
+
+        /// <summary>Makes the file <paramref name="sPath"/> a document and returns its Uri.</summary>
+        internal static Android.Net.Uri AddDocument(string sPath)
+        {
+            lock (s_Documents)
+            {
+                Android.Net.Uri aUri = Android.Net.Uri.FromDocument("com.android.providers.downloads.documents", "msf:" + (s_Documents.Count + 1));
+                s_Documents[aUri.ToString()] = Path.GetFullPath(sPath);
+                return aUri;
+            }
+        }
+
+        /// <summary>The file behind a document's Uri.</summary>
+        internal static string GetDocumentFile(Android.Net.Uri uri)
+        {
+            lock (s_Documents)
+            {
+                return s_Documents.TryGetValue(uri.ToString(), out string sFile) ? sFile : throw new FileNotFoundException("No document " + uri);
+            }
+        }
+
+        public Stream OpenInputStream(Android.Net.Uri uri) => File.OpenRead(GetDocumentFile(uri));
+
+        public Stream OpenOutputStream(Android.Net.Uri uri) => File.Create(GetDocumentFile(uri));
     }
 
     public class Intent : Java.Lang.Object

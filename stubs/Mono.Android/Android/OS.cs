@@ -67,6 +67,12 @@ namespace Android.Net
             return new Uri("file", file.Path, new System.Uri(file.AbsolutePath).AbsoluteUri);
         }
 
+        /// <summary>The content:// Uri of the document <paramref name="sDocumentId"/> of a documents provider.</summary>
+        internal static Uri FromDocument(string sAuthority, string sDocumentId)
+        {
+            return new Uri("content", "/document/" + sDocumentId, "content://" + sAuthority + "/document/" + System.Uri.EscapeDataString(sDocumentId));
+        }
+
         public override string ToString()
         {
             return m_sUri;
