@@ -101,6 +101,17 @@ namespace VTA.Tests
                 // the first start asks for the mode
                 Assert.Contains("aBtnBattle", aPhone.Run("tap aBtnStartTraining"));
                 Assert.DoesNotContain("[app error]", sScreen);
+
+                // opening a product loads its other direction in the background, which reloads the user data: it stays readable meanwhile
+                CUserData aUserData = aPhone.OnMain(() => App.DataProvider.UserData);
+                System.Threading.Tasks.Task aReload = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 100; i++) { aUserData.LoadProductSettingsData(); aUserData.LoadOverviewData(); }
+                });
+                bool bGone = false;
+                while (!aReload.IsCompleted)
+                    bGone |= aUserData.ProductSettingsData == null || aUserData.OverviewData == null;
+                Assert.False(bGone);
             }
         }
 

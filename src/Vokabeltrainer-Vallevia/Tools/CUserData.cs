@@ -437,12 +437,7 @@ namespace VTA
         {
             try
             {
-                this.m_ProductSettingsData = null;
-                this.m_ProductSettingsData = LoadUserData<CProductSettingsData>(-1, UserDataSaveMode.ProductSettingsData);
-                if (this.m_ProductSettingsData == null)
-                {
-                    this.m_ProductSettingsData = new CProductSettingsData();
-                }
+                this.m_ProductSettingsData = LoadUserData<CProductSettingsData>(-1, UserDataSaveMode.ProductSettingsData) ?? new CProductSettingsData();
             }
             catch (Exception ex)
             {
@@ -459,12 +454,7 @@ namespace VTA
         {
             try
             {
-                this.m_OverviewData = null;
-                this.m_OverviewData = LoadUserData<COverviewUserData>(-1, UserDataSaveMode.Overview);
-                if (this.m_OverviewData == null)
-                {
-                    this.m_OverviewData = new COverviewUserData();
-                }
+                this.m_OverviewData = LoadUserData<COverviewUserData>(-1, UserDataSaveMode.Overview) ?? new COverviewUserData();
             }
             catch (Exception ex)
             {
