@@ -603,7 +603,7 @@ namespace Launcher
             }
             sPath = sPath.Trim().Trim('"');
             // "create document" (save as) names a new file in an existing folder; "open document" an existing file
-            Android.Content.Intent aIntent = ChosenIntent(ActivityThread.PendingRequest);
+            Android.Content.Intent aIntent = ActivityThread.PendingRequest.ChosenIntent;
             if (aIntent.Action == Android.Content.Intent.ActionCreateDocument ? !Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(sPath))) : !File.Exists(sPath))
             {
                 return "no such file: " + sPath;
@@ -612,11 +612,6 @@ namespace Launcher
             return "chose " + Path.GetFullPath(sPath);
         }
 
-        /// <summary>The intent of the file request: the one a chooser wraps, else the request's own.</summary>
-        private static Android.Content.Intent ChosenIntent(ActivityRequest request)
-        {
-            return request.Intent.GetParcelableExtra(Android.Content.Intent.ExtraIntent) as Android.Content.Intent ?? request.Intent;
-        }
         #endregion
 
         #region Screen
@@ -642,7 +637,7 @@ namespace Launcher
             ActivityRequest aRequest = ActivityThread.PendingRequest;
             if (aRequest != null)
             {
-                Android.Content.Intent aIntent = ChosenIntent(aRequest);
+                Android.Content.Intent aIntent = aRequest.ChosenIntent;
                 aSB.Append("[file chooser] ").Append(aIntent.Action).Append(" type ").Append(aIntent.Type ?? "*")
                     .Append(aRequest.Intent.GetStringExtra(Android.Content.Intent.ExtraTitle) is string sTitle ? " \"" + sTitle + "\"" : "")
                     .Append(" (answer: file <path>, or back)\n");

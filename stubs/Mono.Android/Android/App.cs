@@ -105,6 +105,9 @@ namespace Android.App
 
         public int RequestCode { get; }
 
+        /// <summary>The intent of the request: the one a chooser wraps, else the request's own.</summary>
+        public Intent ChosenIntent => Intent.GetParcelableExtra(Intent.ExtraIntent) as Intent ?? Intent;
+
         internal void Deliver(Result resultCode, Intent data) => m_OnResult(resultCode, data);
     }
 
@@ -158,7 +161,7 @@ namespace Android.App
                 return false;
             }
             PendingRequest = null;
-            string sAction = (aRequest.Intent.GetParcelableExtra(Intent.ExtraIntent) as Intent ?? aRequest.Intent).Action;
+            string sAction = aRequest.ChosenIntent.Action;
             if (sAction == Intent.ActionCreateDocument && !System.IO.File.Exists(sPath))
             {
                 System.IO.File.Create(sPath).Dispose();
